@@ -121,6 +121,7 @@ namespace WinampEverything
             base.OnFormClosed(e);
         }
         // Windows' own rescaling is refused: the window sizes itself in scale steps
+#if WINDOWS_DPI
         protected override void OnDpiChanged(DpiChangedEventArgs e)
         {
             // Cancelling stops Windows from applying its suggested bounds. The posted work then
@@ -140,6 +141,7 @@ namespace WinampEverything
             }
             catch { }
         }
+#endif
         // Drag target: X as wanted, Y kept so the title bar stays on the working area of the screen under the mouse
         private Point DragTarget(Point mouse, Point want)
         {
@@ -376,6 +378,8 @@ namespace WinampEverything
         {
             if (Headless) return;
             // With arguments, shell execute is not used, so fileOrUrl must be an executable path.
+            // Mono's shell-open finds no opener for a link or a document; the desktop's xdg-open is that opener.
+            if (args == null && Environment.OSVersion.Platform == PlatformID.Unix) { args = ArgsText(new[] { fileOrUrl }); fileOrUrl = "xdg-open"; }
             try { if (args == null) Process.Start(new ProcessStartInfo(fileOrUrl) { UseShellExecute = true }); else Process.Start(fileOrUrl, args); } catch { }
         }
         private void ShowInExplorer(string path)
@@ -457,6 +461,7 @@ namespace WinampEverything
                     m.Items.Add("Add a folder…", null, (_, _) => HandleRegionClick("pl_btn_folder", DummyClick));
                     m.Items.Add("Queue the link in the box   (Enter)", null, (_, _) => HandleRegionClick("pl_add_url", DummyClick));
                     m.Items.Add("Paste the clipboard", null, (_, _) => HandleRegionClick("pl_paste_clip", DummyClick));
+                    m.Items.Add("A QR code of the copied link or text", null, (_, _) => QrFromClipboard());
                     break;
                 case "rem":
                     m.Items.Add("Remove the selected item   (Del)", null, (_, _) => HandleRegionClick("pl_btn_rem", DummyClick));

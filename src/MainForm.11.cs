@@ -391,7 +391,7 @@ public partial class MainForm : Form
     {
         // An active capture means this toggle stops it; otherwise recording starts only when no
         // job is running.
-        if (recCapture != null) StopActiveJob(silent: false);
+        if (recCapture != null) StopActiveJob(false);
         else if (activeJobId != null) ShowOverrideMarquee("A JOB IS RUNNING - STOP IT FIRST");
         else StartLoopbackRecording();
     }

@@ -315,7 +315,7 @@ partial class MainForm
                             // This alternate data stream marks the file as coming from the
                             // Internet zone (ZoneId 3), with the page and the picture address. On
                             // a drive without streams the write fails and is ignored.
-                            File.WriteAllText(target + ":Zone.Identifier", $"[ZoneTransfer]\r\nZoneId=3\r\nReferrerUrl={pageUrl}\r\nHostUrl={pic.AbsoluteUri}\r\n");
+                            if (Path.DirectorySeparatorChar == '\\') File.WriteAllText(target + ":Zone.Identifier", $"[ZoneTransfer]\r\nZoneId=3\r\nReferrerUrl={pageUrl}\r\nHostUrl={pic.AbsoluteUri}\r\n");
                         }
                         catch
                         {

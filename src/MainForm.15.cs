@@ -157,6 +157,8 @@ wbTarget = wbTarget == null ? "xl/workbook.xml" : PartPath("", wbTarget);
 string wbDir = wbTarget.Contains("/") ? wbTarget.Substring(0, wbTarget.LastIndexOf('/') + 1) : "";
 string wbRelsPart = wbDir + "_rels/" + wbTarget.Substring(wbDir.Length) + ".rels";
 XDocument wbRels = ZipXml(zip, wbRelsPart);
+// The workbook's own relationship of that type names the part; a book without one keeps the usual name.
+string Ox(string relType, string fallbackPart) { var t = (string)wbRels?.Root.Elements(PkgRel + "Relationship").FirstOrDefault(r => ((string)r.Attribute("Type") ?? "").EndsWith("/" + relType))?.Attribute("Target"); return t == null ? fallbackPart : PartPath(wbDir, t); }
 string stylesPart = Ox("styles", wbDir + "styles.xml");
 var sharedStrings = new List<string>();
 XDocument sst = ZipXml(zip, Ox("sharedStrings", wbDir + "sharedStrings.xml"));

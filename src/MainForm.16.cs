@@ -154,7 +154,7 @@ public partial class MainForm : Form {
                     File.WriteAllBytes(dest,bytes);
                     // The alternate data stream marks the file as from the internet zone; on
                     // drives without streams this fails and the file is kept anyway.
-                    try{ File.WriteAllText(dest+":Zone.Identifier","[ZoneTransfer]\r\nZoneId=3\r\n"); }catch{}
+                    try{ if(Path.DirectorySeparatorChar=='\\') File.WriteAllText(dest+":Zone.Identifier","[ZoneTransfer]\r\nZoneId=3\r\n"); }catch{}
                     saved++;
                 }
             }catch(Exception ex){ error=ex.Message; }
@@ -349,7 +349,7 @@ public partial class MainForm : Form {
                     // overwriting.
                     for(int k=2;File.Exists(path);k++) path=Path.Combine(dest,Path.GetFileNameWithoutExtension(one)+" "+k+Path.GetExtension(one));
                     File.WriteAllBytes(path,bytes);
-                    try{ File.WriteAllText(path+":Zone.Identifier","[ZoneTransfer]\r\nZoneId=3\r\n"); }catch{}
+                    try{ if(Path.DirectorySeparatorChar=='\\') File.WriteAllText(path+":Zone.Identifier","[ZoneTransfer]\r\nZoneId=3\r\n"); }catch{}
                     got.Add(path);
                 }catch(Exception ex){ AddLog("[DROP] could not take "+names[i]+" out of the drag: "+ex.Message); }
                 finally{ // the medium GetData handed over is released here

@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.IO.Compression;
 using System.Globalization;
 using System.Net.NetworkInformation;
+using System.Net.Http;
 using System.Drawing.Imaging;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
@@ -223,7 +224,7 @@ public partial class MainForm : Form
         !IsMidiFile(path) && !path.EndsWith(".gif", StringComparison.OrdinalIgnoreCase);
 
     // The speech verbs of the context menu; the subtitled copy only for videos
-    private void AddSpeechVerbs(ContextMenuStrip menu, QueueItem it, bool video)
+    private void AddSpeechVerbs(ContextMenuStrip menu, QueueItem it, bool videoSource)
     {
         var src = SourceFileOf(it);
         if (!CanTranscribe(src)) return;
@@ -232,7 +233,7 @@ public partial class MainForm : Form
             : "; the speech model downloads once, 190 MB";
         menu.Items.Add("🗣 Write down what's said (a transcript + subtitles" + how + ")",
             null, (s, e) => Transcribe(src, false));
-        if (video)
+        if (videoSource)
         {
             menu.Items.Add("💬 Add subtitles made from the speech (a copy with them inside" + how + ")",
                 null, (s, e) => Transcribe(src, true));

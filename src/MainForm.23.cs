@@ -336,22 +336,6 @@ public partial class MainForm : Form
         public double VideoStart = double.NaN;
     }
 
-    private sealed class Cue
-    {
-        public TimeSpan From, To;
-        public string Text;
-    }
-
-    internal sealed class CueTrack
-    {
-        public int Number;
-        public string Title;
-        public string Performer;
-        public string File;
-        public double Start;
-        public double End = -1;
-    }
-
     internal sealed class Snip
     {
         public string Kind;

@@ -22,7 +22,7 @@ namespace WinampEverything
         /// <summary>Image Lab job: filter the pixels, export with NO EXIF.</summary>
         private void RunImageLabJob(QueueItem item)
         {
-            activeJobId = item.Id;
+            activeJobId = item.Id; jobCancelled = false;
             playState = "PLAY";
             livePhase = "IMAGE DSP";
             livePercent = 25;
@@ -194,7 +194,7 @@ namespace WinampEverything
                         ShowOverrideMarquee("EXTRACTED TO: " + System.IO.Path.GetFileName(dest), 3000);
                         // The seventh archive setting acts as an on/off switch, with 0.5 as the
                         // threshold between off and on.
-                        if (archiveEq[6] >= 0.5f) ShellOpen(ExplorerExe, dest);
+                        if (archiveEq[6] >= 0.5f) ShowInExplorer(dest);
                     }
                     else
                     {
@@ -213,9 +213,8 @@ namespace WinampEverything
                     {
                         string parent = System.IO.Path.GetDirectoryName(item.Url.TrimEnd(new[] { '\\', '/' }));
                         string folderName = System.IO.Path.GetFileName(item.Url.TrimEnd(new[] { '\\', '/' }));
-                        // The system tar.exe is named by full path so a different tar earlier on
-                        // PATH is not picked up.
-                        var tarArgs = new ProcessStartInfo(System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.System), "tar.exe")) { CreateNoWindow = true, UseShellExecute = false };
+                        // The system tar, found the way the other tools are (tools folder, then PATH).
+                        var tarArgs = new ProcessStartInfo(TarExe() ?? "tar") { CreateNoWindow = true, UseShellExecute = false };
                         // Using -C on the parent packs the item under its own name only, without
                         // the full source path inside the archive.
                         foreach (string a in new[] { "-czf", outPath, "-C", parent, folderName }) tarArgs.ArgumentList.Add(a);
@@ -299,6 +298,7 @@ namespace WinampEverything
                 // reports it as stopped.
                 jobCancelled = true;
                 jobPaused = pauseOnly;
+                if (Environment.OSVersion.Platform == PlatformID.Unix) { try { activeProcess.Kill(true); } catch { } return; }  // no taskkill: pkill -P, then the process
                 // The /T switch kills the whole process tree so helpers the converter spawned do
                 // not outlive it; the wait is capped at two seconds so the UI does not hang.
                 try { var tk = new ProcessStartInfo(SysTool("taskkill.exe"), $"/PID {activeProcess.Id} /T /F") { CreateNoWindow = true, UseShellExecute = false }; Process.Start(tk)?.WaitForExit(2000); } catch { }

@@ -58,7 +58,7 @@ public partial class MainForm : Form
         string? path = SelectedFilePath();
         if (path == null) { ShowOverrideMarquee("DOC: SELECT A DOCUMENT IN THE QUEUE", 1800); return; }
         if (Path.GetExtension(path).Equals(".pdf", StringComparison.OrdinalIgnoreCase)) { ShowOverrideMarquee("THAT IS ALREADY A PDF", 1800); return; }
-        if (!BeginDocJob("doc-pdf", "DOC → PDF")) return;
+        if (!BeginDocJob("doc-topdf", "DOC → PDF")) return;
         Task.Run(() =>
         {
             try

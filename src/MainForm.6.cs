@@ -830,6 +830,8 @@ namespace WinampEverything
 
                 sb.AppendLine("imageEq=" + Floats(imageEq));
                 sb.AppendLine("archiveEq=" + Floats(archiveEq));
+                sb.AppendLine("netNasHost=" + netNasHost);
+                sb.AppendLine("netPublicHost=" + netPublicHost);
                 // The whole file is rewritten on each save. A failure is only logged, so closing
                 // is never blocked.
                 File.WriteAllText(SettingsPath, sb.ToString(), Encoding.UTF8);

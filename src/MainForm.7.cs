@@ -91,6 +91,8 @@ public partial class MainForm : Form
         if (kv.TryGetValue("mediaEq", out string me)) ReadFloats(me, mediaEq);
         if (kv.TryGetValue("docEq", out string de)) ReadFloats(de, docEq);
         if (kv.TryGetValue("puckTeam", out string pt) && pt.Length > 0) puckTeam = pt;
+        if (kv.TryGetValue("netNasHost", out string nh) && nh.Length > 0) netNasHost = nh;
+        if (kv.TryGetValue("netPublicHost", out string ph2) && ph2.Length > 0) netPublicHost = ph2;
         if (kv.TryGetValue("imageEq", out string ie)) ReadFloats(ie, imageEq);
         if (kv.TryGetValue("archiveEq", out string ae)) ReadFloats(ae, archiveEq);
         if (kv.TryGetValue("wsz", out string wf) && !string.IsNullOrWhiteSpace(wf) && File.Exists(wf)) LoadWszSkinFile(wf);
@@ -242,7 +244,7 @@ public partial class MainForm : Form
             // Y, 64 bytes in all.
             byte[] q = Convert.FromBase64String(hex);
             var p = new ECParameters { Curve = ECCurve.NamedCurves.nistP256,
-                Q = new ECPoint { X = q[..32], Y = q[32..] } };
+                Q = new ECPoint { X = q.Take(32).ToArray(), Y = q.Skip(32).ToArray() } };
             using var ecdsa = ECDsa.Create(p);
             if (ecdsa.VerifyData(msg, sig, HashAlgorithmName.SHA256)) return true;
         }

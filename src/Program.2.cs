@@ -94,12 +94,11 @@ namespace WinampEverything
                     StringBuilder cs = new StringBuilder();
                     cs.Append("BT /F1 9.5 Tf 11.5 TL 36 756 Td\n");
                     for (int i = 0; i < per && p * per + i < lines.Count; i++) cs.Append("(" + PdfEscape(lines[p * per + i]) + ") Tj T*\n");
-                    cs.Append("BT /F1 7 Tf 36 24 Td (" + PdfEscape((title ?? "").Length > 70 ? title.Substring(0, 70) : (title ?? "")) + "   page " + (p + 1) + " / " + pages + ") Tj ET\n");
-                    cs.Append("ET\n");
+                    cs.Append("ET\nBT /F1 7 Tf 36 24 Td (" + PdfEscape((title ?? "").Length > 70 ? title.Substring(0, 70) : (title ?? "")) + "   page " + (p + 1) + " / " + pages + ") Tj ET\n");
                     byte[] cb = enc.GetBytes(cs.ToString());
                     Obj(pageObj, "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 612 792] /Resources << /Font << /F1 3 0 R >> >> /Contents " + contObj + " 0 R >>");
                     offsets.Add(ms.Position);
-                    W(contObj + " 0 obj\n<< /Length " + cb.Length + " >>\nstream\n"); ms.Write(cb, 0, cb.Length); W("");
+                    W(contObj + " 0 obj\n<< /Length " + cb.Length + " >>\nstream\n"); ms.Write(cb, 0, cb.Length); W("\nendstream\nendobj\n");
                 }
                 long xrefPos = ms.Position;
                 W("xref\n0 " + (offsets.Count + 1) + "\n");
@@ -126,12 +125,12 @@ namespace WinampEverything
         {
             activeJobId = null; playState = "STOP"; livePercent = 100;
         }
-        void QueueResultFile(string path, DeckCategory cat, bool select)
+        void QueueResultFile(string path, DeckCategory cat, bool reveal)
         {
             BeginInvoke(new Action(() =>
             {
                 queue.Add(new QueueItem { Title = Path.GetFileName(path), Url = path, OutputFilePath = path, IsLocal = true, Category = cat, Status = "READY", Progress = 100 });
-                if (select) SelectQueueItem(queue.Count - 1);
+                if (reveal) SelectQueueItem(queue.Count - 1);
                 Invalidate();
             }));
         }

@@ -132,12 +132,15 @@ public partial class MainForm
                 // Images whose files no longer exist are skipped, but the PAGES line still counts
                 // every queued image.
                 WriteImagesToPdf(imgs.Select(i => !string.IsNullOrEmpty(i.OutputFilePath) && File.Exists(i.OutputFilePath) ? i.OutputFilePath : i.Url).Where(File.Exists).ToList(), outPath);
+                // The queue and the viewer belong to the UI thread.
+                BeginInvoke(new Action(() => {
                 docViewportLines.Clear();
                 docViewportLines.Add("=== DOC → PDF COMPLETE ===");
                 docViewportLines.Add("PAGES: " + imgs.Count);
                 docViewportLines.Add("FILE: " + outPath);
                 docViewportLines.Add("Hit OPEN or find it in downloads/");
                 queue.Add(new QueueItem { Title = Path.GetFileName(outPath), Url = outPath, OutputFilePath = outPath, IsLocal = true, Category = DeckCategory.Doc, Status = "READY", Progress = 100 });
+                Invalidate(); }));
                 livePercent = 100;
                 System.Media.SystemSounds.Asterisk.Play();
                 ShowOverrideMarquee("PDF SAVED: " + Path.GetFileName(outPath), 3000);
