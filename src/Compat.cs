@@ -127,8 +127,8 @@ namespace WinampEverything
         public bool IgnoreInaccessible { get; set; }
     }
 
-    // ProcessStartInfo.ArgumentList for net48: each added argument is quoted the Windows way
-    // into Arguments, which Mono splits back the same way.
+    // ProcessStartInfo.ArgumentList for net48: each added argument is quoted into Arguments the
+    // way this platform's process start splits it back (ArgsText).
     internal sealed class ArgumentListShim : Collection<string>
     {
         private readonly ProcessStartInfo psi;

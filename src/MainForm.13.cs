@@ -315,14 +315,16 @@ namespace WinampEverything
             try
             {
                 // COPIED FILES FROM EXPLORER (CTRL+C ON A FILE) ARE THE SAME AS DRAGGING THEM IN
-                if (System.Windows.Forms.Clipboard.ContainsFileDropList())
+                // The data itself is asked for: Mono's ContainsFileDropList/ContainsImage say yes
+                // whatever the clipboard holds.
+                if (System.Windows.Forms.Clipboard.GetData(System.Windows.Forms.DataFormats.FileDrop) is string[] { Length: > 0 })
                 {
                     // THE BUDGET IS SET BEFORE QUEUING, THE SAME AS A DROP. FOR A PICTURE IT IS
                     // SET IN QUEUEPASTEDIMAGE, AFTER THE FILE IS SAVED.
                     autoStartBudget = 1;
                     foreach (string f in System.Windows.Forms.Clipboard.GetFileDropList()) QueueUrlOrPath(f);
                 }
-                else if (System.Windows.Forms.Clipboard.ContainsImage())
+                else if (System.Windows.Forms.Clipboard.GetImage() != null)
                 {
                     // A SCREENSHOT (WIN+SHIFT+S, PRINT SCREEN) BECOMES A PICTURE FILE
                     using (Image img = System.Windows.Forms.Clipboard.GetImage()) QueuePastedImage(img, "Pasted picture");

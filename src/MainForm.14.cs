@@ -179,6 +179,7 @@ partial class MainForm
         menu.Items.Add("🌍 Read it translated (Google Translate)", null, (s, e) =>
             OpenInBrowser("https://translate.google.com/translate?sl=auto&tl=" + CultureInfo.CurrentUICulture.TwoLetterISOLanguageName + "&u=" + Uri.EscapeDataString(link)));
         menu.Items.Add("🖼 Download every picture on that page", null, (s, e) => DownloadPagePictures(link));
+        menu.Items.Add("📄 Read the page here as text (a recipe or an article)", null, (s, e) => ReadPageAsText(it, link));
     }
 
     private void MakeQrPicture(string text, string title)

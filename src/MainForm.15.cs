@@ -372,6 +372,8 @@ if (path == null) return;
 string lower = Path.GetExtension(path).ToLowerInvariant();
 if (lower == ".xlsx" || lower == ".xlsm") menu.Items.Add("📊 Save each sheet as a CSV (opens in anything)", null, (s, e) => SaveSheetsAsCsv(path));
 if (lower == ".msg" || lower == ".eml") menu.Items.Add("📎 Save the attachments (into Downloads)", null, (s, e) => SaveEmailAttachments(path));
+if (lower == ".pdf") menu.Items.Add("🖼 Each page as a PNG (PAGE W sets the width)", null, (s, e) => RunPdfToPngJob());
+else menu.Items.Add("📄 Make a PDF of it (into Downloads)", null, (s, e) => RunDocToPdfJob());
 }
 
 static string MsgString(CompoundFile cf, List<CompoundFile.Entry> scope, string id)

@@ -128,7 +128,7 @@ namespace WinampEverything
             try
             {
                 using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(10));
-                var lookup = Http.GetStringAsync("https://all.api.radio-browser.info/json/servers", cts.Token).GetAwaiter();
+                var lookup = Http.GetStringAsync(RadioDirectoryUrl + "/json/servers", cts.Token).GetAwaiter();
                 using var names = JsonDocument.Parse(lookup.GetResult());
                 var servers = names.RootElement.EnumerateArray()
                     .Select(e => e.TryGetProperty("name", out var n) ? n.GetString() : null)

@@ -228,7 +228,7 @@ public partial class MainForm : Form
         if (showVid)
         {
             // VIDEO / VIEWPORT WINDOW
-            var vidRect = new Rectangle(550, 0, 550, ClientSize.Height);
+            var vidRect = new Rectangle(550, 0, 550, (int)(ClientSize.Height / UiScale));
             string vidTitle = "WINAMP VIDEO [OPEN-SOURCE VLC ENGINE]";
             if (activeDeck == DeckCategory.Image) vidTitle = "WINAMP IMAGE LAB [LIVE EQ FILTER PREVIEW]";
             else if (activeDeck == DeckCategory.Doc) vidTitle = "WINAMP DOC [PDF · OCR · BATCH RENAME]";
@@ -240,16 +240,16 @@ public partial class MainForm : Form
             else DrawWinampWindowFrame(g, vidRect, vidTitle, "vid");
 
             // VIEWPORT BODY (fit client + toolbar)
-            DrawViewportBody(g, new Rectangle(550, 26, 550, ClientSize.Height - 26));
+            DrawViewportBody(g, new Rectangle(550, 26, 550, (int)(ClientSize.Height / UiScale) - 26));
         }
     }
 
     private void DrawViewportBody(Graphics g, Rectangle body)
     {
         VideoInsets(out int vt, out int vl, out int vr, out int vb);
-        // 36 px at the bottom is kept free for the toolbar row drawn at ClientSize.Height - vb -
+        // 36 px at the bottom is kept free for the toolbar row drawn at the logical height - vb -
         // 28.
-        var displayArea = new Rectangle(550 + vl, vt, 550 - vl - vr, ClientSize.Height - vt - vb - 36); // 36 = toolbar strip
+        var displayArea = new Rectangle(550 + vl, vt, 550 - vl - vr, (int)(ClientSize.Height / UiScale) - vt - vb - 36); // 36 = toolbar strip
         g.FillRectangle(Brushes.Black, displayArea);
         Draw3DBevel(g, displayArea, Skin.BevelDark, Skin.BevelMid, 2);
         if (activeDeck == DeckCategory.Image)
@@ -349,7 +349,7 @@ public partial class MainForm : Form
                 g.DrawString("Tip: drag any Winamp 2 .wsz onto this window", fnDesc, tb, displayArea.X + 12, displayArea.Bottom - 22);
         }
 
-        int btnY = ClientSize.Height - vb - 28;
+        int btnY = (int)(ClientSize.Height / UiScale) - vb - 28;
         var btnPlayPause = new Rectangle(550 + vl, btnY, 96, 28);
         var btnSnapOrExport = new Rectangle(550 + vl + 100, btnY, 108, 28);
         var btnConvOrNumber = new Rectangle(550 + vl + 212, btnY, 76, 28);

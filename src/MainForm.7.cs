@@ -182,7 +182,7 @@ public partial class MainForm : Form
                             AddLog("[MAINTENANCE] yt-dlp updated itself to " + now);
                             ShowOverrideMarquee("DOWNLOADER UPDATED (" + now + ")", 4000);
                             // a new downloader build can need newer companion tools, so the tooling check runs now
-                            RunToolingDoctor();
+                            BeginInvoke(new Action(RunToolingDoctor));
                         }
                         else if (r.IndexOf("is up to date", StringComparison.OrdinalIgnoreCase) >= 0)
                             AddLog("[MAINTENANCE] yt-dlp is current (" + now + ")");
@@ -193,7 +193,7 @@ public partial class MainForm : Form
                 // 2. each site for a newer app build. A real update is downloaded in the background and kept
                 //    in update\ready - it is never unpacked over the running program; it is applied on a
                 //    restart (see ApplyStagedUpdateAndRestart).
-                if (await CheckAppUpdateAsync(SiteRoots)) { lastMaintenanceDay = today; SaveSettings(); }
+                if (await CheckAppUpdateAsync(SiteRoots)) { lastMaintenanceDay = today; BeginInvoke(new Action(SaveSettings)); }
             }
             finally { maintenanceRunning = false; }
         });
@@ -326,7 +326,7 @@ public partial class MainForm : Form
                 try { File.Delete(pkg); } catch { }
                 // a package is the whole program or the files that changed version - either way it carries the
                 // main assembly, and a package that does not match the checksummed version is not what it claims
-                string sdll = Path.Combine(StagingDir, "WinampEverything.dll");
+                string sdll = Path.Combine(StagingDir, "WinampEverything.exe");
                 string sv = null;
                 try { sv = AssemblyName.GetAssemblyName(sdll).Version?.ToString(); } catch { }
                 if (!SameVersion(sv, ver)) bad = "the package is not " + ver;

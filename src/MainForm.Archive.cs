@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
-using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Net;
@@ -162,10 +161,10 @@ namespace WinampEverything
             if (path.EndsWith(".iso", StringComparison.OrdinalIgnoreCase)) AppendSevenZipListing(lines, path);
         }
 
-        private static string Find7ZipExe() => FindTool("7z.exe") ?? FindTool("7z") ?? FindTool("7zz");
+        private static string Find7ZipExe() => FindTool("7z.exe") ?? OnPath("7z") ?? OnPath("7zz");
 
         // The system tar (Windows 10 and later have one; Linux always does)
-        private static string TarExe() => FindTool("tar.exe") ?? FindTool("tar");
+        private static string TarExe() => FindTool("tar.exe") ?? OnPath("tar");
 
         /// <summary>Unpacks into destDir: zip by the framework, tar archives by tar, the rest by 7-Zip.
         /// Null when it worked, else what went wrong; never throws. asJob: the Archive deck's job, whose
@@ -206,13 +205,12 @@ namespace WinampEverything
         private void PackVerb(string folder, string fmt)
         {
             string name = Path.GetFileName(folder.TrimEnd('\\', '/'));
-            string ext = fmt;
             CompressionLevel level = GetZipLevel() == 0 ? CompressionLevel.NoCompression : CompressionLevel.Optimal;
             ShowOverrideMarquee("PACKING " + name.ToUpperInvariant() + "...", 3000);
             Task.Run(() =>
             {
-                string outPath = Path.Combine(downloadsDir, name + "." + ext);
-                for (int n = 2; File.Exists(outPath) || Directory.Exists(outPath); n++) outPath = Path.Combine(downloadsDir, $"{name} {n}.{ext}");
+                string outPath = Path.Combine(downloadsDir, name + "." + fmt);
+                for (int n = 2; File.Exists(outPath) || Directory.Exists(outPath); n++) outPath = Path.Combine(downloadsDir, $"{name} {n}.{fmt}");
                 try
                 {
                     ZipFile.CreateFromDirectory(folder, outPath, level, includeBaseDirectory: false);
@@ -270,7 +268,7 @@ namespace WinampEverything
         {
             string pf = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
             string inbox = pf.Length > 0 ? Path.Combine(pf, "Windows Defender", "MpCmdRun.exe") : null;
-            return inbox != null && File.Exists(inbox) ? inbox : FindTool("MpCmdRun.exe");
+            return inbox != null && File.Exists(inbox) ? inbox : FindTool("MpCmdRun.exe") ?? OnPath("MpCmdRun");
         }
 
         private void ScanSelectedWithDefender()
@@ -335,7 +333,7 @@ namespace WinampEverything
                     string[] f = raw.TrimEnd('\r').Split('\t');
                     if (f.Length < 6 || !int.TryParse(f[0], out int num) || !long.TryParse(f[2], out long size)) continue;
                     var t = new UsbTarget { DiskNumber = num, UniqueId = f[1].Trim(), SizeBytes = size, Model = f[3].Trim(), Letters = f[4].Trim(), Fingerprint = f[5].Trim() };
-                    t.Label = $"Disk {num}: {(t.Model.Length > 0 ? t.Model : "USB disk")}, {size / 1e9:0.0} GB" + (t.Letters.Length > 0 ? " (" + t.Letters + ")" : "");
+                    t.Label = $"Disk {num}: {(t.Model.Length > 0 ? t.Model : "USB disk")}, " + (size >= 1e9 ? $"{size / 1e9:0.0} GB" : $"{size / 1e6:0} MB") + (t.Letters.Length > 0 ? " (" + t.Letters + ")" : "");
                     found.Add(t);
                 }
             }

@@ -152,25 +152,28 @@ namespace WinampEverything
             try
             {
                 Core.Initialize();
-                // WE_VLC_ARGS adds libvlc options, e.g. "--aout=dummy" on a machine without sound
-                string vlcArgs = Environment.GetEnvironmentVariable("WE_VLC_ARGS");
-                libVlc = new LibVLC(string.IsNullOrWhiteSpace(vlcArgs) ? new string[0] : vlcArgs.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries));
+                // Without a sound device libvlc falls back by itself and playback still runs in time
+                libVlc = new LibVLC();
                 vlcPlayer = new MediaPlayer(libVlc);
                 vlcEqualizer = new Equalizer();
                 // Raised on a libvlc thread, which must not call back into the player
                 vlcPlayer.EndReached += (s, e) => { try { BeginInvoke(new Action(OnVlcEndReached)); } catch { } };
-                vlcVideoView = new LibVLCSharp.WinForms.VideoView { MediaPlayer = vlcPlayer, Visible = false };
+                vlcVideoView = new LibVLCSharp.WinForms.VideoView { MediaPlayer = vlcPlayer, Visible = false, TabStop = false };
                 Controls.Add(vlcVideoView);
             }
             catch (Exception ex) { AddLog("[VLC] not available: " + ex.Message); }
 
-            urlTextBox = new TextBox { BorderStyle = BorderStyle.FixedSingle, BackColor = Color.Black, ForeColor = Color.Lime };
+            // Out of the tab order, so the window itself has the keyboard (the shortcuts) at start
+            urlTextBox = new TextBox { BorderStyle = BorderStyle.FixedSingle, BackColor = Color.Black, ForeColor = Color.Lime, TabStop = false };
             urlTextBox.KeyDown += (s, e) =>
             {
                 if (e.KeyCode != Keys.Enter) return;
                 HandleRegionClick("pl_add_url", DummyClick);
                 e.Handled = e.SuppressKeyPress = true;
             };
+            // Esc leaves the box (OnKeyDown); Mono ignores ActiveControl = null, but with the box
+            // hidden for a moment the window takes the focus
+            urlTextBox.KeyUp += (s, e) => { if (e.KeyCode == Keys.Escape && urlTextBox.Focused) { urlTextBox.Visible = false; Focus(); urlTextBox.Visible = true; } };
             Controls.Add(urlTextBox);
 
             AllowDrop = true;
@@ -185,12 +188,14 @@ namespace WinampEverything
             LoadExistingDownloads();
         }
 
+        // Up/Down are the volume keys (OnKeyDown), not moves of the focus into the URL box
+        protected override bool IsInputKey(Keys keyData) => (keyData & Keys.KeyCode) == Keys.Up || (keyData & Keys.KeyCode) == Keys.Down || base.IsInputKey(keyData);
+
         // What plays next when VLC reaches the end: the next slice of a cue sheet, else (AUTO-Q on)
         // the next media row
         private void OnVlcEndReached()
         {
             isVlcPlaying = false;
-            livePercent = 100;
             var clip = playingClip;
             PlayNextCueTrack(clip);
             if (playingClip != null && playingClip != clip) return;
@@ -206,7 +211,7 @@ namespace WinampEverything
 
         private static HttpClient NewHttpClient()
         {
-            var client = new HttpClient { Timeout = TimeSpan.FromSeconds(60) };
+            var client = new HttpClient();
             client.DefaultRequestHeaders.UserAgent.ParseAdd("WinampEverything/" + AppVersionString());
             return client;
         }
@@ -272,7 +277,6 @@ namespace WinampEverything
             m.Items.Add(new ToolStripSeparator());
             m.Items.Add("Tooling doctor: " + (string.IsNullOrEmpty(toolStatusLine) ? "not run yet" : toolStatusLine), null, (_, _) => { RunToolingDoctor(); ShowOverrideMarquee(toolStatusLine, 4000); });
             m.Items.Add("Update the downloader now", null, (_, _) => UpdateYtDlp());
-            m.Items.Add("Open the output folder", null, (_, _) => HandleRegionClick("pl_btn_dir", DummyClick));
             m.Items.Add(new ToolStripSeparator());
             m.Items.Add("What can I drop here?", null, (_, _) => ShowWhatToDrop());
             Point pt = at ?? (hitRegions.TryGetValue("btn_menu", out var r) ? PointToScreen(new Point(Px(r.Left), Px(r.Bottom))) : Cursor.Position);
@@ -334,12 +338,12 @@ namespace WinampEverything
             byte[] wav = GoatWav();
             Task.Run(() =>
             {
-                var sw = Stopwatch.StartNew();
-                try { using (var ms = new MemoryStream(wav)) using (var p = new SoundPlayer(ms)) p.PlaySync(); }
-                catch { }
-                // No sound device: the bars still pulse for the bleat's length
-                int left = 900 - (int)sw.ElapsedMilliseconds;
-                if (left > 0) Thread.Sleep(left);
+                SoundPlayer player = null;
+                try { player = new SoundPlayer(new MemoryStream(wav)); player.Play(); } catch { }
+                // Play returns at once (PlaySync can hang on Mono without a sound device): the bars
+                // pulse for the bleat's length, then it is stopped
+                Thread.Sleep(900);
+                try { player?.Stop(); player?.Dispose(); } catch { }
                 goatSynthPlaying = false;
             });
         }
@@ -508,8 +512,9 @@ namespace WinampEverything
 
         private static string SysTool(string exe) => Path.Combine(Environment.SystemDirectory, exe);
 
-        // Linux: xdg-open shows a folder the same way
-        private static readonly string ExplorerExe = Environment.OSVersion.Platform == PlatformID.Unix ? "xdg-open" : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "explorer.exe");
-        private static readonly string PowerShellExe = SysTool(@"WindowsPowerShell\v1.0\powershell.exe");
+        // Linux has neither: xdg-open shows a folder the same way, and powershell.exe is the
+        // stand-in of that name (stubs/) on the PATH
+        private static string ExplorerExe = Environment.OSVersion.Platform == PlatformID.Unix ? "xdg-open" : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "explorer.exe");
+        private static string PowerShellExe = Environment.OSVersion.Platform == PlatformID.Unix ? "powershell.exe" : SysTool(@"WindowsPowerShell\v1.0\powershell.exe");
     }
 }

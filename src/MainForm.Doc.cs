@@ -136,7 +136,7 @@ for ($i = 0; $i -lt $doc.PageCount; $i++) {
                 s = Regex.Replace(s, @"\s+", " ");
                 s = Regex.Replace(s, @"<br\s*/?>", "\n", RegexOptions.IgnoreCase);
                 s = Regex.Replace(s, @"<li\b[^>]*>", "\n• ", RegexOptions.IgnoreCase);
-                s = Regex.Replace(s, @"</?(p|div|h[1-6]|ul|ol|li|tr|table|section|article|header|footer|main|aside|nav|blockquote|pre|dl|dt|dd|figure|figcaption|title|body|html|form|hr)\b[^>]*>", "\n", RegexOptions.IgnoreCase);
+                s = Regex.Replace(s, @"</?(p|div|h[1-6]|ul|ol|tr|table|section|article|header|footer|main|aside|nav|blockquote|pre|dl|dt|dd|figure|figcaption|title|body|html|form|hr)\b[^>]*>", "\n", RegexOptions.IgnoreCase);
                 s = Regex.Replace(s, @"</t[dh]\s*>", "  ", RegexOptions.IgnoreCase);
                 s = Regex.Replace(s, @"<[^>]*>", "");
             }
@@ -310,13 +310,29 @@ for ($i = 0; $i -lt $doc.PageCount; $i++) {
             Invalidate();
         }
 
+        // The link menu's "read the page here": off the UI thread, the row becomes the saved text.
+        private void ReadPageAsText(QueueItem item, string url)
+        {
+            // A download running on this row would write its own result into it.
+            if (activeJobId == item.Id) { ShowOverrideMarquee("STOP THE DOWNLOAD OF THAT LINK FIRST", 3000); return; }
+            ShowOverrideMarquee("READING THE PAGE...", 30000);
+            Task.Run(() =>
+            {
+                bool ok = false;
+                try { ok = TryReadPageAsText(item, url); }
+                catch (Exception ex) { AddLog("[PAGE] " + url + ": " + ex.Message); }
+                if (!ok) ShowOverrideMarquee("NO RECIPE OR ARTICLE TEXT ON THAT PAGE - SEE LOG", 5000);
+                try { BeginInvoke(new Action(Invalidate)); } catch { }
+            });
+        }
+
         // A web page as text in the doc viewer: its recipe when it has one, else its article,
         // saved as a .txt. False when it is neither (or can't be fetched), so the caller goes on.
         private bool TryReadPageAsText(QueueItem item, string url)
         {
             if (IsMediaHost(url)) return false;
             string html = FetchHtml(url);
-            if (html == null) return false;
+            if (html == null) { AddLog("[PAGE] " + url + ": no page could be read there"); return false; }
             if (!TryParseRecipe(html, url, out string title, out string text) && !TryParseArticle(html, url, out title, out text)) return false;
             string path = UniqueOut(SafeName(title), "text", "txt");
             File.WriteAllText(path, text, new UTF8Encoding(true));
@@ -506,7 +522,7 @@ for ($i = 0; $i -lt $doc.PageCount; $i++) {
                 var ops = new List<object>();
                 PdfFont font = null;
                 double lastY = double.NaN;
-                void Line() { if (sb.Length > 0 && sb[sb.Length - 1] != '\n') sb.Append('\n'); }
+                void Line() { while (sb.Length > 0 && sb[sb.Length - 1] == ' ') sb.Length--; if (sb.Length > 0 && sb[sb.Length - 1] != '\n') sb.Append('\n'); }
                 void Space() { if (sb.Length > 0 && !char.IsWhiteSpace(sb[sb.Length - 1])) sb.Append(' '); }
                 void Show(object o) { if (o is byte[] b) sb.Append(font != null ? font.Decode(b) : PdfFont.WinAnsi.GetString(b)); }
                 double Num(int back) => ops.Count >= back && ops[ops.Count - back] is double d ? d : 0;
@@ -559,7 +575,7 @@ for ($i = 0; $i -lt $doc.PageCount; $i++) {
                             if (Num(1) != 0) Line(); else if (Num(2) > 0) Space();
                             break;
                         case "Tm":
-                            if (!double.IsNaN(lastY) && Math.Abs(Num(1) - lastY) > 0.5) Line(); else Space();
+                            if (double.IsNaN(lastY) || Math.Abs(Num(1) - lastY) > 0.5) Line(); else Space();
                             lastY = Num(1);
                             break;
                         case "BT": break;

@@ -57,21 +57,22 @@ namespace WinampEverything
             using (var img = Image.FromStream(ms))
             {
                 var bmp = new Bitmap(img);
-                // EXIF orientations 2-8 name the turn (and mirror) that puts the stored pixels upright
-                RotateFlipType t = ExifOrientation(bytes) switch
-                {
-                    2 => RotateFlipType.RotateNoneFlipX,
-                    3 => RotateFlipType.Rotate180FlipNone,
-                    4 => RotateFlipType.Rotate180FlipX,
-                    5 => RotateFlipType.Rotate90FlipX,
-                    6 => RotateFlipType.Rotate90FlipNone,
-                    7 => RotateFlipType.Rotate270FlipX,
-                    8 => RotateFlipType.Rotate270FlipNone,
-                    _ => RotateFlipType.RotateNoneFlipNone
-                };
-                if (t != RotateFlipType.RotateNoneFlipNone) bmp.RotateFlip(t);
+                // EXIF orientations 2-8 name the turn, then the mirror, that put the stored pixels upright
+                int o = ExifOrientation(bytes);
+                if (o is 3 or 4) bmp.RotateFlip(RotateFlipType.Rotate180FlipNone);
+                else if (o is 5 or 6) bmp.RotateFlip(RotateFlipType.Rotate90FlipNone);
+                else if (o is 7 or 8) bmp.RotateFlip(RotateFlipType.Rotate270FlipNone);
+                if (o is 2 or 4 or 5 or 7) MirrorX(bmp);
                 return bmp;
             }
+        }
+
+        // Mono's GDI+ (libgdiplus) leaves a bitmap as it was on a mirror with no turn, while a turn
+        // with a mirror works: so the mirror is made as a turn-and-mirror, then a turn on.
+        private static void MirrorX(Bitmap b)
+        {
+            b.RotateFlip(RotateFlipType.Rotate90FlipX);
+            b.RotateFlip(RotateFlipType.Rotate90FlipNone);
         }
 
         /// <summary>Tag 0x0112 of a JPEG's EXIF block, 1 when there is none. It is read from the bytes
@@ -108,7 +109,7 @@ namespace WinampEverything
             ClearOrientedPreview();
             var o = Rotated(src, rotDeg == 90 ? RotateFlipType.Rotate90FlipNone : rotDeg == 180 ? RotateFlipType.Rotate180FlipNone
                 : rotDeg == 270 ? RotateFlipType.Rotate270FlipNone : RotateFlipType.RotateNoneFlipNone);
-            if (flipX) o.RotateFlip(RotateFlipType.RotateNoneFlipX);
+            if (flipX) MirrorX(o);
             orientedPreviewKey = (src, rotDeg, flipX);
             return orientedPreview = o;
         }
@@ -265,9 +266,9 @@ namespace WinampEverything
                 }
                 bool ok;
                 // SPI_SETDESKWALLPAPER (20), saved to the profile (1) and announced to running apps (2).
-                // A host with no user32 has its own desktop take the picture.
+                // A host without that user32 call has its own desktop take the picture.
                 try { ok = SystemParametersInfo(20, 0, full, 1 | 2); }
-                catch (DllNotFoundException) { ok = DesktopWallpaper.Set(full); }
+                catch (TypeLoadException) { ok = DesktopWallpaper.Set(full); }
                 if (!ok) throw new Exception("Windows did not take it as a wallpaper (error " + Marshal.GetLastWin32Error() + ")");
                 AddLog("[WALLPAPER] " + full);
                 ShowOverrideMarquee("IT IS THE DESKTOP WALLPAPER NOW", 5000);

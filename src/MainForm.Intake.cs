@@ -51,7 +51,7 @@ namespace WinampEverything
             if (raw.IndexOfAny(new[] { '\r', '\n' }) >= 0)
             {
                 // Typed lines are a list whatever they hold; pasted or dropped prose is kept as text.
-                if (QueueManyIfList(raw, how != "typed")) return;
+                if (QueueManyIfList(FileUrisAsPaths(raw), how != "typed")) return;
                 if (how == "pasted" || how == "dropped") { QueueDroppedText(raw, how); return; }
             }
 
@@ -60,16 +60,21 @@ namespace WinampEverything
             if (s.StartsWith("file:", StringComparison.OrdinalIgnoreCase) && Uri.TryCreate(s, UriKind.Absolute, out var fu) && fu.IsFile)
                 s = fu.LocalPath;
 
-            if (File.Exists(s)) { QueueFile(Path.GetFullPath(s), how); return; }
+            if (File.Exists(s)) { QueueFile(Path.GetFullPath(s)); return; }
             if (Directory.Exists(s)) { QueueDirectory(Path.GetFullPath(s)); return; }
-            if (LooksLikeLink(s, out string url)) { QueueLink(url, how); return; }
+            if (LooksLikeLink(s, out string url)) { QueueLink(url); return; }
 
             if (how == "pasted" || how == "dropped") { QueueDroppedText(raw, how); return; }
             AddLog("[QUEUE] not a link, a file or a folder: " + Clip(raw, 120));
             ShowOverrideMarquee("NOT A LINK, A FILE OR A FOLDER: " + Clip(raw, 40).ToUpperInvariant(), 4000);
         }
 
-        private void QueueFile(string path, string how)
+        // A file list that reached us as text (X11 hands them over so) has file: URIs for lines
+        private static string FileUrisAsPaths(string text) =>
+            string.Join("\n", text.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries).Select(l =>
+                l.Trim().StartsWith("file:", StringComparison.OrdinalIgnoreCase) && Uri.TryCreate(l.Trim(), UriKind.Absolute, out var u) && u.IsFile ? u.LocalPath : l));
+
+        private void QueueFile(string path)
         {
             if (TryQueueSpecialFile(path)) return;
             if (TryOpenComic(path)) return;
@@ -112,7 +117,7 @@ namespace WinampEverything
             });
         }
 
-        private void QueueLink(string url, string how)
+        private void QueueLink(string url)
         {
             var it = new QueueItem { Url = url, Category = DetectCategory(url), Status = "QUEUED" };
             if (IsAria2Url(url)) it.Title = Aria2DisplayName(url);
@@ -197,8 +202,6 @@ namespace WinampEverything
             return CategoryOfExt(ext) != CategoryOfExt(sniffed);
         }
 
-        // ---- drag and drop ----
-
         private void OnDragEnterQueue(object sender, DragEventArgs e)
         {
             var d = e.Data;
@@ -224,12 +227,10 @@ namespace WinampEverything
                 string text = (d.GetData(DataFormats.UnicodeText) ?? d.GetData(DataFormats.Text)) as string;
                 if (string.IsNullOrWhiteSpace(text)) return;
                 autoStartBudget = 1;
-                if (!QueueManyIfList(text, true)) QueueUrlOrPath(text, "dropped");
+                if (!QueueManyIfList(FileUrisAsPaths(text), true)) QueueUrlOrPath(text, "dropped");
             }
             catch (Exception ex) { AddLog("[DROP] " + ex.Message); }
         }
-
-        // ---- PLAY and PROCESS on the selected row ----
 
         private void StartOrPlaySelected()
         {
@@ -248,12 +249,15 @@ namespace WinampEverything
                 // A fetched or local file plays; so does an episode, which streams until downloaded
                 if (src != null || (it.IsEpisode && it.Status == "READY")) { PlayMediaInVlc(it); return; }
             }
-            ProcessSelectedItem();
+            RunSelectedDeckJob(false);
         }
 
-        // The selected row's deck job. A download that ends well goes on with the links still
-        // waiting after it, one after another: that is "process the whole queue".
-        private void ProcessSelectedItem()
+        // PROCESS: the selected row's deck job. A download that ends well goes on with the links
+        // still waiting after it, one after another: that is "process the whole queue". PLAY
+        // fetches only its own row.
+        private void ProcessSelectedItem() => RunSelectedDeckJob(true);
+
+        private void RunSelectedDeckJob(bool thenTheRest)
         {
             if (selectedIndex < 0 || selectedIndex >= queue.Count) { ShowOverrideMarquee("NOTHING SELECTED: DROP A FILE, LINK OR FOLDER ON THE WINDOW", 3000); return; }
             if (activeJobId != null || isoFlashing) { ShowOverrideMarquee("TASK ALREADY RUNNING — HIT STOP FIRST!", 1800); return; }
@@ -262,7 +266,7 @@ namespace WinampEverything
             {
                 case DeckCategory.Media:
                     RunYtDlpAndFfmpegJob(it);
-                    FollowWithWaitingRows(it);
+                    if (thenTheRest) FollowWithWaitingRows(it);
                     break;
                 case DeckCategory.Image:
                     RunImageLabJob(it);
@@ -330,6 +334,21 @@ namespace WinampEverything
                     AddOfficeVerbs(m, src);
                     AddTextVerbs(m, src);
                     AddSnippetVerbs(m, src);
+                    if (src != null) m.Items.Add("🔊 Read it aloud (an MP3; the SPEECH slider sets the pace)", null, (s, e) => RunDocToSpeechJob());
+                    break;
+                case DeckCategory.Archive:
+                    // What the inspector promises on the right-click: extract an archive, pack a folder
+                    if (sel.IsDirectory && Directory.Exists(sel.Url))
+                        m.Items.Add("🗜 Pack it as a .zip (into Downloads)", null, (s, e) => PackVerb(sel.Url, "zip"));
+                    else if (src != null && Regex.IsMatch(Path.GetExtension(src), @"^\.(zip|7z|rar|apk|jar|deb|rpm|dmg|vhd|vhdx|cpio|xz|bz2|txz|tbz2|cab|wim|tar|tgz|gz)$", RegexOptions.IgnoreCase))
+                        m.Items.Add("📦 Extract it (into Downloads)", null, (s, e) =>
+                        {
+                            int at = queue.IndexOf(sel);
+                            if (at < 0) return;
+                            SelectQueueItem(at);
+                            archiveFmtIdx = Array.IndexOf(archiveFormats, "extract");
+                            ProcessSelectedItem();
+                        });
                     break;
             }
         }
@@ -434,23 +453,31 @@ namespace WinampEverything
         {
             ShowDocText("WHAT YOU CAN DROP ON IT", string.Join("\n", new[]
             {
-                "Drop it on the window, paste it (Ctrl+V), or type it in the box and press Enter.",
+                "Drop it on the window, paste it (Ctrl+V), or type it",
+                "in the box and press Enter.",
                 "",
-                "LINKS: a video or song page: PLAY downloads it (MP4, MP3... see OUT).",
-                "  A podcast feed: its episodes. A magnet link or .torrent: downloaded.",
-                "  radio <name or genre>: internet radio stations to listen to or record.",
-                "SONGS AND VIDEOS, MIDI, chiptunes, .m3u .pls .xspf playlists, .cue sheets: MEDIA.",
-                "PICTURES (PNG, JPEG, WebP, HEIC...): the IMAGE LAB: filters, resize, convert, .ICO.",
-                "DOCUMENTS (PDF, Word, Excel, PowerPoint, e-mails, text): DOC: read, OCR, make a PDF.",
-                "ARCHIVES (ZIP, 7z, RAR), disk images, programs, folders: ARCHIVE: look inside,",
-                "  extract, pack, fingerprint, an ISO onto a USB stick.",
-                "Winamp skins (.wsz): worn at once. Comics (.cbz .cbr): page by page.",
-                "Fonts: a sample picture. Game ROMs: played in RetroArch.",
-                "Shortcuts (.url): what they point at. Subtitles while a video plays: shown on it.",
-                "A file with the wrong name: opened as what it really is.",
-                "A list of links or paths: one row each. Other text: a note of its own.",
+                "LINKS: a video or song page: PLAY downloads it (see OUT).",
+                "  A podcast feed: its episodes.",
+                "  A magnet link or a .torrent: downloaded.",
+                "  radio <name or genre>: stations to hear or record.",
+                "MEDIA: songs, videos, MIDI, chiptunes,",
+                "  .m3u .pls .xspf playlists, .cue sheets.",
+                "IMAGE LAB: PNG, JPEG, WebP, HEIC...: filters, resize,",
+                "  convert, .ICO.",
+                "DOC: PDF, Word, Excel, PowerPoint, e-mails, text:",
+                "  read, OCR, make a PDF.",
+                "ARCHIVE: ZIP, 7z, RAR, disk images, programs, folders:",
+                "  look inside, extract, pack, fingerprint, ISO to USB.",
+                "Winamp skins (.wsz): worn at once.",
+                "Comics (.cbz .cbr): page by page.",
+                "Fonts: a sample picture. Game ROMs: RetroArch.",
+                "Shortcuts (.url): what they point at.",
+                "Subtitles while a video plays: shown on it.",
+                "A file with the wrong name: opened as what it is.",
+                "A list of links or paths: one row each.",
+                "Other text: a note of its own.",
                 "",
-                "RIGHT-CLICK a row for everything that can be done with it.",
+                "RIGHT-CLICK a row for all that can be done with it.",
                 "Type  help  in the box to see this again."
             }), 2000);
         }
@@ -617,7 +644,7 @@ namespace WinampEverything
             return cleaned != null && !Regex.IsMatch(t, @"\s");
         }
 
-        // ---- the virtual-file drop (Windows OLE); Mono never offers these formats ----
+        // The virtual-file drop (Windows OLE); Mono never offers these formats
 
         [ComImport, Guid("0000000B-0000-0000-C000-000000000046"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
         private interface IStorage

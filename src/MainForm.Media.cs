@@ -31,6 +31,7 @@ namespace WinampEverything
         // The output format is an audio one (or karaoke); worked out from mediaFmtIdx, not saved.
         private bool audioOnlyMode;
 
+        // Game-console music and tracker modules (IsChipMusic; a .mod may be something else).
         private static readonly HashSet<string> ChipMusicExts = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
         {
             ".nsf", ".nsfe", ".gbs", ".hes", ".kss", ".ay", ".sap", ".spc", ".vgm", ".vgz", ".gym", ".sid",
@@ -165,15 +166,54 @@ namespace WinampEverything
         // No sample tap is open on the player, so the bars stay synthetic.
         private bool TryApplyLiveSpectrumBars() => false;
 
-        // Audio alone gives VLC's video output nothing to show: audioVisualizer 1 draws a
-        // spectrum there, 2 an oscilloscope, 0 nothing.
+        // libvlc 3 reads the visualisation from the player's audio output, which it makes once and
+        // which ignores media options; so the choice is set on the player object itself (libvlccore
+        // variables the output inherits) and the output is made anew when the choice changes.
+        [DllImport("libvlccore", CallingConvention = CallingConvention.Cdecl)]
+        private static extern int var_Create(IntPtr obj, string name, int type);
+        [DllImport("libvlccore", CallingConvention = CallingConvention.Cdecl)]
+        private static extern int var_SetChecked(IntPtr obj, string name, int type, IntPtr value);
+        [DllImport("libvlccore", CallingConvention = CallingConvention.Cdecl)]
+        private static extern int var_GetChecked(IntPtr obj, string name, int type, out IntPtr value);
+        private const int VLC_VAR_STRING = 0x40;
+        // The visual effect the player's audio output was made with ("" = none, null = not yet).
+        private string vlcVisualEffect;
+        // WE_VLC_AOUT names the audio output module (one of libvlc's own, e.g. "adummy" on a
+        // machine without sound, so playback still runs in time); unset = the one libvlc picks.
+        private static string VlcAudioOutput =>
+            Environment.GetEnvironmentVariable("WE_VLC_AOUT") is string a && a.Trim().Length > 0 ? a.Trim() : null;
+
+        private static void SetVlcString(IntPtr obj, string name, string value)
+        {
+            var_Create(obj, name, VLC_VAR_STRING);
+            IntPtr v = Marshal.StringToHGlobalAnsi(value);
+            try { var_SetChecked(obj, name, VLC_VAR_STRING, v); } finally { Marshal.FreeHGlobal(v); }
+        }
+
+        // Audio alone gives the video view nothing to show: audioVisualizer 1 draws a spectrum
+        // there, 2 an oscilloscope, 0 nothing. Video files never get one (it would open a
+        // second window).
         private void ApplyAudioVisualizer(Media media, string url)
         {
-            if (media == null || audioVisualizer <= 0) return;
+            if (vlcPlayer == null) return;
             string path = Uri.TryCreate(url, UriKind.Absolute, out var u) && !u.IsFile ? u.AbsolutePath : url;
-            if (!IsAudioFile(path)) return;
-            media.AddOption(":audio-visual=visual");
-            media.AddOption(":effect-list=" + (audioVisualizer == 1 ? "spectrum" : "scope"));
+            string effect = audioVisualizer > 0 && IsAudioFile(path) ? (audioVisualizer == 1 ? "spectrum" : "scope") : "";
+            if (effect == vlcVisualEffect) return;
+            vlcVisualEffect = effect;
+            string aout = VlcAudioOutput;
+            try
+            {
+                IntPtr mp = vlcPlayer.NativeReference;
+                // Else the module in use, so the new output is the same kind; libvlc's copy of
+                // the name is left to it.
+                if (aout == null && var_GetChecked(mp, "aout", VLC_VAR_STRING, out IntPtr cur) == 0 && cur != IntPtr.Zero)
+                    aout = Marshal.PtrToStringAnsi(cur);
+                SetVlcString(mp, "audio-visual", effect.Length > 0 ? "visual" : "");
+                SetVlcString(mp, "effect-list", effect);
+            }
+            catch (Exception ex) when (ex is DllNotFoundException || ex is EntryPointNotFoundException) { AddLog("[VLC] no visualiser: " + ex.Message); }
+            // The output is made anew when the next media starts, and takes the visual then.
+            vlcPlayer.SetAudioOutput(string.IsNullOrEmpty(aout) ? "any" : aout);
         }
 
         private static bool IsMidiFile(string path)
@@ -184,9 +224,9 @@ namespace WinampEverything
         }
 
         [DllImport("winmm.dll", CharSet = CharSet.Unicode, EntryPoint = "mciSendStringW")]
-        private static extern int mciSendString(string command, StringBuilder ret, int retLen, IntPtr callback);
+        private static extern int midiMci(string command, StringBuilder ret, int retLen, IntPtr callback);
 
-        private static bool IsWindows => Environment.OSVersion.Platform == PlatformID.Win32NT;
+        private static bool MidiOnMci => Environment.OSVersion.Platform == PlatformID.Win32NT;
 
         // Windows plays MIDI on its own synth through MCI; elsewhere libvlc's fluidsynth module
         // renders it with the General MIDI soundfont.
@@ -194,13 +234,13 @@ namespace WinampEverything
         {
             StopMidi();
             playingClip = null;
-            if (IsWindows)
+            if (MidiOnMci)
             {
                 vlcPlayer?.Stop();
-                if (mciSendString("open \"" + path + "\" type sequencer alias wemidi", null, 0, IntPtr.Zero) != 0
-                    || mciSendString("play wemidi", null, 0, IntPtr.Zero) != 0)
+                if (midiMci("open \"" + path + "\" type sequencer alias wemidi", null, 0, IntPtr.Zero) != 0
+                    || midiMci("play wemidi", null, 0, IntPtr.Zero) != 0)
                 {
-                    mciSendString("close wemidi", null, 0, IntPtr.Zero);
+                    midiMci("close wemidi", null, 0, IntPtr.Zero);
                     ShowOverrideMarquee("MIDI WOULD NOT PLAY: " + item.Title, 2500);
                     return;
                 }
@@ -209,6 +249,7 @@ namespace WinampEverything
             {
                 if (vlcPlayer == null || libVlc == null) return;
                 using var media = new Media(libVlc, new Uri(path));
+                ApplyAudioVisualizer(media, path);
                 vlcPlayer.Play(media);
                 ApplyLiveVlcDsp();
             }
@@ -224,16 +265,16 @@ namespace WinampEverything
             if (!midiOpen) return;
             midiOpen = false;
             midiPaused = false;
-            if (IsWindows) mciSendString("close wemidi", null, 0, IntPtr.Zero);
+            if (MidiOnMci) midiMci("close wemidi", null, 0, IntPtr.Zero);
             else vlcPlayer?.Stop();
         }
 
         private void ToggleMidiPause()
         {
-            if (IsWindows)
+            if (MidiOnMci)
             {
                 midiPaused = !midiPaused;
-                mciSendString(midiPaused ? "pause wemidi" : "resume wemidi", null, 0, IntPtr.Zero);
+                midiMci(midiPaused ? "pause wemidi" : "resume wemidi", null, 0, IntPtr.Zero);
             }
             else
             {

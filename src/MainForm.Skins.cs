@@ -1,5 +1,3 @@
-using System.Drawing.Drawing2D;
-
 namespace WinampEverything
 {
     public partial class MainForm : Form
@@ -96,9 +94,6 @@ namespace WinampEverything
             ['Ä'] = new[] { "#...#", ".###.", "#...#", "#####", "#...#", "#...#" },
             ['?'] = new[] { ".###.", "#...#", "...#.", "..#..", ".....", "..#.." },
             ['*'] = new[] { ".....", "#.#.#", ".###.", "#.#.#", ".....", "....." },
-            ['<'] = new[] { "...#.", "..#..", ".#...", "..#..", "...#.", "....." },
-            ['>'] = new[] { ".#...", "..#..", "...#.", "..#..", ".#...", "....." },
-            ['|'] = new[] { "..#..", "..#..", "..#..", "..#..", "..#..", "..#.." },
         };
 
         // Sheet names a .wsz may carry (file name without extension, lower case).
@@ -374,7 +369,7 @@ namespace WinampEverything
                 using (var p = new Pen(lit, 2)) g.DrawRectangle(p, r.X + 1, r.Y + 1, r.Width - 2, r.Height - 2);
             // Every badge but the rightmost closes with a divider toward its neighbour.
             if (!right)
-                using (var d = new Pen(SkinVisGrid(Brushes.DarkGreen) is SolidBrush sb ? sb.Color : Color.DarkGreen))
+                using (var d = new Pen(wsz.VisGrid?.Color ?? Color.DarkGreen))
                     g.DrawLine(d, r.Right, r.Y, r.Right, r.Bottom - 1);
             return true;
         }

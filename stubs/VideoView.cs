@@ -23,9 +23,22 @@ namespace LibVLCSharp.WinForms
             {
                 if (ReferenceEquals(mediaPlayer, value)) return;
                 Detach();
+                if (mediaPlayer != null) { mediaPlayer.Vout -= OnVout; mediaPlayer.Stopped -= OnStopped; }
                 mediaPlayer = value;
+                if (mediaPlayer != null) { mediaPlayer.Vout += OnVout; mediaPlayer.Stopped += OnStopped; }
                 if (IsHandleCreated) Attach();
             }
+        }
+
+        // Mono puts back the control's own bounds when Dock returns to None (leaving fullscreen)
+        // but leaves its X window at the docked size; a nudge makes it resize the window.
+        protected override void OnDockChanged(EventArgs e)
+        {
+            base.OnDockChanged(e);
+            if (Dock != DockStyle.None || !IsHandleCreated || Type.GetType("Mono.Runtime") == null) return;
+            var b = Bounds;
+            base.SetBoundsCore(b.X, b.Y, b.Width + 1, b.Height, BoundsSpecified.All);
+            base.SetBoundsCore(b.X, b.Y, b.Width, b.Height, BoundsSpecified.All);
         }
 
         protected override void OnHandleCreated(EventArgs e)
@@ -38,6 +51,15 @@ namespace LibVLCSharp.WinForms
         {
             Detach();
             base.OnHandleDestroyed(e);
+        }
+
+        // The player leaves its last picture on the window when its video output closes; the
+        // control paints itself black again (libvlc raises these on its own thread).
+        private void OnVout(object sender, MediaPlayerVoutEventArgs e) { if (e.Count == 0) Repaint(); }
+        private void OnStopped(object sender, EventArgs e) => Repaint();
+        private void Repaint()
+        {
+            try { if (IsHandleCreated && !IsDisposed) BeginInvoke(new Action(Invalidate)); } catch (InvalidOperationException) { }
         }
 
         private void Attach()

@@ -31,12 +31,15 @@ public class CoreTests : IDisposable
         File.WriteAllText(SettingsPath, "lastMaintenance=" + DateTime.UtcNow.ToString("yyyy-MM-dd") + "\nshowEq=0\nfitScreen=0\n");
         try
         {
-            Priv.Call(f, "OnLoad", EventArgs.Empty);
-            var log = (List<string>)Priv.Get(f, "consoleLogs");
-            Assert.Contains(log, l => l.StartsWith("[SETTINGS] restored"));
-            Assert.Contains(log, l => l.StartsWith("[KEYS]"));
-            Assert.Equal(FormBorderStyle.None, f.FormBorderStyle);
-            Assert.Equal(new Size(550, 232 + (int)Priv.Get(f, "PL_HEIGHT")), f.ClientSize);
+            using (var g = Priv.Form())
+            {
+                Priv.Call(g, "OnLoad", EventArgs.Empty);
+                var log = (List<string>)Priv.Get(g, "consoleLogs");
+                Assert.Contains(log, l => l.StartsWith("[SETTINGS] restored"));
+                Assert.Contains(log, l => l.StartsWith("[KEYS]"));
+                Assert.Equal(FormBorderStyle.None, g.FormBorderStyle);
+                Assert.Equal(new Size(550, 232 + (int)Priv.Get(g, "PL_HEIGHT")), g.ClientSize);
+            }
         }
         finally { File.Delete(SettingsPath); }
     }

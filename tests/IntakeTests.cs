@@ -101,7 +101,18 @@ public class IntakeTests : IDisposable
     }
 
     [Fact]
-    public void J26_PastedProseBecomesANoteRow()
+    public void J26_EjectQueuesAndStartsThePathOnTheClipboard()
+    {
+        string p = Png("clip.png");
+        Clipboard.SetText(p);
+        Region("tr_eject");
+        Assert.Equal(p, Assert.Single(Queue).Url);
+        Assert.Equal(0, (int)Priv.Get(f, "selectedIndex"));
+        Assert.Equal(p, (string)Priv.Get(f, "loadedPreviewPath"));
+    }
+
+    [Fact]
+    public void PastedProseBecomesANoteRow()
     {
         Q("Meet at the cafe\non Friday at noon", "pasted");
         var row = Assert.Single(Queue);
@@ -177,8 +188,8 @@ public class IntakeTests : IDisposable
         Priv.Call(f, "SelectQueueItem", 0);
         Region("tr_play");
         Assert.Equal(Queue[0].Id, (string)Priv.Get(f, "activeJobId"));
-        Pump(() => Priv.Get(f, "activeJobId") == null);
-        Assert.Equal(2, Queue.Count);   // the filtered copy is a row of its own
+        Pump(() => Queue.Count == 2);
+        Assert.StartsWith("play", Queue[1].Title);   // the filtered copy is a row of its own
     }
 
     [Fact]

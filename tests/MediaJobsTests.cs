@@ -90,11 +90,11 @@ public class MediaJobsTests : IDisposable, IClassFixture<MediaServer>
     private static string Probe(string file, string entries) =>
         RunOut("ffprobe", $"-v error -show_entries {entries} -of default=nw=1:nk=1 \"{file}\"");
 
-    private static string RunOut(string exe, string args)
+    private static string RunOut(string exe, string args, bool stderr = false)
     {
-        using (var p = Process.Start(new ProcessStartInfo(exe, args) { UseShellExecute = false, RedirectStandardOutput = true }))
+        using (var p = Process.Start(new ProcessStartInfo(exe, args) { UseShellExecute = false, RedirectStandardOutput = !stderr, RedirectStandardError = stderr }))
         {
-            string o = p.StandardOutput.ReadToEnd();
+            string o = (stderr ? p.StandardError : p.StandardOutput).ReadToEnd();
             p.WaitForExit();
             return o.Trim();
         }
@@ -122,8 +122,7 @@ public class MediaJobsTests : IDisposable, IClassFixture<MediaServer>
         var it = Row(web.Url("live.mp3"));
         it.Status = "LIVE";
         Priv.Call(f, "StartStreamRecording");
-        Pump(() => Log.Any(l => l.StartsWith("[REC] http")), 30000);
-        Pump(() => false, 2000);
+        Pump(() => Directory.GetFiles(dir, "*(recording*).mp3").Any(p => new FileInfo(p).Length > 16000), 30000);
         Priv.Call(f, "StopActiveJob", false);
         Pump(() => Idle, 15000);
         var rec = Queue.Last().Url;
@@ -197,7 +196,7 @@ public class MediaJobsTests : IDisposable, IClassFixture<MediaServer>
         var it = Row(Local("clip.mp4"));
         var menu = new ContextMenuStrip();
         Priv.Call(f, "AddMoreVideoVerbs", menu, it, false);
-        menu.Items.Cast<ToolStripItem>().Single(i => i.Text.StartsWith("📏")).PerformClick();
+        menu.Items.Cast<ToolStripItem>().Single(i => i.Text.Contains("loudness")).PerformClick();
         Pump(() => Queue.Count == 2 && Idle, 60000);
         Assert.EndsWith("clip (loudness).mp3", Queue[1].Url);
         Assert.Equal(1, (int)Priv.Get(f, "selectedIndex"));
@@ -215,7 +214,7 @@ public class MediaJobsTests : IDisposable, IClassFixture<MediaServer>
         Pump(() => Idle, 10000);
         Assert.False(File.Exists(outFile));
         Assert.Empty(Queue);
-        Assert.Equal("STOPPED - THE HALF-MADE FILE WAS DELETED", Priv.Get(f, "marqueeOverride"));
+        Assert.Contains("STOPPED - THE HALF-MADE FILE WAS DELETED", (string)Priv.Get(f, "marqueeOverride"));
     }
 
     [Fact]
@@ -225,7 +224,8 @@ public class MediaJobsTests : IDisposable, IClassFixture<MediaServer>
         Priv.Call(f, "RunMediaVerb", "karaoke", "Taking the vocals out", null, "karaoke");
         Pump(() => Idle && Made("karaoke") != null, 30000);
         // The voice was the same on both sides; with it taken out the two sides cancel when summed
-        string centre = RunOut("sh", $"-c \"ffmpeg -hide_banner -i '{Made("karaoke")}' -af 'pan=mono|c0=c0+c1,volumedetect' -f null - 2>&1 | sed -n 's/.*mean_volume: \\(.*\\) dB/\\1/p'\"");
+        string said = RunOut("ffmpeg", $"-hide_banner -i \"{Made("karaoke")}\" -af pan=mono|c0=c0+c1,volumedetect -f null -", stderr: true);
+        string centre = System.Text.RegularExpressions.Regex.Match(said, @"mean_volume: (\S+) dB").Groups[1].Value;
         Assert.True(double.Parse(centre, System.Globalization.CultureInfo.InvariantCulture) < -60, centre);
     }
 
@@ -258,7 +258,9 @@ public class MediaJobsTests : IDisposable, IClassFixture<MediaServer>
         string song = Local("song.mp3");
         var error = Priv.Call(f, "SaveSongInfo", song, new Dictionary<string, string> { ["title"] = "New Title", ["genre"] = "Test" }, null, false);
         Assert.Null(error);
-        Assert.Equal("New Title\nTest Artist\nTest", Probe(song, "format_tags=title,artist,genre").Replace("\r", ""));
+        Assert.Equal("New Title", Probe(song, "format_tags=title"));
+        Assert.Equal("Test Artist", Probe(song, "format_tags=artist"));   // tags not in the dialog's save stay
+        Assert.Equal("Test", Probe(song, "format_tags=genre"));
     }
 
     [Fact]

@@ -1,6 +1,9 @@
 using System.Reflection;
 using WinampEverything;
 
+// The form keeps its settings and downloads beside the program, so tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 // Reaches the form's private members by reflection, so tests drive the program's own code.
 internal static class Priv
 {
