@@ -393,21 +393,16 @@ namespace WinampEverything
                         else lines.Add("PING: no answer (" + reply.Status + ")");
                     }
                     catch (Exception ex) { lines.Add("PING: not possible here (" + ex.GetBaseException().Message + ")"); }
-                    // All ports at once, 1.5 s each: a closed or filtered port costs no more than that.
-                    var checks = NetScanPorts.Select(p => Task.Run(() =>
-                    {
-                        try
-                        {
-                            using var c = new TcpClient(addr.AddressFamily);
-                            return c.ConnectAsync(addr, p.Port).Wait(1500) && c.Connected;
-                        }
-                        catch { return false; }
-                    })).ToArray();
-                    Task.WaitAll(checks);
+                    // All ports at once, 1.5 s in all: the connects are started together and waited for
+                    // here, so no pool thread is held per port (a busy pool would turn open ports CLOSED).
+                    var clients = NetScanPorts.Select(p => new TcpClient(addr.AddressFamily)).ToArray();
+                    var checks = clients.Select((c, i) => { try { return c.ConnectAsync(addr, NetScanPorts[i].Port); } catch (Exception ex) { return Task.FromException(ex); } }).ToArray();
+                    try { Task.WaitAll(checks, 1500); } catch (AggregateException) { }
                     int open = 0;
                     for (int i = 0; i < NetScanPorts.Length; i++)
                     {
-                        bool isOpen = checks[i].Result;
+                        bool isOpen = checks[i].Status == TaskStatus.RanToCompletion && clients[i].Connected;
+                        clients[i].Dispose();
                         lines.Add($"  {NetScanPorts[i].Port,5}/tcp  {NetScanPorts[i].Name,-12} {(isOpen ? "[OPEN]" : "CLOSED")}");
                         if (isOpen) { open++; lastPortOpenBoost[i % NUM_BARS] = 1f; }
                     }

@@ -6,49 +6,8 @@ using WinampEverything;
 
 // The archive and network jobs (J80-J87) through the form's own code. The host programs are the
 // stand-ins in stubs/ (PowerShell, Defender, RetroArch); 7-Zip and tar are the system's.
-public class ArchiveTests : IDisposable
+public class ArchiveTests : FormTest
 {
-    private static readonly string Stubs;
-    private readonly MainForm f = Priv.Form();
-    private readonly string dir = Path.Combine(Path.GetTempPath(), "we-archive-test-" + Guid.NewGuid().ToString("N"));
-
-    static ArchiveTests()
-    {
-        Stubs = Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(SourceFile())), "stubs");
-        Environment.SetEnvironmentVariable("PATH", Stubs + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
-        // The elevated PowerShell the USB writer starts is the stand-in here
-        typeof(MainForm).GetField("PowerShellExe", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, Path.Combine(Stubs, "powershell.exe"));
-    }
-
-    private static string SourceFile([System.Runtime.CompilerServices.CallerFilePath] string path = null) => path;
-
-    public ArchiveTests()
-    {
-        Directory.CreateDirectory(dir);
-        Priv.Set(f, "downloadsDir", dir);
-        // The workers report through BeginInvoke, which needs the window
-        _ = f.Handle;
-    }
-
-    public void Dispose()
-    {
-        f.Dispose();
-        try { Directory.Delete(dir, true); } catch { }
-    }
-
-    private List<string> Log => (List<string>)Priv.Get(f, "consoleLogs");
-
-    private static void Until(Func<bool> done, int ms = 20000)
-    {
-        var sw = Stopwatch.StartNew();
-        while (!done())
-        {
-            Assert.True(sw.ElapsedMilliseconds < ms, "timed out");
-            Application.DoEvents();
-            Thread.Sleep(20);
-        }
-    }
-
     private QueueItem Select(string path)
     {
         var it = new QueueItem { Title = Path.GetFileName(path), Url = path, IsLocal = true, Category = DeckCategory.Archive, Status = "READY" };

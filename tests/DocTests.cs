@@ -9,52 +9,11 @@ using WinampEverything;
 // The document jobs (J64-J79) through the form's own code. PDF pages are rendered by the
 // PowerShell stand-in in stubs/ (poppler's pdftoppm); OCR is tesseract; PDFs are checked with
 // poppler's pdfinfo/pdftotext.
-public class DocTests : IDisposable
+public class DocTests : FormTest
 {
-    private static readonly string Stubs;
-    private readonly MainForm f = Priv.Form();
-    private readonly string dir = Path.Combine(Path.GetTempPath(), "we-doc-test-" + Guid.NewGuid().ToString("N").Substring(0, 8));
-    private readonly string outDir;
+    public DocTests() : base(resultsApart: true) { }
 
-    static DocTests()
-    {
-        Stubs = Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(SourceFile())), "stubs");
-        Environment.SetEnvironmentVariable("PATH", Stubs + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
-        typeof(MainForm).GetField("PowerShellExe", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, Path.Combine(Stubs, "powershell.exe"));
-    }
-
-    private static string SourceFile([System.Runtime.CompilerServices.CallerFilePath] string path = null) => path;
-
-    public DocTests()
-    {
-        outDir = Path.Combine(dir, "downloads");
-        Directory.CreateDirectory(outDir);
-        Priv.Set(f, "downloadsDir", outDir);
-        Queue.Clear();
-        _ = f.Handle;   // the workers report through BeginInvoke
-    }
-
-    public void Dispose()
-    {
-        f.Dispose();
-        try { Directory.Delete(dir, true); } catch { }
-    }
-
-    private List<QueueItem> Queue => (List<QueueItem>)Priv.Get(f, "queue");
-    private List<string> Log => (List<string>)Priv.Get(f, "consoleLogs");
     private List<string> Viewer => (List<string>)Priv.Get(f, "docViewportLines");
-
-    private static void Until(Func<bool> done, int ms = 30000)
-    {
-        var sw = Stopwatch.StartNew();
-        while (!done())
-        {
-            Assert.True(sw.ElapsedMilliseconds < ms, "timed out");
-            Application.DoEvents();
-            Thread.Sleep(20);
-        }
-        for (int i = 0; i < 5; i++) { Application.DoEvents(); Thread.Sleep(10); }
-    }
 
     private bool Idle() => Priv.Get(f, "activeJobId") == null;
 

@@ -4,38 +4,12 @@ using WinampEverything;
 
 // The image jobs (J55-J63): Image Lab export, photo verbs, wallpaper, palette, OCR, QR codes,
 // twice size / square / collage, fonts.
-public class ImageTests : IDisposable
+public class ImageTests : FormTest
 {
-    private readonly MainForm f = Priv.Form();
-    private readonly string dir = Path.Combine(Path.GetTempPath(), "we-image-" + Guid.NewGuid().ToString("N").Substring(0, 8));
-    private readonly string outDir;
+    public ImageTests() : base(resultsApart: true) { }
 
-    public ImageTests()
-    {
-        Directory.CreateDirectory(dir);
-        outDir = Path.Combine(dir, "downloads");
-        Directory.CreateDirectory(outDir);
-        Priv.Set(f, "downloadsDir", outDir);
-        Queue.Clear();
-        _ = f.Handle;   // BeginInvoke needs the window handle
-    }
-
-    public void Dispose()
-    {
-        f.Dispose();
-        try { Directory.Delete(dir, true); } catch { }
-    }
-
-    private List<QueueItem> Queue => (List<QueueItem>)Priv.Get(f, "queue");
-    private List<string> Log => (List<string>)Priv.Get(f, "consoleLogs");
     private List<string> DocLines => (List<string>)Priv.Get(f, "docViewportLines") ?? new List<string>();
     private int Sel => (int)Priv.Get(f, "selectedIndex");
-
-    private static void Pump(Func<bool> until, int ms = 30000)
-    {
-        var sw = System.Diagnostics.Stopwatch.StartNew();
-        while (!until() && sw.ElapsedMilliseconds < ms) { Application.DoEvents(); Thread.Sleep(20); }
-    }
 
     // Queues a file the way a user does and selects its row
     private QueueItem Add(string path)

@@ -2,30 +2,10 @@ using System.Text;
 using WinampEverything;
 
 // The intake jobs (J23-J37): everything that adds rows, and PLAY / PROCESS / right-click on a row.
-public class IntakeTests : IDisposable
+public class IntakeTests : FormTest
 {
-    private readonly MainForm f = Priv.Form();
-    private readonly string dir = Path.Combine(Path.GetTempPath(), "we-intake-" + Guid.NewGuid().ToString("N").Substring(0, 8));
-    private readonly string outDir;
+    public IntakeTests() : base(resultsApart: true) { }
 
-    public IntakeTests()
-    {
-        Directory.CreateDirectory(dir);
-        outDir = Path.Combine(dir, "downloads");
-        Directory.CreateDirectory(outDir);
-        Priv.Set(f, "downloadsDir", outDir);
-        Queue.Clear();
-        _ = f.Handle;   // BeginInvoke needs the window handle
-    }
-
-    public void Dispose()
-    {
-        f.Dispose();
-        try { Directory.Delete(dir, true); } catch { }
-    }
-
-    private List<QueueItem> Queue => (List<QueueItem>)Priv.Get(f, "queue");
-    private List<string> Log => (List<string>)Priv.Get(f, "consoleLogs");
     private QueueItem Selected => Queue[(int)Priv.Get(f, "selectedIndex")];
     private void Q(string s, string how = null) => Priv.Call(f, "QueueUrlOrPath", s, how);
     private void Region(string key) => Priv.Call(f, "HandleRegionClick", key, new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0));
@@ -42,12 +22,6 @@ public class IntakeTests : IDisposable
         string p = Path.Combine(dir, name);
         File.WriteAllText(p, text);
         return p;
-    }
-
-    private static void Pump(Func<bool> until, int ms = 15000)
-    {
-        var sw = System.Diagnostics.Stopwatch.StartNew();
-        while (!until() && sw.ElapsedMilliseconds < ms) { Application.DoEvents(); Thread.Sleep(20); }
     }
 
     private List<string> MenuTexts()

@@ -14,9 +14,7 @@ public sealed class MediaServer : IDisposable
 
     public MediaServer()
     {
-        var d = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-        while (!Directory.Exists(Path.Combine(d.FullName, "stubs"))) d = d.Parent;
-        Stubs = Path.Combine(d.FullName, "stubs");
+        Stubs = Priv.Stubs;
         // The whisper stand-in goes first on PATH; it hands every other run to the real ffmpeg
         Environment.SetEnvironmentVariable("PATH", Path.Combine(Stubs, "whisper-ffmpeg") + ":" + Environment.GetEnvironmentVariable("PATH"));
         Environment.SetEnvironmentVariable("WE_SPEECH_MODEL_URL", Url("ggml-small-q5_1.bin"));
@@ -39,38 +37,13 @@ public sealed class MediaServer : IDisposable
 }
 
 // The media jobs (J46-J53): downloads, ffmpeg verbs, karaoke, recording, speech, song tags, chiptunes.
-public class MediaJobsTests : IDisposable, IClassFixture<MediaServer>
+public class MediaJobsTests : FormTest, IClassFixture<MediaServer>
 {
     private readonly MediaServer web;
-    private readonly MainForm f = Priv.Form();
-    private readonly string dir = Path.Combine(Path.GetTempPath(), "we-mediajobs-" + Guid.NewGuid().ToString("N").Substring(0, 8));
 
-    public MediaJobsTests(MediaServer web)
-    {
-        this.web = web;
-        Directory.CreateDirectory(dir);
-        Priv.Set(f, "downloadsDir", dir);
-        Queue.Clear();
-        _ = f.Handle;
-    }
+    public MediaJobsTests(MediaServer web) => this.web = web;
 
-    public void Dispose()
-    {
-        Priv.Call(f, "StopActiveJob", false);
-        f.Dispose();
-        try { Directory.Delete(dir, true); } catch { }
-    }
-
-    private List<QueueItem> Queue => (List<QueueItem>)Priv.Get(f, "queue");
-    private List<string> Log => (List<string>)Priv.Get(f, "consoleLogs");
     private bool Idle => Priv.Get(f, "activeJobId") == null;
-
-    private static void Pump(Func<bool> until, int ms = 60000)
-    {
-        var sw = Stopwatch.StartNew();
-        while (!until() && sw.ElapsedMilliseconds < ms) { Application.DoEvents(); Thread.Sleep(20); }
-        for (int i = 0; i < 10; i++) { Application.DoEvents(); Thread.Sleep(10); }
-    }
 
     private QueueItem Row(string urlOrPath)
     {

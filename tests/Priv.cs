@@ -9,11 +9,25 @@ internal static class Priv
 {
     private const BindingFlags All = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
 
+    // Many forms live in this one process and their workers block pool threads while tools run;
+    // more threads from the start keep one test's waits from starving the next one's.
+    static Priv() => ThreadPool.SetMinThreads(32, 32);
+
     // A MainForm in test mode: no clipboard, shell, dialogs or installs.
     public static MainForm Form()
     {
         typeof(MainForm).GetField("Headless", All)?.SetValue(null, true);
         return new MainForm();
+    }
+
+    // The checkout's stubs/, found above the test assembly
+    public static readonly string Stubs = FindStubs();
+
+    private static string FindStubs()
+    {
+        var d = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+        while (!Directory.Exists(Path.Combine(d.FullName, "stubs"))) d = d.Parent;
+        return Path.Combine(d.FullName, "stubs");
     }
 
     public static object Call(object target, string name, params object[] args)
@@ -50,4 +64,53 @@ internal static class Priv
         if (f != null) f.SetValue(inst, value);
         else type.GetProperty(name, All).SetValue(inst, value);
     }
+}
+
+// A form in test mode with a folder of its own for inputs and results, for the job tests.
+public abstract class FormTest : IDisposable
+{
+    // The checkout's stubs/, found above the test assembly; its stand-ins (browser, PowerShell,
+    // Defender...) come first on the PATH
+    protected static readonly string Stubs = Priv.Stubs;
+
+    static FormTest()
+    {
+        Environment.SetEnvironmentVariable("PATH", Stubs + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+        Priv.Set(typeof(MainForm), "PowerShellExe", Path.Combine(Stubs, "powershell.exe"));
+    }
+
+    protected readonly MainForm f = Priv.Form();
+    protected readonly string dir = Path.Combine(Path.GetTempPath(), "we-test-" + Guid.NewGuid().ToString("N").Substring(0, 8));
+    // The form's downloadsDir: dir itself, or dir/downloads when results are kept apart from inputs
+    protected readonly string outDir;
+
+    protected FormTest(bool resultsApart = false)
+    {
+        outDir = resultsApart ? Path.Combine(dir, "downloads") : dir;
+        Directory.CreateDirectory(outDir);
+        Priv.Set(f, "downloadsDir", outDir);
+        Queue.Clear();
+        _ = f.Handle;   // the workers report through BeginInvoke
+    }
+
+    public virtual void Dispose()
+    {
+        Priv.Call(f, "StopActiveJob", false);
+        f.Dispose();
+        try { Directory.Delete(dir, true); } catch { }
+    }
+
+    protected List<QueueItem> Queue => (List<QueueItem>)Priv.Get(f, "queue");
+    protected List<string> Log => (List<string>)Priv.Get(f, "consoleLogs");
+
+    // Runs the message loop until the condition holds or the time is up; says whether it held.
+    protected static bool Pump(Func<bool> until, int ms = 60000)
+    {
+        var sw = System.Diagnostics.Stopwatch.StartNew();
+        while (!until() && sw.ElapsedMilliseconds < ms) { Application.DoEvents(); Thread.Sleep(20); }
+        for (int i = 0; i < 10; i++) { Application.DoEvents(); Thread.Sleep(10); }
+        return until();
+    }
+
+    protected static void Until(Func<bool> done, int ms = 30000) => Assert.True(Pump(done, ms), "timed out");
 }

@@ -4,11 +4,9 @@ using WinampEverything;
 // The web jobs (J88-J95) against the stand-in server (stubs/media-server.sh): the puck feed and the
 // radio directory over https://localhost (its certificate is trusted for Mono by the script), the
 // podcast, the update site and the picture page over http.
-public class WebTests : IDisposable, IClassFixture<MediaServer>
+public class WebTests : FormTest, IClassFixture<MediaServer>
 {
     private readonly MediaServer web;
-    private readonly MainForm f = Priv.Form();
-    private readonly string dir = Path.Combine(Path.GetTempPath(), "we-web-" + Guid.NewGuid().ToString("N").Substring(0, 8));
 
     public WebTests(MediaServer web)
     {
@@ -16,29 +14,10 @@ public class WebTests : IDisposable, IClassFixture<MediaServer>
         Environment.SetEnvironmentVariable("WE_PUCK_FEED", $"https://localhost:{web.Port + 1}/puck/feed.json");
         Environment.SetEnvironmentVariable("WE_RADIO_DIRECTORY", $"https://localhost:{web.Port + 1}");
         Environment.SetEnvironmentVariable("WE_SITE_ROOTS", web.Url("site"));
-        Directory.CreateDirectory(dir);
-        Priv.Set(f, "downloadsDir", dir);
-        _ = f.Handle;
     }
 
-    public void Dispose()
-    {
-        Priv.Call(f, "StopActiveJob", false);
-        f.Dispose();
-        try { Directory.Delete(dir, true); } catch { }
-    }
-
-    private List<QueueItem> Queue => (List<QueueItem>)Priv.Get(f, "queue");
-    private List<string> Log => (List<string>)Priv.Get(f, "consoleLogs");
     private string Viewer => string.Join("\n", (List<string>)Priv.Get(f, "docViewportLines") ?? new List<string>());
     private string Marquee => (string)Priv.Get(f, "marqueeOverride") ?? "";
-
-    private static void Pump(Func<bool> until, int ms = 30000)
-    {
-        var sw = Stopwatch.StartNew();
-        while (!until() && sw.ElapsedMilliseconds < ms) { Application.DoEvents(); Thread.Sleep(20); }
-        for (int i = 0; i < 10; i++) { Application.DoEvents(); Thread.Sleep(10); }
-    }
 
     private static ToolStripItem Item(ToolStripItemCollection items, string start) =>
         items.Cast<ToolStripItem>().First(i => i.Text.StartsWith(start));
