@@ -9,7 +9,8 @@ namespace WinampEverything;
 
 public partial class MainForm : Form
 {
-    static Bitmap Rotated(Bitmap src, RotateFlipType t) { var o = new Bitmap(src); o.RotateFlip(t); return o; }
+    // A plain mirror goes through MirrorX: Mono's GDI+ leaves the bitmap as it was on RotateNoneFlipX.
+    static Bitmap Rotated(Bitmap src, RotateFlipType t) { var o = new Bitmap(src); if (t == RotateFlipType.RotateNoneFlipX) MirrorX(o); else o.RotateFlip(t); return o; }
 
     /// <summary>Saves in whatever format the ext names - Save() alone writes PNG bytes into a .jpg file.</summary>
     void SaveImageAs(Bitmap bmp, string outPath, string ext)

@@ -599,7 +599,7 @@ public partial class MainForm : Form
         if (rot == 90) export.RotateFlip(RotateFlipType.Rotate90FlipNone);
         else if (rot == 180) export.RotateFlip(RotateFlipType.Rotate180FlipNone);
         else if (rot == 270) export.RotateFlip(RotateFlipType.Rotate270FlipNone);
-        if (eqEnabled && GetImgFlipX()) export.RotateFlip(RotateFlipType.RotateNoneFlipX);
+        if (eqEnabled && GetImgFlipX()) MirrorX(export);
         return export;
     }
 }

@@ -103,6 +103,14 @@ public class ImageTests : FormTest
     }
 
     [Fact]
+    public void MirrorPutsTheLeftHalfOnTheRight()
+    {
+        var src = Add(Png("halves.png", RedBlue(40, 20)));
+        var done = NewRowAfter(src, () => Verb("⇋ Mirror it"));
+        using (var b = new Bitmap(done.Url)) { Assert.Equal(Color.Blue.ToArgb(), b.GetPixel(5, 5).ToArgb()); Assert.Equal(Color.Red.ToArgb(), b.GetPixel(35, 5).ToArgb()); }
+    }
+
+    [Fact]
     public void J57_WallpaperHandsThePictureToTheDesktop()
     {
         string p = Png("wall.png", RedBlue(40, 20));
