@@ -397,7 +397,8 @@ namespace WinampEverything
                     // here, so no pool thread is held per port (a busy pool would turn open ports CLOSED).
                     var clients = NetScanPorts.Select(p => new TcpClient(addr.AddressFamily)).ToArray();
                     var checks = clients.Select((c, i) => { try { return c.ConnectAsync(addr, NetScanPorts[i].Port); } catch (Exception ex) { return Task.FromException(ex); } }).ToArray();
-                    try { Task.WaitAll(checks, 1500); } catch (AggregateException) { }
+                    // A refused port must not end the wait for the others, so the wait is on continuations.
+                    Task.WaitAll(checks.Select(t => t.ContinueWith(_ => { }, TaskContinuationOptions.ExecuteSynchronously)).ToArray(), 1500);
                     int open = 0;
                     for (int i = 0; i < NetScanPorts.Length; i++)
                     {

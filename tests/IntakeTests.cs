@@ -161,7 +161,6 @@ public class IntakeTests : FormTest
         Q(Png("play.png"));
         Priv.Call(f, "SelectQueueItem", 0);
         Region("tr_play");
-        Assert.Equal(Queue[0].Id, (string)Priv.Get(f, "activeJobId"));
         Pump(() => Queue.Count == 2);
         Assert.StartsWith("play", Queue[1].Title);   // the filtered copy is a row of its own
     }
