@@ -150,32 +150,24 @@ namespace WinampEverything
             var meter = new Regex(@"^\s*(\d+)\s+\S+\s+\d+\s+\S+.*\s(\d+(?:\.\d+)?)([kMG]?)\s*$");
             string last = "";
             var start = DateTime.UtcNow;
-            using (var p = Process.Start(psi))
+            int exit = RunTracked(psi, null, line =>
             {
-                activeProcess = p;
-                p.ErrorDataReceived += (s, ev) =>
-                {
-                    if (string.IsNullOrWhiteSpace(ev.Data)) return;
-                    var m = meter.Match(ev.Data);
-                    if (!m.Success) { last = ev.Data.Trim(); return; }
-                    livePercent = item.Progress = double.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture);
-                    double sp = double.Parse(m.Groups[2].Value, CultureInfo.InvariantCulture);
-                    string u = m.Groups[3].Value;
-                    liveSpeedMBs = u == "G" ? sp * 1024 : u == "M" ? sp : u == "k" ? sp / 1024 : sp / 1048576;
-                    liveSpeedMbps = (int)Math.Min(999, Math.Max(1, Math.Round(liveSpeedMBs * 8)));
-                    liveElapsedSec = (int)(DateTime.UtcNow - start).TotalSeconds;
-                };
-                p.BeginErrorReadLine();
-                p.WaitForExit();
-                activeProcess = null;
-                if (jobCancelled) return null;   // the .part stays for a resume
-                if (p.ExitCode != 0 || !File.Exists(part))
-                {
-                    TryDelete(part);
-                    AddLog($"[CURL] failed (exit {p.ExitCode}): {last}");
-                    ShowOverrideMarquee(p.ExitCode == 22 ? "THAT LINK DID NOT GIVE A FILE - SEE THE LOG" : "THAT DOWNLOAD FAILED - SEE THE LOG", 6000);
-                    return null;
-                }
+                var m = meter.Match(line);
+                if (!m.Success) { last = line.Trim(); return; }
+                livePercent = item.Progress = double.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture);
+                double sp = double.Parse(m.Groups[2].Value, CultureInfo.InvariantCulture);
+                string u = m.Groups[3].Value;
+                liveSpeedMBs = u == "G" ? sp * 1024 : u == "M" ? sp : u == "k" ? sp / 1024 : sp / 1048576;
+                liveSpeedMbps = (int)Math.Min(999, Math.Max(1, Math.Round(liveSpeedMBs * 8)));
+                liveElapsedSec = (int)(DateTime.UtcNow - start).TotalSeconds;
+            });
+            if (jobCancelled) return null;   // the .part stays for a resume
+            if (exit != 0 || !File.Exists(part))
+            {
+                TryDelete(part);
+                AddLog($"[CURL] failed (exit {exit}): {last}");
+                ShowOverrideMarquee(exit == 22 ? "THAT LINK DID NOT GIVE A FILE - SEE THE LOG" : "THAT DOWNLOAD FAILED - SEE THE LOG", 6000);
+                return null;
             }
             string final = target;
             for (int n = 2; File.Exists(final) || Directory.Exists(final); n++)
@@ -203,45 +195,35 @@ namespace WinampEverything
             var prog = new Regex(@"\[#\w+\s+[\d.]+\w*/[\d.]+\w*\((\d+)%\)(?:.*?DL:([\d.]+)(\w*))?(?:.*?ETA:(\w+))?");
             var done = new List<string>();
             string lastErr = "";
-            using (var p = Process.Start(psi))
+            Action<string> onLine = data =>
             {
-                activeProcess = p;
-                DataReceivedEventHandler onLine = (s, ev) =>
+                string line = data.Trim();
+                var m = prog.Match(line);
+                if (m.Success)
                 {
-                    if (string.IsNullOrWhiteSpace(ev.Data)) return;
-                    string line = ev.Data.Trim();
-                    var m = prog.Match(line);
-                    if (m.Success)
+                    livePercent = item.Progress = int.Parse(m.Groups[1].Value);
+                    if (double.TryParse(m.Groups[2].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out double sp))
                     {
-                        livePercent = item.Progress = int.Parse(m.Groups[1].Value);
-                        if (double.TryParse(m.Groups[2].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out double sp))
-                        {
-                            liveSpeedMBs = ToMiB(sp, m.Groups[3].Value.Replace("i", "").Replace("B", ""));
-                            liveSpeedMbps = (int)Math.Min(999, Math.Max(1, Math.Round(liveSpeedMBs * 8)));
-                        }
-                        liveEtaSec = ParseAria2Eta(m.Groups[4].Value);
-                        liveElapsedSec = (int)(DateTime.UtcNow - startUtc).TotalSeconds;
-                        return;
+                        liveSpeedMBs = ToMiB(sp, m.Groups[3].Value.Replace("i", "").Replace("B", ""));
+                        liveSpeedMbps = (int)Math.Min(999, Math.Max(1, Math.Round(liveSpeedMBs * 8)));
                     }
-                    var c = Regex.Match(line, @"Download complete: (.+)$");
-                    if (c.Success) lock (done) done.Add(c.Groups[1].Value.Trim());
-                    else if (Regex.IsMatch(line, @"ERROR|errorCode|\berror\b", RegexOptions.IgnoreCase)) lastErr = line;
-                    if (!Aria2Noise(line) && !line.StartsWith("***") && !line.StartsWith("===") && !line.StartsWith("---") && !line.StartsWith("FILE:"))
-                        AddLog("[ARIA2] " + line);
-                };
-                p.OutputDataReceived += onLine;
-                p.ErrorDataReceived += onLine;
-                p.BeginOutputReadLine();
-                p.BeginErrorReadLine();
-                p.WaitForExit();
-                activeProcess = null;
-                if (jobCancelled) return null;
-                if (p.ExitCode != 0)
-                {
-                    AddLog($"[ARIA2] failed (exit {p.ExitCode}): {lastErr}");
-                    ShowOverrideMarquee("THAT DOWNLOAD FAILED - SEE THE LOG", 6000);
-                    return null;
+                    liveEtaSec = ParseAria2Eta(m.Groups[4].Value);
+                    liveElapsedSec = (int)(DateTime.UtcNow - startUtc).TotalSeconds;
+                    return;
                 }
+                var c = Regex.Match(line, @"Download complete: (.+)$");
+                if (c.Success) lock (done) done.Add(c.Groups[1].Value.Trim());
+                else if (Regex.IsMatch(line, @"ERROR|errorCode|\berror\b", RegexOptions.IgnoreCase)) lastErr = line;
+                if (!Aria2Noise(line) && !line.StartsWith("***") && !line.StartsWith("===") && !line.StartsWith("---") && !line.StartsWith("FILE:"))
+                    AddLog("[ARIA2] " + line);
+            };
+            int exit = RunTracked(psi, onLine, onLine);
+            if (jobCancelled) return null;
+            if (exit != 0)
+            {
+                AddLog($"[ARIA2] failed (exit {exit}): {lastErr}");
+                ShowOverrideMarquee("THAT DOWNLOAD FAILED - SEE THE LOG", 6000);
+                return null;
             }
             // The last finished file that is not the .torrent itself; a torrent's files sit in a
             // folder of their own, and the main media file stands for it when there is one.
@@ -302,24 +284,15 @@ namespace WinampEverything
                     psi.RedirectStandardError = true;
                     psi.RedirectStandardInput = stopIsFinish;
                     AddLog("[FFMPEG] -> " + Path.GetFileName(outFile));
-                    using (var p = Process.Start(psi))
+                    int exit = RunTracked(psi, line =>
                     {
-                        activeProcess = p;
-                        p.OutputDataReceived += (s, ev) =>
-                        {
-                            // out_time_us is in microseconds whatever its name says on older builds.
-                            if (ev.Data == null || !ev.Data.StartsWith("out_time_us=") || durationSec <= 0) return;
-                            if (long.TryParse(ev.Data.Substring(12), out long us) && us > 0)
-                                livePercent = Math.Min(99, us / 1e6 * 100.0 / durationSec);
-                        };
-                        p.ErrorDataReceived += (s, ev) => { if (!string.IsNullOrWhiteSpace(ev.Data)) last = ev.Data.Trim(); };
-                        p.BeginOutputReadLine();
-                        p.BeginErrorReadLine();
-                        p.WaitForExit();
-                        activeProcess = null;
-                        ok = p.ExitCode == 0 && !jobCancelled && File.Exists(outFile) && new FileInfo(outFile).Length > 0;
-                        if (!ok && !jobCancelled) AddLog($"[FFMPEG] {phase.ToLowerInvariant()} failed (exit {p.ExitCode}): {last}");
-                    }
+                        // out_time_us is in microseconds whatever its name says on older builds.
+                        if (!line.StartsWith("out_time_us=") || durationSec <= 0) return;
+                        if (long.TryParse(line.Substring(12), out long us) && us > 0)
+                            livePercent = Math.Min(99, us / 1e6 * 100.0 / durationSec);
+                    }, line => last = line.Trim());
+                    ok = exit == 0 && !jobCancelled && File.Exists(outFile) && new FileInfo(outFile).Length > 0;
+                    if (!ok && !jobCancelled) AddLog($"[FFMPEG] {phase.ToLowerInvariant()} failed (exit {exit}): {last}");
                 }
                 catch (Exception ex) { AddLog("[FFMPEG] " + ex.Message); }
                 if (!ok) TryDelete(outFile);
@@ -335,6 +308,21 @@ namespace WinampEverything
                 }
                 catch { }
             });
+        }
+
+        // A tool as the running job's process (STOP ends it): each non-empty line of its redirected
+        // output and error goes to its handler, and the call waits for the end. The exit code.
+        private int RunTracked(ProcessStartInfo psi, Action<string> onOut, Action<string> onErr)
+        {
+            using (var p = Process.Start(psi))
+            {
+                activeProcess = p;
+                if (onOut != null) { p.OutputDataReceived += (s, ev) => { if (!string.IsNullOrWhiteSpace(ev.Data)) onOut(ev.Data); }; p.BeginOutputReadLine(); }
+                if (onErr != null) { p.ErrorDataReceived += (s, ev) => { if (!string.IsNullOrWhiteSpace(ev.Data)) onErr(ev.Data); }; p.BeginErrorReadLine(); }
+                p.WaitForExit();
+                activeProcess = null;
+                return p.ExitCode;
+            }
         }
 
         // ffmpeg to the end on the calling worker; STOP can kill it. True when it exited cleanly.
@@ -440,19 +428,11 @@ namespace WinampEverything
                     ShowOverrideMarquee("RECORDING THE STREAM - STOP ENDS IT", 4000);
                     string last = "";
                     var start = DateTime.UtcNow;
-                    using (var p = Process.Start(psi))
+                    RunTracked(psi, null, line =>
                     {
-                        activeProcess = p;
-                        p.ErrorDataReceived += (s, ev) =>
-                        {
-                            if (string.IsNullOrWhiteSpace(ev.Data)) return;
-                            last = ev.Data.Trim();
-                            liveElapsedSec = (int)(DateTime.UtcNow - start).TotalSeconds;
-                        };
-                        p.BeginErrorReadLine();
-                        p.WaitForExit();
-                        activeProcess = null;
-                    }
+                        last = line.Trim();
+                        liveElapsedSec = (int)(DateTime.UtcNow - start).TotalSeconds;
+                    });
                     if (File.Exists(outFile) && new FileInfo(outFile).Length > 0)
                     {
                         AddLog("[REC] saved " + Path.GetFileName(outFile));
