@@ -422,7 +422,8 @@ try { [IO.File]::WriteAllText($Progress, '100') } catch {}
         }
         catch { }
 
-        return null;
+        // Where there is no where.exe (Linux), the PATH is searched here.
+        return OnPath(Path.GetFileNameWithoutExtension(exe));
     }
 
     // ------- aria2 (a tiny downloader needed only for torrent.* and magnet: URLs) -------

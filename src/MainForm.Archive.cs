@@ -161,10 +161,10 @@ namespace WinampEverything
             if (path.EndsWith(".iso", StringComparison.OrdinalIgnoreCase)) AppendSevenZipListing(lines, path);
         }
 
-        private static string Find7ZipExe() => FindTool("7z.exe") ?? OnPath("7z") ?? OnPath("7zz");
+        private static string Find7ZipExe() => FindTool("7z.exe") ?? OnPath("7zz");
 
         // The system tar (Windows 10 and later have one; Linux always does)
-        private static string TarExe() => FindTool("tar.exe") ?? OnPath("tar");
+        private static string TarExe() => FindTool("tar.exe");
 
         /// <summary>Unpacks into destDir: zip by the framework, tar archives by tar, the rest by 7-Zip.
         /// Null when it worked, else what went wrong; never throws. asJob: the Archive deck's job, whose
@@ -268,7 +268,7 @@ namespace WinampEverything
         {
             string pf = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
             string inbox = pf.Length > 0 ? Path.Combine(pf, "Windows Defender", "MpCmdRun.exe") : null;
-            return inbox != null && File.Exists(inbox) ? inbox : FindTool("MpCmdRun.exe") ?? OnPath("MpCmdRun");
+            return inbox != null && File.Exists(inbox) ? inbox : FindTool("MpCmdRun.exe");
         }
 
         private void ScanSelectedWithDefender()

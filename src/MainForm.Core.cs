@@ -380,7 +380,7 @@ namespace WinampEverything
             var parts = new List<string>();
             foreach (string tool in new[] { "yt-dlp", "ffmpeg", "ffprobe", "aria2c", "curl", "7z" })
             {
-                string path = FindTool(tool + ".exe") ?? OnPath(tool);
+                string path = FindTool(tool + ".exe");
                 if (tool == "yt-dlp") { ytDlpFile = path; ytDlpSource = path ?? "yt-dlp (missing)"; }
                 if (tool == "aria2c") aria2File = path;
                 parts.Add(tool.ToUpperInvariant() + (path != null ? " OK" : " MISSING"));
@@ -390,7 +390,7 @@ namespace WinampEverything
             Invalidate();
         }
 
-        // The file a bare tool name runs from the PATH, or null (FindTool's where.exe is Windows-only)
+        // The file a bare tool name runs from the PATH, or null (FindTool ends here where there is no where.exe)
         private static string OnPath(string tool)
         {
             foreach (string dir in (Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator))

@@ -18,10 +18,10 @@ namespace WinampEverything
         // yt-dlp: its path (null = missing), how it is named in the log, and launcher arguments put
         // before its own (a Python module launch); self-update is skipped when those are set. The
         // tooling doctor looks again later.
-        private string ytDlpFile = FindTool("yt-dlp.exe") ?? OnPath("yt-dlp");
+        private string ytDlpFile = FindTool("yt-dlp.exe");
         private string ytDlpSource = "yt-dlp";
         private string ytDlpArgPrefix = "";
-        private string aria2File = FindTool("aria2c.exe") ?? OnPath("aria2c");
+        private string aria2File = FindTool("aria2c.exe");
 
         private static readonly HashSet<string> VideoExts = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
         { ".mp4", ".mkv", ".webm", ".mov", ".avi", ".wmv", ".flv", ".m4v", ".mpg", ".mpeg", ".ts", ".m2ts", ".mts", ".3gp", ".ogv", ".vob" };
