@@ -234,13 +234,20 @@ for ($i = 0; $i -lt $doc.PageCount; $i++) {
                     W(imgObj + " 0 obj\n<< /Type /XObject /Subtype /Image /Width " + w + " /Height " + h + " /ColorSpace /DeviceRGB /BitsPerComponent 8 /Filter /DCTDecode /Length " + jpeg.Length + " >>\nstream\n");
                     ms.Write(jpeg, 0, jpeg.Length); W("\nendstream\nendobj\n");
                 }
-                long xrefPos = ms.Position;
-                W("xref\n0 " + (offsets.Count + 1) + "\n");
-                W("0000000000 65535 f \n");
-                foreach (long o in offsets) W(o.ToString("D10") + " 00000 n \n");
-                W("trailer\n<< /Size " + (offsets.Count + 1) + " /Root 1 0 R /Info 3 0 R >>\nstartxref\n" + xrefPos + "\n%%EOF\n");
+                WritePdfTail(ms, offsets, 3);
                 File.WriteAllBytes(outPath, ms.ToArray());
             }
+        }
+
+        // A PDF's cross-reference table (one entry per object offset, in object order) and its trailer.
+        private static void WritePdfTail(MemoryStream ms, List<long> offsets, int infoObj)
+        {
+            long xrefPos = ms.Position;
+            var sb = new StringBuilder("xref\n0 " + (offsets.Count + 1) + "\n0000000000 65535 f \n");
+            foreach (long o in offsets) sb.Append(o.ToString("D10") + " 00000 n \n");
+            sb.Append("trailer\n<< /Size " + (offsets.Count + 1) + " /Root 1 0 R /Info " + infoObj + " 0 R >>\nstartxref\n" + xrefPos + "\n%%EOF\n");
+            byte[] b = Encoding.ASCII.GetBytes(sb.ToString());
+            ms.Write(b, 0, b.Length);
         }
 
         // Doc 🔤 OCR: a PDF's own text where it has one, else its pages read by OCR; a picture by

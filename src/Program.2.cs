@@ -100,11 +100,7 @@ namespace WinampEverything
                     offsets.Add(ms.Position);
                     W(contObj + " 0 obj\n<< /Length " + cb.Length + " >>\nstream\n"); ms.Write(cb, 0, cb.Length); W("\nendstream\nendobj\n");
                 }
-                long xrefPos = ms.Position;
-                W("xref\n0 " + (offsets.Count + 1) + "\n");
-                W("0000000000 65535 f \n");
-                foreach (long o in offsets) W(o.ToString("D10") + " 00000 n \n");
-                W("trailer\n<< /Size " + (offsets.Count + 1) + " /Root 1 0 R /Info 4 0 R >>\nstartxref\n" + xrefPos + "\n%%EOF\n");
+                WritePdfTail(ms, offsets, 4);
                 File.WriteAllBytes(outPath, ms.ToArray());
             }
         }
