@@ -389,6 +389,8 @@ namespace WinampEverything
             try
             {
                 if (Directory.Exists(path)) ShellOpen(ExplorerExe, "\"" + path + "\"");
+                // xdg-open has no /select: on Linux the file's folder opens
+                else if (Environment.OSVersion.Platform == PlatformID.Unix) ShellOpen(ExplorerExe, "\"" + Path.GetDirectoryName(path) + "\"");
                 else ShellOpen(ExplorerExe, "/select,\"" + path + "\"");
             }
             catch (Exception ex) { AddLog("[EXPLORER] " + ex.Message); }

@@ -316,18 +316,23 @@ namespace WinampEverything
             {
                 // COPIED FILES FROM EXPLORER (CTRL+C ON A FILE) ARE THE SAME AS DRAGGING THEM IN
                 // The data itself is asked for: Mono's ContainsFileDropList/ContainsImage say yes
-                // whatever the clipboard holds.
-                if (System.Windows.Forms.Clipboard.GetData(System.Windows.Forms.DataFormats.FileDrop) is string[] { Length: > 0 })
+                // whatever the clipboard holds, and its file list throws on a picture, so the other
+                // kinds are tried after that.
+                object dropped = null;
+                Image pasted = null;
+                try { dropped = System.Windows.Forms.Clipboard.GetData(System.Windows.Forms.DataFormats.FileDrop); } catch (Exception) { }
+                if (dropped is string[] { Length: > 0 })
                 {
                     // THE BUDGET IS SET BEFORE QUEUING, THE SAME AS A DROP. FOR A PICTURE IT IS
                     // SET IN QUEUEPASTEDIMAGE, AFTER THE FILE IS SAVED.
                     autoStartBudget = 1;
                     foreach (string f in System.Windows.Forms.Clipboard.GetFileDropList()) QueueUrlOrPath(f);
                 }
-                else if (System.Windows.Forms.Clipboard.GetImage() != null)
+                // On Linux Mono's clipboard gives no pictures: xclip reads the PNG another program offers
+                else if ((pasted = Environment.OSVersion.Platform == PlatformID.Unix ? ClipboardPngViaXclip() : System.Windows.Forms.Clipboard.GetImage()) != null)
                 {
                     // A SCREENSHOT (WIN+SHIFT+S, PRINT SCREEN) BECOMES A PICTURE FILE
-                    using (Image img = System.Windows.Forms.Clipboard.GetImage()) QueuePastedImage(img, "Pasted picture");
+                    using (Image img = pasted) QueuePastedImage(img, "Pasted picture");
                 }
                 else if (System.Windows.Forms.Clipboard.ContainsText())
                 {
@@ -339,6 +344,27 @@ namespace WinampEverything
                     ShowOverrideMarquee("THE CLIPBOARD HOLDS NOTHING TO PASTE (COPY A FILE, A PICTURE OR A LINK)", 4000);
             }
             catch (Exception ex) { AddLog("[PASTE] " + ex.Message); }
+        }
+
+        // The clipboard's image/png through xclip, or null when it offers none
+        private static Image ClipboardPngViaXclip()
+        {
+            try
+            {
+                var targets = RunWithTimeout(ToolStart("xclip", new[] { "-selection", "clipboard", "-t", "TARGETS", "-o" }), 5000, out _, out _) ?? "";
+                if (!targets.Split('\n').Any(t => t.Trim() == "image/png")) return null;
+                var psi = ToolStart("xclip", new[] { "-selection", "clipboard", "-t", "image/png", "-o" });
+                psi.RedirectStandardOutput = true;
+                using (var p = System.Diagnostics.Process.Start(psi))
+                using (var ms = new MemoryStream())
+                {
+                    p.StandardOutput.BaseStream.CopyTo(ms);
+                    p.WaitForExit();
+                    ms.Position = 0;
+                    using (var img = Image.FromStream(ms)) return new Bitmap(img);
+                }
+            }
+            catch (Exception) { return null; }
         }
 
         // ANY BITMAP (SCREENSHOT, COPIED PICTURE) -> A PICTURE FILE -> THE QUEUE (IN THE DOWNLOADS FOLDER, NEVER OVER AN EXISTING FILE)

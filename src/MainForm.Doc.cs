@@ -5,6 +5,7 @@ using System.IO.Compression;
 using System.Media;
 using System.Net;
 using System.Text;
+using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
 
@@ -109,6 +110,8 @@ for ($i = 0; $i -lt $doc.PageCount; $i++) {
                         var head = new byte[8192];
                         int n;
                         using (var fs = File.OpenRead(path)) n = fs.Read(head, 0, head.Length);
+                        // UTF-16 text (its byte-order mark first) is full of NULs: read by its mark
+                        if (n >= 2 && (head[0] == 0xFF && head[1] == 0xFE || head[0] == 0xFE && head[1] == 0xFF)) { text = File.ReadAllText(path); break; }
                         if (Array.IndexOf(head, (byte)0, 0, n) >= 0) return false;
                         text = ReadTextAnyEncoding(path);
                         break;
@@ -340,6 +343,12 @@ for ($i = 0; $i -lt $doc.PageCount; $i++) {
             if (IsMediaHost(url)) return false;
             string html = FetchHtml(url);
             if (html == null) { AddLog("[PAGE] " + url + ": no page could be read there"); return false; }
+            // A list of pages (a JSON-LD ItemList, as round-up pages publish) keeps its links on the row for "Open all"
+            var links = JsonLdNodes(html).Where(n => HasType(n, "ItemList") && n.TryGetProperty("itemListElement", out var l) && l.ValueKind == JsonValueKind.Array)
+                .SelectMany(n => n.GetProperty("itemListElement").EnumerateArray())
+                .Where(e => e.ValueKind == JsonValueKind.Object && e.TryGetProperty("url", out var u) && u.ValueKind == JsonValueKind.String)
+                .Select(e => e.GetProperty("url").GetString()).ToList();
+            if (links.Count > 0) item.Links = links;
             if (!TryParseRecipe(html, url, out string title, out string text) && !TryParseArticle(html, url, out title, out text)) return false;
             string path = UniqueOut(SafeName(title), "text", "txt");
             File.WriteAllText(path, text, new UTF8Encoding(true));

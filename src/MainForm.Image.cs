@@ -27,8 +27,8 @@ namespace WinampEverything
         private (Bitmap Of, int Rot, bool Flip) orientedPreviewKey;
 
         // gdi32 and user32 are Windows'. Where the host has neither (Mono maps gdi32 to libgdiplus,
-        // which has no AddFontResourceW), the calls do nothing and the copied file and the registry
-        // entry are the whole install.
+        // which has no AddFontResourceW), the font goes to the desktop's font system (fontconfig)
+        // and the broadcast does nothing.
         [DllImport("gdi32", CharSet = CharSet.Unicode, EntryPoint = "AddFontResourceW")]
         private static extern int GdiAddFontResource(string file);
         [DllImport("user32", EntryPoint = "SendMessageTimeoutW")]
@@ -39,7 +39,25 @@ namespace WinampEverything
         private static int AddFontResourceW(string file)
         {
             try { return GdiAddFontResource(file); }
-            catch (TypeLoadException) { return 1; }
+            catch (TypeLoadException) { return AddFontToFontconfig(file); }
+        }
+        // A copy in the user's fonts folder (~/.local/share/fonts), then fc-cache: the number of fonts
+        // fontconfig then lists from the copy, 0 (and no copy) when it takes none or fails
+        private static int AddFontToFontconfig(string file)
+        {
+            string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "fonts", "WinampEverything");
+            string dest = Path.Combine(dir, Path.GetFileName(file));
+            try
+            {
+                Directory.CreateDirectory(dir);
+                File.Copy(file, dest, true);
+                RunWithTimeout(ToolStart("fc-cache", new[] { dir }), 60000, out _, out _);
+                int n = (RunWithTimeout(ToolStart("fc-list", new[] { "--format", "%{file}\n" }), 60000, out _, out _) ?? "").Split('\n').Count(l => l == dest);
+                if (n > 0) return n;
+            }
+            catch (Exception) { }
+            try { File.Delete(dest); } catch { }
+            return 0;
         }
         private static IntPtr SendMessageTimeout(IntPtr hWnd, uint msg, IntPtr wParam, IntPtr lParam, uint flags, uint timeout, out IntPtr result)
         {

@@ -515,6 +515,8 @@ namespace WinampEverything
             bool At(int o, params byte[] sig) { if (o + sig.Length > b.Length) return false; for (int i = 0; i < sig.Length; i++) if (b[o + i] != sig[i]) return false; return true; }
             bool Asc(int o, string sig) => At(o, Encoding.ASCII.GetBytes(sig));
             string latin = Encoding.GetEncoding(28591).GetString(b, 0, Math.Min(b.Length, 65536));
+            // A UTF-8/UTF-16 byte-order mark means text: FF FE would pass for an MPEG frame sync below
+            if (At(0, 0xEF, 0xBB, 0xBF) || At(0, 0xFF, 0xFE) || At(0, 0xFE, 0xFF)) goto text;
 
             if (At(0, 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A)) return (".png", "a PNG picture");
             if (At(0, 0xFF, 0xD8, 0xFF)) return (".jpg", "a JPEG picture");
@@ -584,6 +586,7 @@ namespace WinampEverything
             if (Asc(0, "SQLite format 3")) return (null, "an SQLite database");
             if (Asc(0, "d8:announce") || Asc(0, "d13:announce-list") || Asc(0, "d4:info")) return (".torrent", "a torrent");
 
+            text:
             string text = TextOrNull(b);
             if (text == null) return (null, null);
             string t = text.TrimStart('\uFEFF', ' ', '\t', '\r', '\n');

@@ -245,6 +245,10 @@ namespace WinampEverything
         private void CompleteDownloadJob(QueueItem item, string file)
         {
             item.OutputFilePath = file;
+            // The row goes to the deck of what came down, not of the link it came from; a file that is
+            // no media becomes the row's own file there (its inspector and jobs read Url), the link kept
+            item.Category = DetectCategory(file);
+            if (item.Category != DeckCategory.Media) { item.SourceUrl = item.Url; item.Url = file; item.IsLocal = true; }
             item.Status = "READY";
             item.Progress = 100;
             livePercent = 100; liveSpeedMBs = 0; liveEtaSec = 0;

@@ -2,10 +2,10 @@
 # Stand-in for the web (video pages, file hosts, torrent web seeds, radio streams, Hugging Face):
 # makes small media in DIR and serves DIR on http://127.0.0.1:PORT/ (python3's http.server), with an
 # endless MP3 radio stream at /live.mp3 (made by ffmpeg for each listener); and for the web jobs
-# (the puck feed, the radio directory, a podcast, the update site, a page of pictures) files in each
-# service's format, served the same on https://localhost:PORT+1/ with a certificate made once per user
-# (~/.cache/we-stand-in) and given to Mono's trust store (cert-sync --user: the user store then holds
-# only it; Mono checks a name, not 127.0.0.1, hence localhost).
+# (the puck feed, the radio directory, a podcast, the update site, a page of pictures, a round-up of
+# recipes) files in each service's format, served the same on https://localhost:PORT+1/ with a
+# certificate made once per user (~/.cache/we-stand-in) and given to Mono's trust store (cert-sync
+# --user: the user store then holds only it; Mono checks a name, not 127.0.0.1, hence localhost).
 # Usage: media-server.sh DIR [PORT]   (stop it by killing its process group)
 set -e
 dir=${1:?usage: media-server.sh DIR [PORT]}; port=${2:-8765}
@@ -148,6 +148,15 @@ put("page/index.html", """<!doctype html><html><head><meta charset="utf-8"><titl
 <img data-src="fractal.webp" src="icon.gif" alt="fractal">
 <p><a href="photo.jpg?full=1">The photo, full size</a> <img src="icon.gif" alt="icon"></p></body></html>
 """ % {"w": web})
+# A round-up page: a JSON-LD ItemList of two recipe pages, each with its Recipe.
+recipes = [("pancakes", "Pancakes", ["2 eggs", "1 cup flour"]), ("tomato-soup", "Tomato Soup", ["6 tomatoes", "1 onion"])]
+steps = {"pancakes": [{"@type": "HowToStep", "text": "Mix &amp; fry."}], "tomato-soup": ["Cook it."]}
+items = [{"@type": "ListItem", "position": i + 1, "url": "%s/page/recipe/%s.html" % (web, r[0])} for i, r in enumerate(recipes)]
+put("page/roundup.html", '<html><head><title>Two quick dinners</title><script type="application/ld+json">%s</script></head>'
+    '<body><h1>Two quick dinners</h1><p>%s</p></body></html>' % (json.dumps({"@type": "ItemList", "itemListElement": items}), "Two dinners for a weeknight, each ready in half an hour. " * 5))
+for slug, name, ing in recipes:
+    put("page/recipe/%s.html" % slug, '<html><head><script type="application/ld+json">%s</script></head><body></body></html>'
+        % json.dumps({"@type": "Recipe", "name": name, "recipeIngredient": ing, "recipeInstructions": steps[slug]}))
 # The update site: a newer version, and its package with checksum and signature. The signature is made
 # with a key made here (tls/update-test.key), which no build carries: only a test may add it.
 put("site/VERSION.txt", "1.1.0\n")

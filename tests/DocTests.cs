@@ -1,7 +1,5 @@
 using System.Diagnostics;
 using System.IO.Compression;
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
 using WinampEverything;
@@ -99,6 +97,7 @@ public class DocTests : FormTest
         Assert.Contains("84 words", Viewer[1]);
         Assert.StartsWith("Café crème à Noël.", Viewer[3]);
         Assert.All(Viewer, l => Assert.True(l.Length <= 60, l));
+        Assert.Equal("héllo", Extract(File_("u16.txt", Encoding.Unicode.GetPreamble().Concat(Encoding.Unicode.GetBytes("héllo")).ToArray())));
     }
 
     [Fact]
@@ -322,37 +321,6 @@ public class DocTests : FormTest
         Assert.Contains(m.Items.Cast<ToolStripItem>(), i => i.Text.StartsWith("🔳 A QR code of the text"));
         m.Items.Cast<ToolStripItem>().Single(i => i.Text == "🔗 Queue the 2 links in it").PerformClick();
         Assert.Equal(new[] { "https://example.org/a", "https://example.org/b" }, Queue.Skip(1).Select(q => q.Url));
-    }
-
-    [Fact]
-    public void J79_ARecipePageFromThisMachineReadsAsText()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        int port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        using (var http = new HttpListener())
-        {
-            http.Prefixes.Add($"http://127.0.0.1:{port}/");
-            http.Start();
-            _ = Task.Run(() =>
-            {
-                var ctx = http.GetContext();
-                byte[] page = Encoding.UTF8.GetBytes("<html><head><script type=\"application/ld+json\">{\"@type\":\"Recipe\",\"name\":\"Pancakes\",\"recipeIngredient\":[\"2 eggs\",\"1 cup flour\"],\"recipeInstructions\":[{\"@type\":\"HowToStep\",\"text\":\"Mix &amp; fry.\"}]}</script></head><body></body></html>");
-                ctx.Response.ContentType = "text/html; charset=utf-8";
-                ctx.Response.OutputStream.Write(page, 0, page.Length);
-                ctx.Response.Close();
-            });
-            string url = $"http://127.0.0.1:{port}/pancakes";
-            var it = new QueueItem { Title = url, Url = url, Category = DeckCategory.Media };
-            Queue.Add(it);
-            Assert.True((bool)Priv.Call(f, "TryReadPageAsText", it, url));
-            Assert.Equal(DeckCategory.Doc, it.Category);
-            string text = File.ReadAllText(it.Url);
-            Assert.Contains("=== PANCAKES ===", text);
-            Assert.Contains("  - 1 cup flour", text);
-            Assert.Contains("  1. Mix & fry.", text);
-        }
     }
 
     [Fact]

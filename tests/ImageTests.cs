@@ -200,6 +200,22 @@ public class ImageTests : FormTest
         Assert.True(File.Exists(sample.Url));
     }
 
+    [Fact]
+    public void J63_InstallHandsTheFontToFontconfigAndRefusesJunk()
+    {
+        string font = Path.Combine(dir, "TestSans.ttf"), junk = Path.Combine(dir, "junk.ttf"), fonts = Path.Combine(dir, "share", "fonts");
+        File.Copy("/usr/share/fonts/truetype/dejavu/DejaVuSans.ttf", font);
+        File.WriteAllBytes(junk, new byte[4000]);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(dir, "share"));
+        Priv.Set(typeof(MainForm), "Headless", false);
+        try { Priv.Call(f, "InstallFontForMe", font); Priv.Call(f, "InstallFontForMe", junk); }
+        finally { Priv.Set(typeof(MainForm), "Headless", true); Environment.SetEnvironmentVariable("XDG_DATA_HOME", null); }
+        // Installed only where fc-list then shows it
+        Assert.Contains(Log, l => l.StartsWith("[FONT] installed DejaVu Sans"));
+        Assert.Contains("[FONT] Windows did not accept junk.ttf as a font; nothing installed", Log);
+        Assert.Equal(new[] { "TestSans.ttf" }, Directory.GetFiles(fonts, "*", SearchOption.AllDirectories).Select(Path.GetFileName));
+    }
+
     [Theory]
     [InlineData(3, false)]   // turned 180: blue on the left
     [InlineData(8, true)]    // turned 90 left, little-endian EXIF: blue on top

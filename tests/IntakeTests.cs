@@ -86,6 +86,20 @@ public class IntakeTests : FormTest
     }
 
     [Fact]
+    public void J26_APictureCopiedInAnotherProgramPastesAsAPictureFile()
+    {
+        // xclip offers the picture on the clipboard, as another X program does, until it is stopped
+        var x = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("xclip", "-quiet -selection clipboard -t image/png -i \"" + Png("copied.png") + "\"") { UseShellExecute = false, RedirectStandardError = true });
+        try
+        {
+            x.StandardError.ReadLine();   // it is waiting for requests
+            Priv.Call(f, "PasteLikeDrop");
+        }
+        finally { x.Kill(); }
+        Assert.Matches(@"Pasted picture [-\d ]+\.png$", Assert.Single(Queue).Url);
+    }
+
+    [Fact]
     public void PastedProseBecomesANoteRow()
     {
         Q("Meet at the cafe\non Friday at noon", "pasted");
@@ -190,24 +204,20 @@ public class IntakeTests : FormTest
     }
 
     [Fact]
-    public void J35_OpenAllLinksQueuesEveryPageWithoutStarting()
-    {
-        var list = new QueueItem { Title = "roundup", Links = new List<string> { "https://a.example/recipe/1", "https://b.example/recipe/2", "no link" } };
-        Priv.Set(f, "autoStartBudget", 1);
-        Priv.Call(f, "OpenAllLinks", list);
-        Assert.Equal(new[] { "https://a.example/recipe/1", "https://b.example/recipe/2" }, Queue.Select(q => q.Url).ToArray());
-        Assert.Null(Priv.Get(f, "activeJobId"));
-    }
-
-    [Fact]
     public void J36_AFileRowOffersShowAndCopyPath()
     {
         Q(Png("o.png"));
         Priv.Call(f, "SelectQueueItem", 0);
         var m = (ContextMenuStrip)Priv.Call(f, "BuildFileMenu");
         Assert.Contains(m.Items.Cast<ToolStripItem>(), i => i.Text == "📋 Copy the path");
-        m.Items.Cast<ToolStripItem>().Single(i => i.Text == "📂 Show in Explorer").PerformClick();
-        Assert.Contains(Log, l => l.Contains("[EXPLORER]") && l.Contains("o.png"));
+        // Not in test mode: the stand-in xdg-open records what it is handed, the file's folder
+        string opened = Path.Combine(dir, "opened.log");
+        Environment.SetEnvironmentVariable("WE_BROWSER_LOG", opened);
+        Priv.Set(typeof(MainForm), "Headless", false);
+        try { m.Items.Cast<ToolStripItem>().Single(i => i.Text == "📂 Show in Explorer").PerformClick(); }
+        finally { Priv.Set(typeof(MainForm), "Headless", true); }
+        Until(() => File.Exists(opened));
+        Assert.Equal(dir, File.ReadAllText(opened).Trim());
     }
 
     [Fact]
@@ -246,6 +256,7 @@ public class IntakeTests : FormTest
         Assert.Equal(".pdf", S(Encoding.ASCII.GetBytes("%PDF-1.7\n")).Item1);
         Assert.Equal(".m3u", S(Encoding.ASCII.GetBytes("#EXTM3U\nx.mp3\n")).Item1);
         Assert.Equal(".txt", S(Encoding.UTF8.GetBytes("héllo")).Item1);
+        Assert.Equal(".txt", S(new byte[] { 0xFF, 0xFE, 0x68, 0, 0x69, 0 }).Item1);   // UTF-16, not an MPEG frame
         Assert.Equal(".jpeg", S(new byte[] { 0xFF, 0xD8, 0xFF, 0xE0 }, "a.jpeg").Item1);
         Assert.Equal(((string)null, (string)null), S(new byte[] { 1, 2, 0, 0, 9, 200 }));
     }

@@ -126,6 +126,8 @@ public class MediaJobsTests : FormTest, IClassFixture<MediaServer>
         Pump(() => Idle && it.Status == "READY", 30000);
         Assert.Equal(300000, new FileInfo(it.OutputFilePath).Length);
         Assert.Equal(Path.Combine(dir, "tools.zip"), it.OutputFilePath);
+        Assert.Equal(DeckCategory.Archive, it.Category);   // PLAY then opens it as the archive it is
+        Assert.Equal(it.OutputFilePath, it.Url);
     }
 
     [Fact]

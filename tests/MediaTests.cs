@@ -1,14 +1,14 @@
 using System.Diagnostics;
-using System.Net;
 using LibVLCSharp.Shared;
 using WinampEverything;
 
-// Media made on the spot with ffmpeg, served on 127.0.0.1 by an in-process listener.
+// Media made on the spot with ffmpeg, served on 127.0.0.1 by python3's http.server: Mono's own
+// listener, in this process, at times stops answering once the form's clients have come and gone.
 public sealed class PlaybackMedia : IDisposable
 {
     public readonly string Dir = Path.Combine(Path.GetTempPath(), "we-playback-" + Guid.NewGuid().ToString("N").Substring(0, 8));
     public readonly int Port = 19000 + new Random().Next(1000);
-    private readonly HttpListener http = new HttpListener();
+    private readonly Process server;
 
     public string File(string name) => Path.Combine(Dir, name);
     public string Url(string name) => $"http://127.0.0.1:{Port}/{name}";
@@ -25,27 +25,13 @@ public sealed class PlaybackMedia : IDisposable
         System.IO.File.WriteAllText(File("watch.html"), "<html><head><title>Clip</title></head><body><video src=\"clip.mp4\" controls></video></body></html>");
         Midi(File("song.mid"), 16);
         Midi(File("short.mid"), 3);
-        http.Prefixes.Add($"http://127.0.0.1:{Port}/");
-        http.Start();
-        Task.Run(() =>
+        server = Process.Start(new ProcessStartInfo("bash", $"-c \"exec python3 -m http.server {Port} --bind 127.0.0.1 >/dev/null 2>&1\"") { UseShellExecute = false, WorkingDirectory = Dir });
+        for (int i = 0; i < 200; i++)
         {
-            while (http.IsListening)
-            {
-                HttpListenerContext c;
-                try { c = http.GetContext(); } catch { return; }
-                try
-                {
-                    string p = File(c.Request.Url.AbsolutePath.TrimStart('/'));
-                    if (!System.IO.File.Exists(p)) { c.Response.StatusCode = 404; c.Response.Close(); continue; }
-                    byte[] b = System.IO.File.ReadAllBytes(p);
-                    c.Response.ContentType = p.EndsWith(".html") ? "text/html" : p.EndsWith(".wav") ? "audio/wav" : "video/mp4";
-                    c.Response.ContentLength64 = b.Length;
-                    c.Response.OutputStream.Write(b, 0, b.Length);
-                    c.Response.Close();
-                }
-                catch { }
-            }
-        });
+            try { using (new System.Net.Sockets.TcpClient("127.0.0.1", Port)) return; } catch { }
+            Thread.Sleep(50);
+        }
+        throw new Exception("the media server did not start");
     }
 
     private void Ff(string args)
@@ -75,7 +61,7 @@ public sealed class PlaybackMedia : IDisposable
 
     public void Dispose()
     {
-        try { http.Stop(); } catch { }
+        try { server.Kill(); } catch { }
         try { Directory.Delete(Dir, true); } catch { }
     }
 }

@@ -10,8 +10,13 @@ internal static class Priv
     private const BindingFlags All = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
 
     // Many forms live in this one process and their workers block pool threads while tools run;
-    // more threads from the start keep one test's waits from starving the next one's.
-    static Priv() => ThreadPool.SetMinThreads(32, 32);
+    // more threads from the start keep one test's waits from starving the next one's. The dings
+    // play into the stand-in sound card, as each one played with none holds a pool thread for good.
+    static Priv()
+    {
+        ThreadPool.SetMinThreads(32, 32);
+        Environment.SetEnvironmentVariable("ALSA_CONFIG_PATH", Path.Combine(Stubs, "alsa-null.conf"));
+    }
 
     // A MainForm in test mode: no clipboard, shell, dialogs or installs.
     public static MainForm Form()
@@ -96,6 +101,8 @@ public abstract class FormTest : IDisposable
     public virtual void Dispose()
     {
         Priv.Call(f, "StopActiveJob", false);
+        // A stream left playing would go on calling this form's player handlers once it is gone
+        ((LibVLCSharp.Shared.MediaPlayer)Priv.Get(f, "vlcPlayer"))?.Stop();
         f.Dispose();
         try { Directory.Delete(dir, true); } catch { }
     }

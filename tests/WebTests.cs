@@ -3,7 +3,7 @@ using WinampEverything;
 
 // The web jobs (J88-J95) against the stand-in server (stubs/media-server.sh): the puck feed and the
 // radio directory over https://localhost (its certificate is trusted for Mono by the script), the
-// podcast, the update site and the picture page over http.
+// podcast, the update site, the picture page and the recipe pages (J35, J79) over http.
 public class WebTests : FormTest, IClassFixture<MediaServer>
 {
     private readonly MediaServer web;
@@ -21,6 +21,33 @@ public class WebTests : FormTest, IClassFixture<MediaServer>
 
     private static ToolStripItem Item(ToolStripItemCollection items, string start) =>
         items.Cast<ToolStripItem>().First(i => i.Text.StartsWith(start));
+
+    [Fact]
+    public void J35_ARoundUpPageReadAsTextOpensAllItsPages()
+    {
+        string url = web.Url("page/roundup.html");
+        var it = new QueueItem { Title = url, Url = url, Category = DeckCategory.Media };
+        Queue.Add(it);
+        Priv.Call(f, "SelectQueueItem", 0);
+        Assert.True((bool)Priv.Call(f, "TryReadPageAsText", it, url));
+        Item(((ContextMenuStrip)Priv.Call(f, "BuildFileMenu")).Items, "🍳 Open all 2 recipes").PerformClick();
+        Assert.Equal(new[] { web.Url("page/recipe/pancakes.html"), web.Url("page/recipe/tomato-soup.html") }, Queue.Skip(1).Select(q => q.Url));
+        Assert.Null(Priv.Get(f, "activeJobId"));
+    }
+
+    [Fact]
+    public void J79_ARecipePageReadsAsText()
+    {
+        string url = web.Url("page/recipe/pancakes.html");
+        var it = new QueueItem { Title = url, Url = url, Category = DeckCategory.Media };
+        Queue.Add(it);
+        Assert.True((bool)Priv.Call(f, "TryReadPageAsText", it, url));
+        Assert.Equal(DeckCategory.Doc, it.Category);
+        string text = File.ReadAllText(it.Url);
+        Assert.Contains("=== PANCAKES ===", text);
+        Assert.Contains("  - 1 cup flour", text);
+        Assert.Contains("  1. Mix & fry.", text);
+    }
 
     [Fact]
     public void J88_PuckLinkGivesThePicksAndEachMenuItemWorks()
