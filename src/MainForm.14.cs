@@ -32,12 +32,13 @@ namespace WinampEverything;
 partial class MainForm
 {
     /// <summary>
-    /// Trailing spaces, question marks, exclamation marks and dots are stripped, and case is
-    /// ignored. "What can it do?" matches, and null counts as empty.
+    /// Trailing spaces, question marks, exclamation marks and dots after the first character are
+    /// stripped, and case is ignored. "What can it do?" and a lone "?" match, and null counts as
+    /// empty.
     /// </summary>
     private static bool IsHelpRequest(string text) =>
         Regex.IsMatch(
-            Regex.Replace((text ?? "").Trim().ToLowerInvariant(), @"[\s?!.]+$", ""),
+            Regex.Replace((text ?? "").Trim().ToLowerInvariant(), @"(?<=.)[\s?!.]+$", ""),
             @"^(help|\?|/help|-h|--help|what can (you|i|it|this) (do|drop|open|take)( on (it|this))?|what do i (do|drop)( on (it|this))?|what (does|can) (it|this) (do|take|open)|what to drop|how does (it|this) work|what is this)$");
 
     // ---------------------------------------------------------- codes ----
@@ -448,8 +449,9 @@ partial class MainForm
     private static string UnfoldLines(string text) =>
         Regex.Replace(text.Replace("\r\n", "\n"), @"\n[ \t]", "");
 
+    // One pass, so an escaped backslash before an "n" stays a backslash and an "n"
     private static string IcalUnescape(string v) =>
-        v.Replace("\\n", "\n").Replace("\\N", "\n").Replace("\\,", ",").Replace("\\;", ";").Replace("\\\\", "\\");
+        Regex.Replace(v, @"\\([nN,;\\])", m => m.Groups[1].Value is "n" or "N" ? "\n" : m.Groups[1].Value);
 
     private static string IcalWhen(string v)
     {

@@ -216,7 +216,11 @@ public partial class MainForm : Form {
     internal static string MimeFileName(string disp,string ctype){
         // Both headers are searched as one string, so Content-Disposition values are met first.
         string both=disp+";"+ctype;
-        var star=Regex.Matches(both,@"(?:file)?name\*(\d+)?\*?=""?([^"";]+)",RegexOptions.IgnoreCase).Cast<Match>().ToList();
+        // The starred pieces are taken from one header only, the disposition's where it has them,
+        // so the same name written in both is not joined to itself.
+        string starRx=@"(?:file)?name\*(\d+)?\*?=""?([^"";]+)";
+        var star=Regex.Matches(disp,starRx,RegexOptions.IgnoreCase).Cast<Match>().ToList();
+        if(star.Count==0) star=Regex.Matches(ctype,starRx,RegexOptions.IgnoreCase).Cast<Match>().ToList();
         if(star.Count>0){
             // Continuation pieces such as filename*0, filename*1 are joined in number order; a
             // piece without a number counts as 0.

@@ -415,8 +415,9 @@ public partial class MainForm : Form
         hitRegions["vp_btn3"] = btnConvOrNumber;
         hitRegions["vp_btn4"] = btnInfoOrFlash;
 
-        // Status counter / right slot in viewport transport bar
-        var leftLabelR = new Rectangle(930, btnY, 158, 28);
+        // Status counter / right slot in viewport transport bar, between the fourth button and the
+        // fullscreen button
+        var leftLabelR = new Rectangle(btnInfoOrFlash.Right + 4, btnY, btnFull.X - btnInfoOrFlash.Right - 8, 28);
         g.FillRectangle(Brushes.Black, leftLabelR); Draw3DBevel(g, leftLabelR, Skin.BevelDark, Skin.BevelMid, 1);
         using (var f = PxFont.Of("Consolas", 8.5f, FontStyle.Bold))
         using (var b = new SolidBrush(Skin.LedBright))
@@ -586,8 +587,9 @@ public partial class MainForm : Form
         using (var g = Graphics.FromImage(export))
         {
             g.Clear(Color.Transparent);
-            // Pixelated exports keep hard block edges. Otherwise the scale-up is bicubic.
-            g.InterpolationMode = GetImgPixelate() > 1
+            // Pixelated exports keep hard block edges. Otherwise, and with the EQ off, the scale-up
+            // is bicubic.
+            g.InterpolationMode = eqEnabled && GetImgPixelate() > 1
                 ? System.Drawing.Drawing2D.InterpolationMode.NearestNeighbor
                 : System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
             DrawFilteredImage(g, source,

@@ -192,6 +192,10 @@ public partial class MainForm
     private static bool IsComicFile(string? path) =>
         path != null && Regex.IsMatch(path, @"\.(cbz|cbr|cb7|cbt)$", RegexOptions.IgnoreCase);
 
+    // The cache folders whose unpack is still running; a second open of one leaves the pages to the
+    // first.
+    private readonly HashSet<string> comicsUnpacking = new(StringComparer.OrdinalIgnoreCase);
+
     private bool TryOpenComic(string path)
     {
         if (!IsComicFile(path)) return false;
@@ -202,6 +206,8 @@ public partial class MainForm
                 Path.GetFullPath(path).ToLowerInvariant() + "|" + fi.Length + "|" + fi.LastWriteTimeUtc.Ticks)),
                 0, 6).Replace("-", "");
         string dir = Path.Combine(ComicsDir, SafeName(Path.GetFileNameWithoutExtension(path)) + "_" + key);
+        // A half-filled folder is not a cache yet, and a second unpack into it would race the first.
+        if (comicsUnpacking.Contains(dir)) { ShowOverrideMarquee("STILL OPENING THE COMIC...", 4000); return true; }
         // A folder that exists but is empty counts as not cached; this covers an unpack that
         // created the folder and then stopped before writing any file.
         if (Directory.Exists(dir) && Directory.EnumerateFiles(dir, "*", SearchOption.AllDirectories).Any())
@@ -210,6 +216,7 @@ public partial class MainForm
             return true;
         }
         ShowOverrideMarquee("OPENING THE COMIC...", 60000);
+        comicsUnpacking.Add(dir);
         AddLog($"[COMIC] unpacking {Path.GetFileName(path)} into {dir}");
         Task.Run(() =>
         {
@@ -220,6 +227,7 @@ public partial class MainForm
             // unpack goes back to the UI thread.
             BeginInvoke(new Action(() =>
             {
+                comicsUnpacking.Remove(dir);
                 if (err != null)
                 {
                     AddLog($"[COMIC] {Path.GetFileName(path)}: {err}");

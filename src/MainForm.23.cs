@@ -46,8 +46,9 @@ public partial class MainForm : Form
             if (e < 0) return null;
             int n = e - s;
             // /Length is a number of bytes only when it is a number. It is often another object
-            // — "/Length 5 0 R" — and matching that as though it were the length lops the stream short.
-            var lm = Regex.Match(hdr, @"/Length\s+(\d+)(?!\s+0\s+R)");
+            // — "/Length 5 0 R" or "/Length 12 0 R" — and matching that, or a first digit of it,
+            // as though it were the length lops the stream short.
+            var lm = Regex.Match(hdr, @"/Length\s+(\d+)(?!\d|\s+0\s+R)");
             // A direct /Length is used only when it fits before "endstream". Otherwise the
             // trailing CR/LF bytes before "endstream" are dropped and the rest is taken as the
             // stream.

@@ -238,12 +238,13 @@ namespace WinampEverything
                     {
                         // Folder zips leave out the base folder, so entries sit at the archive
                         // root; a single file becomes one entry under its own name. A path that is
-                        // neither leaves no archive, yet the item is still marked READY.
+                        // neither leaves no archive, and the item goes to ERROR.
                         if (Directory.Exists(item.Url))
                             ZipFile.CreateFromDirectory(item.Url, outPath, level, includeBaseDirectory: false);
                         else if (File.Exists(item.Url))
                             using (var za = ZipFile.Open(outPath, ZipArchiveMode.Create))
                                 za.CreateEntryFromFile(item.Url, System.IO.Path.GetFileName(item.Url), level);
+                        else throw new FileNotFoundException("nothing to pack at " + item.Url);
                     }
 
                     item.OutputFilePath = outPath;
@@ -289,19 +290,21 @@ namespace WinampEverything
             }
             // A running child process is killed; a job without a child
             // process is flagged cancelled.
-            if (activeProcess != null && !activeProcess.HasExited)
+            // A local copy: the job's worker may clear the field while this runs
+            var proc = activeProcess;
+            if (proc != null && !proc.HasExited)
             {
                 // On a finish-mode conversion the STOP first asks FFmpeg to
                 // quit on its own instead of killing it.
-                if (stopIsFinish && TryQuitFfmpeg(activeProcess)) return;
+                if (stopIsFinish && TryQuitFfmpeg(proc)) return;
                 // Flags are set before the kill so the job's failure path sees the cancel and
                 // reports it as stopped.
                 jobCancelled = true;
                 jobPaused = pauseOnly;
-                if (Environment.OSVersion.Platform == PlatformID.Unix) { try { activeProcess.Kill(true); } catch { } return; }  // no taskkill: pkill -P, then the process
+                if (Environment.OSVersion.Platform == PlatformID.Unix) { try { proc.Kill(true); } catch { } return; }  // no taskkill: pkill -P, then the process
                 // The /T switch kills the whole process tree so helpers the converter spawned do
                 // not outlive it; the wait is capped at two seconds so the UI does not hang.
-                try { var tk = new ProcessStartInfo(SysTool("taskkill.exe"), $"/PID {activeProcess.Id} /T /F") { CreateNoWindow = true, UseShellExecute = false }; Process.Start(tk)?.WaitForExit(2000); } catch { }
+                try { var tk = new ProcessStartInfo(SysTool("taskkill.exe"), $"/PID {proc.Id} /T /F") { CreateNoWindow = true, UseShellExecute = false }; Process.Start(tk)?.WaitForExit(2000); } catch { }
             }
             else if (activeJobId != null)
             {

@@ -146,6 +146,9 @@ public partial class MainForm
                 code = RunElevatedFlash(winIso
                     ? WinIsoScript(isoPath, diskNum, progressPath, false, diskId, diskSize, diskFp)
                     : DdFlashScript(isoPath, diskNum, progressPath, false, diskId, diskSize, diskFp));
+                // The writer has ended, so the UI poll stops here and can't put its 99 over the
+                // outcome's 100 or 0.
+                isoFlashing = false;
                 string err = null;
                 // The .err file is written by the script's catch block. It is missing on success
                 // and when UAC was cancelled.

@@ -402,8 +402,9 @@ public partial class MainForm : Form
             catch { continue; }
             var stack = new Stack<JsonElement>();
             // Cloning detaches the root element from the parsed document so it can be yielded and
-            // used independently.
+            // used independently, and the document gives its pooled buffers back at once.
             stack.Push(doc.RootElement.Clone());
+            doc.Dispose();
             while (stack.Count > 0)
             {
                 var cur = stack.Pop();

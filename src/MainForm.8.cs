@@ -414,7 +414,7 @@ public partial class MainForm : Form
 		BakeText(s.EqMain, "AUTO", 101, 122, BsInk);
 		BakeText(s.EqMain, "AUTO", 160, 122, BsInk);
 		BakeText(s.EqMain, "AUTO", 219, 122, BsInk);
-		foreach (int x in new[] { 69, 95 })
+		foreach (int x in new[] { 69, 95, 187, 213 })
 		{
 			for (int dy = 0; dy < 2; dy++)
 			{
@@ -422,7 +422,7 @@ public partial class MainForm : Form
 					s.EqMain.SetPixel(x + 2 + dx, 121 + dy, BsLed);
 			}
 		}
-		foreach (int x in new[] { 10, 36 })
+		foreach (int x in new[] { 10, 36, 128, 154 })
 		{
 			for (int dy = 0; dy < 2; dy++)
 			{

@@ -187,8 +187,9 @@ for ($i = 0; $i -lt $doc.PageCount; $i++) {
         }
 
         // One page per picture, each the picture's own size at 96 dpi. JPEGs in RGB go in as they
-        // are (DCTDecode); anything else is drawn on white and stored as a JPEG.
-        private static void WriteImagesToPdf(List<string> images, string outPath)
+        // are (DCTDecode); anything else is drawn on white and stored as a JPEG. Returns the pages
+        // written.
+        private static int WriteImagesToPdf(List<string> images, string outPath)
         {
             var pics = new List<(byte[] Jpeg, int W, int H)>();
             foreach (string path in images)
@@ -240,6 +241,7 @@ for ($i = 0; $i -lt $doc.PageCount; $i++) {
                 WritePdfTail(ms, offsets, 3);
                 File.WriteAllBytes(outPath, ms.ToArray());
             }
+            return pics.Count;
         }
 
         // A PDF's cross-reference table (one entry per object offset, in object order) and its trailer.

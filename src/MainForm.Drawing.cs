@@ -291,13 +291,13 @@ namespace WinampEverything
             using (var unitFont = PxFont.Of("Tahoma", 7f, FontStyle.Bold))
             using (var bGreen = new SolidBrush(Skin.LedBright))
             {
-                // The image deck shows its quality setting. Otherwise live download speed is shown
-                // while a job is active, and the audio bitrate when none is.
+                // The image deck shows its quality setting. Otherwise live download speed in Mbit/s
+                // is shown while a job is active, and the audio bitrate when none is.
                 string qtxt = activeDeck == DeckCategory.Image
                     ? "Q" + GetImgQuality().ToString() : activeJobId != null
                     ? liveSpeedMbps.ToString() : GetAudioBitrate().ToString();
                 g.DrawString(qtxt, digFont2, bGreen, vBox.X + 2, vBox.Y + 2);
-                g.DrawString(activeDeck == DeckCategory.Image ? "q" : "kbps", unitFont,
+                g.DrawString(activeDeck == DeckCategory.Image ? "q" : activeJobId != null ? "Mbps" : "kbps", unitFont,
                     Brushes.Silver, vBox.Right + 2, vBox.Y + 3);
                 string res = activeDeck == DeckCategory.Image
                     ? GetImgScalePct() + "%" : GetResHeight().ToString();

@@ -141,7 +141,6 @@ namespace WinampEverything
         }
         else if (activeDeck == DeckCategory.Archive)
         {
-            PopulateArchiveInspector(item);
             if (item.Url.EndsWith(".zip", StringComparison.OrdinalIgnoreCase) || 
                 item.Url.EndsWith(".gz", StringComparison.OrdinalIgnoreCase) ||
                 item.Url.EndsWith(".7z", StringComparison.OrdinalIgnoreCase) ||
@@ -157,6 +156,8 @@ namespace WinampEverything
             {
                 archiveFmtIdx = 0;
             }
+            // After the format is set, as the inspector's worker names it
+            PopulateArchiveInspector(item);
         }
         else if (activeDeck == DeckCategory.Doc)
         {

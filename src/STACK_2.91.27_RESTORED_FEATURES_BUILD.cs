@@ -88,7 +88,8 @@ public partial class MainForm
             AddLog("[VLC PLAY] " + item.Title);
             ShowOverrideMarquee("VLC PLAYING: " + item.Title, 1800);
 
-            var media = new Media(libVlc, new Uri(playUrl));
+            // The player keeps its own hold on the media, so this one is released after Play
+            using var media = new Media(libVlc, new Uri(playUrl));
             // A track queued from a cue sheet plays only its own slice of the shared audio file
             if (item.ClipStart >= 0)
             { media.AddOption(":start-time=" + Secs(item.ClipStart)); if (item.ClipEnd > item.ClipStart) media.AddOption(":stop-time=" + Secs(item.ClipEnd)); }
@@ -129,14 +130,14 @@ public partial class MainForm
             try
             {
                 string outPath = Path.Combine(downloadsDir, $"WinampEverything_{DateTime.Now:yyyyMMdd_HHmmss}.pdf");
-                // Images whose files no longer exist are skipped, but the PAGES line still counts
-                // every queued image.
-                WriteImagesToPdf(imgs.Select(i => !string.IsNullOrEmpty(i.OutputFilePath) && File.Exists(i.OutputFilePath) ? i.OutputFilePath : i.Url).Where(File.Exists).ToList(), outPath);
+                // Images whose files no longer exist, or can't be read, are skipped, and the PAGES
+                // line counts the pages written.
+                int pages = WriteImagesToPdf(imgs.Select(i => !string.IsNullOrEmpty(i.OutputFilePath) && File.Exists(i.OutputFilePath) ? i.OutputFilePath : i.Url).Where(File.Exists).ToList(), outPath);
                 // The queue and the viewer belong to the UI thread.
                 BeginInvoke(new Action(() => {
                 docViewportLines.Clear();
                 docViewportLines.Add("=== DOC → PDF COMPLETE ===");
-                docViewportLines.Add("PAGES: " + imgs.Count);
+                docViewportLines.Add("PAGES: " + pages);
                 docViewportLines.Add("FILE: " + outPath);
                 docViewportLines.Add("Hit OPEN or find it in downloads/");
                 queue.Add(new QueueItem { Title = Path.GetFileName(outPath), Url = outPath, OutputFilePath = outPath, IsLocal = true, Category = DeckCategory.Doc, Status = "READY", Progress = 100 });

@@ -6,17 +6,20 @@ public class CoreTests : IDisposable
 {
     private readonly MainForm f = Priv.Form();
 
-    public void Dispose() => f.Dispose();
+    public void Dispose() { f.Dispose(); painted?.Dispose(); }
 
     private static readonly MouseEventArgs Click = new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0);
 
     private void Region(string key) => Priv.Call(f, "HandleRegionClick", key, Click);
 
+    private Bitmap painted;   // the last Paint's picture
+
     private Dictionary<string, Rectangle> Paint()
     {
-        using (var bmp = new Bitmap(f.ClientSize.Width, f.ClientSize.Height))
-        using (var g = Graphics.FromImage(bmp))
-            Priv.Call(f, "OnPaint", new PaintEventArgs(g, new Rectangle(Point.Empty, bmp.Size)));
+        painted?.Dispose();
+        painted = new Bitmap(f.ClientSize.Width, f.ClientSize.Height);
+        using (var g = Graphics.FromImage(painted))
+            Priv.Call(f, "OnPaint", new PaintEventArgs(g, new Rectangle(Point.Empty, painted.Size)));
         return (Dictionary<string, Rectangle>)Priv.Get(f, "hitRegions");
     }
 
@@ -251,7 +254,12 @@ public class CoreTests : IDisposable
     [Fact]
     public void J16_BothLayoutsPaintTheirRegions()
     {
+        Region("deck_doc");
         var omni = Paint();
+        // The viewport's status box leaves the fullscreen button showing
+        var fs = omni["vp_fs"];
+        float sc = (float)Priv.Get(f, "UiScale");
+        Assert.NotEqual(Color.Black.ToArgb(), painted.GetPixel((int)((fs.X + 5) * sc), (int)((fs.Y + 5) * sc)).ToArgb());
         Assert.Contains("btn_close", omni.Keys);
         Assert.Contains("eq_slider_10", omni.Keys);
         Priv.Set(f, "classicLayout", true);

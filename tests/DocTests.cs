@@ -352,7 +352,8 @@ public class DocTests : FormTest
         W("%PDF-1.5\n1 0 obj << /Type /Catalog /Pages 2 0 R >> endobj\n");
         W("2 0 obj << /Type /Pages /Kids [3 0 R] /Count 1 /Resources << /Font << /F1 5 0 R /F2 6 0 R >> >> >> endobj\n");
         W("3 0 obj << /Type /Page /Parent 2 0 R /Contents 4 0 R >> endobj\n");
-        W($"4 0 obj << /Length {content.Length} /Filter /FlateDecode >>\nstream\n"); pdf.Write(content, 0, content.Length); W("\nendstream endobj\n");
+        // Its length is another object, one whose number has two digits
+        W("4 0 obj << /Length 12 0 R /Filter /FlateDecode >>\nstream\n"); pdf.Write(content, 0, content.Length); W($"\nendstream endobj\n12 0 obj {content.Length} endobj\n");
         W("5 0 obj << /Type /Font /Subtype /Type1 /BaseFont /Helvetica /Encoding /WinAnsiEncoding >> endobj\n");
         W("6 0 obj << /Type /Font /Subtype /Type0 /Encoding /Identity-H /ToUnicode 7 0 R >> endobj\n");
         W($"7 0 obj << /Length {cmap.Length} /Filter /FlateDecode >>\nstream\n"); pdf.Write(cmap, 0, cmap.Length); W("\nendstream endobj\ntrailer << /Root 1 0 R >>\n%%EOF\n");

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Globalization;
 using System.Net.Http;
 using WinampEverything;
 
@@ -114,6 +115,27 @@ public class MediaJobsTests : FormTest, IClassFixture<MediaServer>
         Assert.Equal("mp3", Probe(it.OutputFilePath, "stream=codec_name"));
         Assert.Contains(Log, l => l.StartsWith("[EXEC]") && l.Contains("--sponsorblock-remove") && l.Contains("--audio-format mp3"));
         Assert.Equal("mp4", ((string[])Priv.Get(f, "mediaFormats"))[(int)Priv.Get(f, "mediaFmtIdx")]);   // the picker is put back
+    }
+
+    [Fact]
+    public void J47_ProgressReadsTheSameWhereACommaIsTheDecimalSign()
+    {
+        // yt-dlp writes its percentages with a dot whatever the user's settings
+        string ytDlp = Path.Combine(dir, "yt-dlp");
+        File.WriteAllText(ytDlp, "#!/bin/sh\necho '[download]  42.0% of ~10.00MiB at 2.00MiB/s ETA 00:05'\nsleep 5\n");
+        Process.Start("chmod", "+x \"" + ytDlp + "\"").WaitForExit();
+        Priv.Set(f, "ytDlpFile", ytDlp);
+        var it = Row(web.Url("watch.html"));
+        var was = CultureInfo.DefaultThreadCurrentCulture;
+        CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("de-DE");
+        try
+        {
+            Priv.Call(f, "RunYtDlpAndFfmpegJob", it);
+            Until(() => it.Progress > 0);
+        }
+        finally { CultureInfo.DefaultThreadCurrentCulture = was; }
+        Assert.Equal(42, it.Progress);
+        Assert.Equal(16, (int)Priv.Get(f, "liveSpeedMbps"));
     }
 
     [Fact]
