@@ -111,7 +111,7 @@ for ($i = 0; $i -lt $doc.PageCount; $i++) {
                         int n;
                         using (var fs = File.OpenRead(path)) n = fs.Read(head, 0, head.Length);
                         // UTF-16 text (its byte-order mark first) is full of NULs: read by its mark
-                        if (n >= 2 && (head[0] == 0xFF && head[1] == 0xFE || head[0] == 0xFE && head[1] == 0xFF)) { text = File.ReadAllText(path); break; }
+                        if (HasUtf16Mark(head, n)) { text = File.ReadAllText(path); break; }
                         if (Array.IndexOf(head, (byte)0, 0, n) >= 0) return false;
                         text = ReadTextAnyEncoding(path);
                         break;

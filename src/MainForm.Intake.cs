@@ -606,10 +606,13 @@ namespace WinampEverything
             return (".txt", "text");
         }
 
+        // The first n bytes start with a UTF-16 byte-order mark (little- or big-endian)
+        private static bool HasUtf16Mark(byte[] b, int n) => n >= 2 && (b[0] == 0xFF && b[1] == 0xFE || b[0] == 0xFE && b[1] == 0xFF);
+
         // The head read as text, or null where it holds control bytes that text never does
         private static string TextOrNull(byte[] b)
         {
-            if (b.Length >= 2 && (b[0] == 0xFF && b[1] == 0xFE || b[0] == 0xFE && b[1] == 0xFF))
+            if (HasUtf16Mark(b, b.Length))
                 return (b[0] == 0xFF ? Encoding.Unicode : Encoding.BigEndianUnicode).GetString(b, 2, (b.Length - 2) & ~1);
             int n = Math.Min(b.Length, 8192), bad = 0;
             for (int i = 0; i < n; i++)

@@ -265,7 +265,7 @@ namespace WinampEverything
                     if (i < 0) return;
                     SelectQueueItem(i);
                     if (File.Exists(file)) ScanSelectedWithDefender();
-                    if (File.Exists(file) && DetectCategory(file) == DeckCategory.Media) PlayMediaInVlc(item);
+                    if (File.Exists(file) && item.Category == DeckCategory.Media) PlayMediaInVlc(item);
                 }));
             }
             catch { }
