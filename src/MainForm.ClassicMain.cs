@@ -96,7 +96,7 @@ public partial class MainForm : Form
     }
 
     // Scaled-by-2 rect form of the classic sprite cells.
-    private static Rectangle CR(int x, int y, int w, int h) => new(x * 2, y * 2, w * 2, h * 2);
+    private static Rectangle ClassicRect(int x, int y, int w, int h) => new(x * 2, y * 2, w * 2, h * 2);
     // Inline "UI SCALE 2x" caption value — the current factor read off the slider.
     private string UiScaleLabel() => $"{(int)Math.Round(UiScale * 2)}x";
     // Sprites — prefer the user skin's, fall back to the built-in.
@@ -172,7 +172,7 @@ public partial class MainForm : Form
         // drops to the blank cell, and if that is also missing nothing is drawn.
         if (idx * 9 + 9 > sheet.Width) idx = 10;      // skin without the minus sign
         if (idx * 9 + 9 > sheet.Width) return;        // not even a blank cell
-        Sprite(g, sheet, idx * 9, 0, 9, 13, CR(cx, cy, 9, 13));
+        Sprite(g, sheet, idx * 9, 0, 9, 13, ClassicRect(cx, cy, 9, 13));
     }
 
     // The base font's uppercase glyphs, drawn with the given opacity.
@@ -202,10 +202,10 @@ public partial class MainForm : Form
         // norm maps onto the 28 background frames. For example, 0.5 gives 13.5, which rounds to
         // frame 14 under Math.Round's default to-even rule.
         int frame = (int)Math.Round(norm * 27);
-        BlitOr(g, pick, 0, frame * 15, w, 13, CR(cx, cy, w, 13));
+        BlitOr(g, pick, 0, frame * 15, w, 13, ClassicRect(cx, cy, w, 13));
         // The handle slides inside the trough: x = X+1 + norm*(W-16).
         int handleX = cx + 1 + (int)Math.Round(norm * (w - 16));
-        BlitOr(g, pick, 15, 422, 14, 11, CR(handleX, cy + 1, 14, 11));
+        BlitOr(g, pick, 15, 422, 14, 11, ClassicRect(handleX, cy + 1, 14, 11));
     }
 
     private void DrawClassicMain(Graphics g)
@@ -213,18 +213,18 @@ public partial class MainForm : Form
         // The title bar shows the lit frame (row 0) while focused or pinned on top, otherwise the
         // dim frame at row 15.
         bool active = ContainsFocus || Focused || TopMost;
-        BlitOr(g, s => s.Main, 0, 0, 275, 116, CR(0, 0, 275, 116));
-        BlitOr(g, s => s.TitleBar, 27, active ? 0 : 15, 275, 14, CR(0, 0, 275, 14));
+        BlitOr(g, s => s.Main, 0, 0, 275, 116, ClassicRect(0, 0, 275, 116));
+        BlitOr(g, s => s.TitleBar, 27, active ? 0 : 15, 275, 14, ClassicRect(0, 0, 275, 14));
         // System buttons (titlebar unpressed sprites)
-        BlitOr(g, s => s.TitleBar, 0, 0, 9, 9, CR(6, 3, 9, 9));       // menu
-        BlitOr(g, s => s.TitleBar, 9, 0, 9, 9, CR(244, 3, 9, 9));     // minimize
-        BlitOr(g, s => s.TitleBar, 0, 18, 9, 9, CR(254, 3, 9, 9));    // shade
-        BlitOr(g, s => s.TitleBar, 18, 0, 9, 9, CR(264, 3, 9, 9));    // close
-        hitRegions["btn_menu"] = CR(6, 3, 9, 9);
-        hitRegions["btn_minimize"] = CR(244, 3, 9, 9);
-        hitRegions["btn_shade"] = CR(254, 3, 9, 9);
-        hitRegions["btn_close"] = CR(264, 3, 9, 9);
-        hitRegions["titlebar_main"] = CR(16, 0, 226, 14);
+        BlitOr(g, s => s.TitleBar, 0, 0, 9, 9, ClassicRect(6, 3, 9, 9));       // menu
+        BlitOr(g, s => s.TitleBar, 9, 0, 9, 9, ClassicRect(244, 3, 9, 9));     // minimize
+        BlitOr(g, s => s.TitleBar, 0, 18, 9, 9, ClassicRect(254, 3, 9, 9));    // shade
+        BlitOr(g, s => s.TitleBar, 18, 0, 9, 9, ClassicRect(264, 3, 9, 9));    // close
+        hitRegions["btn_menu"] = ClassicRect(6, 3, 9, 9);
+        hitRegions["btn_minimize"] = ClassicRect(244, 3, 9, 9);
+        hitRegions["btn_shade"] = ClassicRect(254, 3, 9, 9);
+        hitRegions["btn_close"] = ClassicRect(264, 3, 9, 9);
+        hitRegions["titlebar_main"] = ClassicRect(16, 0, 226, 14);
 
         // Deck badges M·I·D·Z·N·S: one 8×7 base-font glyph each on the
         // visualizer backdrop; the selected deck lights green.
@@ -233,10 +233,10 @@ public partial class MainForm : Form
         DeckCategory[] deckCats = { DeckCategory.Media, DeckCategory.Image, DeckCategory.Doc, DeckCategory.Archive, DeckCategory.Net, DeckCategory.Skin };
 
         // Backdrop covers 43 classic px, which is the six 7-px badge rows (42) plus one row.
-        g.FillRectangle(Base.VisBg, CR(10, 22, 8, 43));
+        g.FillRectangle(Base.VisBg, ClassicRect(10, 22, 8, 43));
         for (int i = 0; i < 6; i++)
         {
-            var db = CR(10, 22 + i * 7, 8, 7);
+            var db = ClassicRect(10, 22 + i * 7, 8, 7);
             hitRegions[deckNames[i]] = db;
             bool lit = activeDeck == deckCats[i];
             if (lit)
@@ -249,7 +249,7 @@ public partial class MainForm : Form
 
         // Play status picto: PLAY/PAUSE/IDLE 9-px frames
         int ps = playState == "PLAY" ? 0 : playState == "PAUSE" ? 9 : 18;
-        BlitOr(g, s => s.PlayPaus, ps, 0, 9, 9, CR(24, 28, 9, 9));
+        BlitOr(g, s => s.PlayPaus, ps, 0, 9, 9, ClassicRect(24, 28, 9, 9));
 
         // Clock digits: elapsed time, or the remaining time with a minus sign
         // when remaining mode is on and an ETA is known.
@@ -261,19 +261,19 @@ public partial class MainForm : Form
         DrawClassicDigit(g, cm % 10, DocWrapCols, 26);
         DrawClassicDigit(g, cs / 10, 78, 26);
         DrawClassicDigit(g, cs % 10, 90, 26);
-        hitRegions["clock_box"] = CR(36, 26, 63, 13);
+        hitRegions["clock_box"] = ClassicRect(36, 26, 63, 13);
 
         // Visualizer canvas — 76x16 at (24,43):
         // mode 0/1 (bars) / 2 (scope wave).
-        var kanvas = CR(24, 43, 76, 16);
-        hitRegions["vis_box"] = kanvas;
+        var canvas = ClassicRect(24, 43, 76, 16);
+        hitRegions["vis_box"] = canvas;
         var vis = VisSprites;
-        g.FillRectangle(vis.VisBg, kanvas);
+        g.FillRectangle(vis.VisBg, canvas);
         if (visMode == 0 || visMode == 1)
         {
             // Dotted backdrop grid at every second canvas px over the fill.
             for (int gx = 1; gx < 76; gx += 2) for (int gy = 1; gy < 16; gy += 2)
-                g.FillRectangle(vis.VisGrid, kanvas.X + gx * 2, kanvas.Y + gy * 2, 1, 1);
+                g.FillRectangle(vis.VisGrid, canvas.X + gx * 2, canvas.Y + gy * 2, 1, 1);
             int vn = NUM_BARS;
             for (int i = 0; i < vn; i++)
             {
@@ -282,18 +282,18 @@ public partial class MainForm : Form
                 int bh = (int)Math.Round(Math.Max(0f, Math.Min(40f, barHeights[i])) / 40f * 16);
                 // Bars sit 4 classic px apart and are drawn 6 canvas px wide, leaving a 2-px gap
                 // between bars.
-                int bx = kanvas.X + i * 4 * 2;
+                int bx = canvas.X + i * 4 * 2;
                 for (int s = 0; s < bh; s++)
                 {
                     float ht = s / 15f;
                     // 16 discrete levels off the skin's visualizer colours.
                     g.FillRectangle(SkinVisBar(ht, vis.VisBrushes![15 - (int)Math.Round(ht * 15)]),
-                                    bx, kanvas.Bottom - (s + 1) * 2, 6, 2);
+                                    bx, canvas.Bottom - (s + 1) * 2, 6, 2);
                 }
                 int ph = (int)Math.Round(Math.Max(0f, Math.Min(40f, peakHeights[i])) / 40f * 16);
                 // The peak marker is a 1-px line at the top of the clamped peak height and is
                 // omitted when the peak is 0.
-                if (ph > 0) g.FillRectangle(vis.VisPeak, bx, kanvas.Bottom - ph * 2, 6, 1);
+                if (ph > 0) g.FillRectangle(vis.VisPeak, bx, canvas.Bottom - ph * 2, 6, 1);
             }
         }
         else if (visMode == 2)
@@ -307,13 +307,13 @@ public partial class MainForm : Form
                 double y = Math.Sin(i * 0.25 + tickCount * 0.45) * (work ? 6 : 1.2) + Math.Cos(i * 0.5 - tickCount * 0.7) * (work ? 2 : 0.4);
                 // Y + 16 is the vertical middle of the 32-px-tall canvas. At most the swing
                 // reaches ±16 px, 8 classic each way.
-                pts[i] = new Point(kanvas.X + i * 2, kanvas.Y + 16 + (int)Math.Round(y * 2));
+                pts[i] = new Point(canvas.X + i * 2, canvas.Y + 16 + (int)Math.Round(y * 2));
             }
             g.DrawLines(pen, pts);
         }
 
         // Title marquee over the track-info strip
-        var mBox = CR(112, 27, 154, 6);
+        var mBox = ClassicRect(112, 27, 154, 6);
         // Saving and restoring the state confines only the marquee to the clip box.
         var mState = g.Save();
         g.SetClip(mBox);
@@ -326,23 +326,23 @@ public partial class MainForm : Form
         {
             // Text is doubled with a three-space gap so the scroll wraps without a blank stretch.
             // col0 is capped at the length so the slice never goes out of range.
-            string double_ = marqueeText + "   " + marqueeText;
+            string doubled = marqueeText + "   " + marqueeText;
             int advance = 10;                                // one glyph = 10 canvas px
-            int col0 = Math.Min(double_.Length, marqueePixelOffset / advance);
+            int col0 = Math.Min(doubled.Length, marqueePixelOffset / advance);
             // Whole glyphs are skipped and the remainder shifts the text left. An offset of 25
             // skips 2 glyphs and shifts by 5 px.
-            DrawClassicText(g, double_[col0..], mBox.X - marqueePixelOffset % advance, mBox.Y, 34);
+            DrawClassicText(g, doubled[col0..], mBox.X - marqueePixelOffset % advance, mBox.Y, 34);
         }
         g.Restore(mState);
 
         // Stat caption + second caption. The image deck shows quality and
         // scale; otherwise live speed (or configured bitrate) and resolution.
-        string statTxt, thrTxt;
+        string statTxt, secondTxt;
         if (activeDeck == DeckCategory.Image)
         {
             statTxt = GetImgQuality().ToString().PadLeft(3);            // JPEG quality
             // Scale percent is shown in tens and capped at 99, so 150 shows as 15.
-            thrTxt = Math.Min(99, GetImgScalePct() / 10).ToString().PadLeft(2);     // scale tens
+            secondTxt = Math.Min(99, GetImgScalePct() / 10).ToString().PadLeft(2);     // scale tens
         }
         else
         {
@@ -350,39 +350,39 @@ public partial class MainForm : Form
             // Output resolution bucket: height/10, or 4K/2K/1K from 1080 up.
             int oh = GetResHeight();
             // Below 1080 the height is shown divided by ten, so 720 shows as 72.
-            thrTxt = oh >= 2160 ? "4K" : oh >= 1440 ? "2K" : oh >= 1080 ? "1K" : (oh / 10).ToString();
+            secondTxt = oh >= 2160 ? "4K" : oh >= 1440 ? "2K" : oh >= 1080 ? "1K" : (oh / 10).ToString();
         }
         // Only the last three characters fit, so "1234" shows as "234".
         if (statTxt.Length > 3) statTxt = statTxt[^3..];
         DrawClassicText(g, statTxt, 222, 86, 3);
-        DrawClassicText(g, thrTxt, 312, 86, 2);
+        DrawClassicText(g, secondTxt, 312, 86, 2);
 
         // Toggle badges: pin → AlwaysOnTop, VID → video window.
-        BlitOr(g, s => s.MonoSter, 29, alwaysOnTop ? 0 : 12, 27, 12, CR(212, 41, 27, 12)); // pin on top
-        BlitOr(g, s => s.MonoSter, 0, showVid ? 0 : 12, 29, 12, CR(239, 41, 29, 12)); // VID
-        hitRegions["btn_pin"] = CR(212, 41, 27, 12);
-        hitRegions["btn_toggle_vid"] = CR(239, 41, 29, 12);
+        BlitOr(g, s => s.MonoSter, 29, alwaysOnTop ? 0 : 12, 27, 12, ClassicRect(212, 41, 27, 12)); // pin on top
+        BlitOr(g, s => s.MonoSter, 0, showVid ? 0 : 12, 29, 12, ClassicRect(239, 41, 29, 12)); // VID
+        hitRegions["btn_pin"] = ClassicRect(212, 41, 27, 12);
+        hitRegions["btn_toggle_vid"] = ClassicRect(239, 41, 29, 12);
 
         // Volume and balance-position sliders.
         DrawClassicHSlider(g, s => s.Volume, 68, 107, 57, volume / 100f);
         DrawClassicHSlider(g, s => s.Balance, 38, 177, 57, CurrentEq[10]);
-        hitRegions["slider_vol"] = CR(107, 57, 68, 13);
-        hitRegions["slider_threads"] = CR(177, 57, 38, 13);
+        hitRegions["slider_vol"] = ClassicRect(107, 57, 68, 13);
+        hitRegions["slider_threads"] = ClassicRect(177, 57, 38, 13);
 
         // EQ / PLAYLIST toggles.
-        BlitOr(g, s => s.ShufRep, 0, showEq ? 73 : 61, 23, 12, CR(219, 58, 23, 12));  // EQ
-        BlitOr(g, s => s.ShufRep, 23, showPl ? 73 : 61, 23, 12, CR(242, 58, 23, 12)); // PL
-        hitRegions["btn_toggle_eq"] = CR(219, 58, 23, 12);
-        hitRegions["btn_toggle_pl"] = CR(242, 58, 23, 12);
+        BlitOr(g, s => s.ShufRep, 0, showEq ? 73 : 61, 23, 12, ClassicRect(219, 58, 23, 12));  // EQ
+        BlitOr(g, s => s.ShufRep, 23, showPl ? 73 : 61, 23, 12, ClassicRect(242, 58, 23, 12)); // PL
+        hitRegions["btn_toggle_eq"] = ClassicRect(219, 58, 23, 12);
+        hitRegions["btn_toggle_pl"] = ClassicRect(242, 58, 23, 12);
 
         // Seek bar and its handle.
-        var seekB = CR(16, 72, 248, 10);
+        var seekB = ClassicRect(16, 72, 248, 10);
         hitRegions["slider_seek"] = seekB;
         BlitOr(g, s => s.PosBar, 0, 0, 248, 10, seekB);
         // Travel is 219 classic px, the bar width 248 minus the 29-px handle. At 50% this gives 16
         // + 110 after to-even rounding of 109.5.
         int seekX = 16 + (int)Math.Round(219 * Math.Max(0, Math.Min(100, livePercent)) / 100.0);
-        BlitOr(g, s => s.PosBar, 248, 0, 29, 10, CR(seekX, 72, 29, 10));
+        BlitOr(g, s => s.PosBar, 248, 0, 29, 10, ClassicRect(seekX, 72, 29, 10));
 
         // Transport buttons (prev/play/pause/stop/next + eject).
         int[] xs = { 16, 39, 62, 85, 108 };
@@ -391,36 +391,36 @@ public partial class MainForm : Form
         {
             // The fifth (next) button is 22 px wide; the others are 23 at a 23-px stride.
             int w = i == 4 ? 22 : 23;
-            var br = CR(xs[i], 88, w, 18);
+            var br = ClassicRect(xs[i], 88, w, 18);
             BlitOr(g, s => s.CButtons, i * 23, 0, w, 18, br);
             hitRegions[btns[i]] = br;
         }
-        BlitOr(g, s => s.CButtons, 114, 0, 22, 16, CR(136, 89, 22, 16));
-        hitRegions["tr_eject"] = CR(136, 89, 22, 16);
+        BlitOr(g, s => s.CButtons, 114, 0, 22, 16, ClassicRect(136, 89, 22, 16));
+        hitRegions["tr_eject"] = ClassicRect(136, 89, 22, 16);
         // Right pair: SUBS · skip-segments toggle.
-        BlitOr(g, s => s.ShufRep, 28, embedSubs ? 30 : 0, 46, 15, CR(164, 89, 46, 15));     // SUBS
-        BlitOr(g, s => s.ShufRep, 0, sponsorBlock ? 30 : 0, 28, 15, CR(210, 89, 28, 15));   // S·E
-        hitRegions["btn_subs"] = CR(164, 89, 46, 15);
-        hitRegions["btn_spnsr"] = CR(210, 89, 28, 15);
+        BlitOr(g, s => s.ShufRep, 28, embedSubs ? 30 : 0, 46, 15, ClassicRect(164, 89, 46, 15));     // SUBS
+        BlitOr(g, s => s.ShufRep, 0, sponsorBlock ? 30 : 0, 28, 15, ClassicRect(210, 89, 28, 15));   // S·E
+        hitRegions["btn_subs"] = ClassicRect(164, 89, 46, 15);
+        hitRegions["btn_spnsr"] = ClassicRect(210, 89, 28, 15);
     }
 
     private void DrawClassicShade(Graphics g)
     {
         bool active = ContainsFocus || Focused || TopMost;
         // Shade mode uses the title bar rows 29 (focused or pinned) and 42 (inactive).
-        BlitOr(g, s => s.TitleBar, 27, active ? 29 : 42, 275, 14, CR(0, 0, 275, 14));
-        BlitOr(g, s => s.TitleBar, 0, 0, 9, 9, CR(6, 3, 9, 9));       // system menu
-        BlitOr(g, s => s.TitleBar, 9, 0, 9, 9, CR(244, 3, 9, 9));     // minimize
-        BlitOr(g, s => s.TitleBar, 0, 18, 9, 9, CR(254, 3, 9, 9));    // shade
-        BlitOr(g, s => s.TitleBar, 18, 0, 9, 9, CR(264, 3, 9, 9));    // close
-        hitRegions["btn_menu"] = CR(6, 3, 9, 9);
-        hitRegions["btn_minimize"] = CR(244, 3, 9, 9);
-        hitRegions["btn_shade"] = CR(254, 3, 9, 9);
-        hitRegions["btn_close"] = CR(264, 3, 9, 9);
-        hitRegions["titlebar_main"] = CR(16, 0, 226, 14);
+        BlitOr(g, s => s.TitleBar, 27, active ? 29 : 42, 275, 14, ClassicRect(0, 0, 275, 14));
+        BlitOr(g, s => s.TitleBar, 0, 0, 9, 9, ClassicRect(6, 3, 9, 9));       // system menu
+        BlitOr(g, s => s.TitleBar, 9, 0, 9, 9, ClassicRect(244, 3, 9, 9));     // minimize
+        BlitOr(g, s => s.TitleBar, 0, 18, 9, 9, ClassicRect(254, 3, 9, 9));    // shade
+        BlitOr(g, s => s.TitleBar, 18, 0, 9, 9, ClassicRect(264, 3, 9, 9));    // close
+        hitRegions["btn_menu"] = ClassicRect(6, 3, 9, 9);
+        hitRegions["btn_minimize"] = ClassicRect(244, 3, 9, 9);
+        hitRegions["btn_shade"] = ClassicRect(254, 3, 9, 9);
+        hitRegions["btn_close"] = ClassicRect(264, 3, 9, 9);
+        hitRegions["titlebar_main"] = ClassicRect(16, 0, 226, 14);
 
         // Compact readout: elapsed time + percent in the bar.
-        g.FillRectangle(Base.VisBg, CR(126, 4, 60, 6));
+        g.FillRectangle(Base.VisBg, ClassicRect(126, 4, 60, 6));
         // Capped at 11 glyphs; the 3-wide percent keeps the readout aligned.
         DrawClassicText(g, $"{FormatTime(liveElapsedSec)} {livePercent,3:0}%", 254, 8, 11);
     }

@@ -470,7 +470,7 @@ partial class MainForm
     }
 
     // NAME;PARAMS:VALUE lines; a group prefix (item1.TEL) is dropped from the name
-    private static IEnumerable<(string Name, string Params, string Value)> VLines(string block)
+    private static IEnumerable<(string Name, string Params, string Value)> ContentLines(string block)
     {
         foreach (string line in block.Split('\n'))
         {
@@ -497,7 +497,7 @@ partial class MainForm
         foreach (Match ev in events)
         {
             // When a property repeats inside an event, only its first occurrence is used.
-            var lines = VLines(ev.Groups[1].Value)
+            var lines = ContentLines(ev.Groups[1].Value)
                 .GroupBy(line => line.Name)
                 .ToDictionary(g => g.Key, g => g.First());
 
@@ -555,7 +555,7 @@ partial class MainForm
         foreach (Match card in cards)
         {
             text.AppendLine();
-            var lines = VLines(card.Groups[1].Value).ToList();
+            var lines = ContentLines(card.Groups[1].Value).ToList();
             // With no FN line, the default tuple gives a null Value, so the name is built from N.
             string name = lines.FirstOrDefault(l => l.Name == "FN").Value;
             if (string.IsNullOrEmpty(name))

@@ -98,7 +98,7 @@ for ($i = 0; $i -lt $doc.PageCount; $i++) {
                     case ".pptx": text = PptxToText(path); break;
                     // One char per byte, as the attachment saver reads it, so the MIME decoding
                     // sees the raw bytes.
-                    case ".eml": text = EmlToText(File.ReadAllText(path, Encoding.GetEncoding(28591))); break;
+                    case ".eml": text = EmlToText(File.ReadAllText(path, Encoding.Latin1)); break;
                     case ".msg": text = MsgToText(path); break;
                     case ".ics": text = IcsToText(ReadTextAnyEncoding(path)); break;
                     case ".vcf": text = VcfToText(ReadTextAnyEncoding(path)); break;
@@ -214,7 +214,7 @@ for ($i = 0; $i -lt $doc.PageCount; $i++) {
             var offsets = new List<long>();
             using (var ms = new MemoryStream())
             {
-                Encoding enc = Encoding.GetEncoding(28591);
+                Encoding enc = Encoding.Latin1;
                 void W(string s) { byte[] buf = enc.GetBytes(s); ms.Write(buf, 0, buf.Length); }
                 void Obj(int num, string body) { offsets.Add(ms.Position); W(num + " 0 obj\n" + body + "\nendobj\n"); }
                 W("%PDF-1.4\n%âãÏÓ\n");
@@ -364,16 +364,16 @@ for ($i = 0; $i -lt $doc.PageCount; $i++) {
 
         private sealed partial class PdfFile
         {
-            // The whole file as one char per byte, so offsets found in S index Data.
-            public string S;
+            // The whole file as one char per byte, so offsets found in Latin1Text index Data.
+            public string Latin1Text;
             public byte[] Data;
 
             public PdfFile(byte[] data)
             {
                 Data = data;
-                S = Encoding.GetEncoding(28591).GetString(data);
+                Latin1Text = Encoding.Latin1.GetString(data);
                 // Later definitions win: an incremental update appends the new version of an object.
-                foreach (Match m in Regex.Matches(S, @"(?<![0-9])(\d+)\s+\d+\s+obj\b"))
+                foreach (Match m in Regex.Matches(Latin1Text, @"(?<![0-9])(\d+)\s+\d+\s+obj\b"))
                     if (int.TryParse(m.Groups[1].Value, out int num)) ObjPos[num] = m.Index + m.Length;
                 // Object streams (PDF 1.5) pack many small objects into one compressed stream.
                 foreach (int num in ObjPos.Keys.ToList())
@@ -383,7 +383,7 @@ for ($i = 0; $i -lt $doc.PageCount; $i++) {
                     byte[] body = StreamBytes(num);
                     int count = IntOf(dict, "N"), first = IntOf(dict, "First");
                     if (body == null || first <= 0 || first > body.Length) continue;
-                    string txt = Encoding.GetEncoding(28591).GetString(body);
+                    string txt = Encoding.Latin1.GetString(body);
                     var nums = Regex.Matches(txt.Substring(0, first), @"\d+").Cast<Match>().Select(x => int.Parse(x.Value)).ToList();
                     for (int k = 0; k + 1 < nums.Count && k / 2 < count; k += 2)
                     {
@@ -416,11 +416,11 @@ for ($i = 0; $i -lt $doc.PageCount; $i++) {
             {
                 if (ObjPos.TryGetValue(num, out int p))
                 {
-                    int end = S.IndexOf("endobj", p, StringComparison.Ordinal);
-                    int sm = S.IndexOf("stream", p, StringComparison.Ordinal);
-                    if (end < 0) end = S.Length;
+                    int end = Latin1Text.IndexOf("endobj", p, StringComparison.Ordinal);
+                    int sm = Latin1Text.IndexOf("stream", p, StringComparison.Ordinal);
+                    if (end < 0) end = Latin1Text.Length;
                     if (sm >= 0 && sm < end) end = sm;
-                    return S.Substring(p, end - p);
+                    return Latin1Text.Substring(p, end - p);
                 }
                 return PackedObj.TryGetValue(num, out var body) ? body : "";
             }
@@ -475,7 +475,7 @@ for ($i = 0; $i -lt $doc.PageCount; $i++) {
             public string Text()
             {
                 var pages = new List<(int Num, string Res)>();
-                var root = Regex.Matches(S, @"/Root\s+(\d+)\s+\d+\s+R").Cast<Match>().LastOrDefault();
+                var root = Regex.Matches(Latin1Text, @"/Root\s+(\d+)\s+\d+\s+R").Cast<Match>().LastOrDefault();
                 if (root != null)
                 {
                     int tree = RefNum(Val(Dict(int.Parse(root.Groups[1].Value)), "Pages"));
@@ -523,7 +523,7 @@ for ($i = 0; $i -lt $doc.PageCount; $i++) {
                 if (fontDict != null)
                     foreach (Match f in Regex.Matches(fontDict, @"/([^\s/\[\]<>()]+)\s+(\d+)\s+\d+\s+R"))
                         fonts[f.Groups[1].Value] = int.Parse(f.Groups[2].Value);
-                return RunContent(Encoding.GetEncoding(28591).GetString(ms.ToArray()), fonts);
+                return RunContent(Encoding.Latin1.GetString(ms.ToArray()), fonts);
             }
 
             PdfFont Font(int num)
@@ -650,7 +650,7 @@ for ($i = 0; $i -lt $doc.PageCount; $i++) {
                 codeBytes = Regex.IsMatch(fontDict, @"/Subtype\s*/Type0") ? 2 : 1;
                 int r = RefNum(Val(fontDict, "ToUnicode"));
                 byte[] b = r >= 0 ? StreamBytes(r) : null;
-                return b == null ? null : Encoding.GetEncoding(28591).GetString(b);
+                return b == null ? null : Encoding.Latin1.GetString(b);
             }
 
             public string DictOf(string v) => Resolve(v);

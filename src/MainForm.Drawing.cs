@@ -356,13 +356,13 @@ namespace WinampEverything
             }
 
             int transY = seekY + 26;
-            string[] tbaps = { "|<<", "▶", "❚❚", "■", ">>|" };
+            string[] trLabels = { "|<<", "▶", "❚❚", "■", ">>|" };
             string[] trIds = { "tr_prev", "tr_play", "tr_pause", "tr_stop", "tr_next" };
             int transX = 12;
-            for (int i = 0; i < tbaps.Length; i++)
+            for (int i = 0; i < trLabels.Length; i++)
             {
                 Rectangle br = new Rectangle(transX + i * 48, transY, 46, 32);
-                DrawBevelTransportButton(g, br, tbaps[i]);
+                DrawBevelTransportButton(g, br, trLabels[i]);
                 hitRegions[trIds[i]] = br;
             }
             Rectangle ejBox = new Rectangle(transX + (5 * 48) + 8, transY, 44, 32);

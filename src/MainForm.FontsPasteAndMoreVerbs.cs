@@ -189,16 +189,16 @@ namespace WinampEverything
                     string best = null; int bestScore = -1;
                     for (int k = 0; k < count; k++)
                     {
-                        int e = table + 6 + k * 12;
+                        int nameRec = table + 6 + k * 12;
                         // NAME RECORDS ARE 12 BYTES: PLATFORM, ENCODING, LANGUAGE AT +4, NAME ID
                         // AT +6, LENGTH, OFFSET. THE STRING OFFSET COUNTS FROM THE TABLE'S STORAGE
                         // AREA. NAME ID 4 IS THE FULL FONT NAME.
-                        int pid = Ushort(e), enc = Ushort(e + 4), id = Ushort(e + 6), len = Ushort(e + 8), off = Ushort(e + 10);
+                        int pid = Ushort(nameRec), lang = Ushort(nameRec + 4), id = Ushort(nameRec + 6), len = Ushort(nameRec + 8), off = Ushort(nameRec + 10);
                         if (id != 4) continue;
                         // A WINDOWS RECORD IN LANGUAGE 1033 SCORES 3, OTHER WINDOWS 2, MAC 1, ANY
                         // OTHER 0. ONLY A HIGHER SCORE REPLACES THE BEST, SO THE FIRST OF EQUAL
                         // RECORDS WINS.
-                        int score = pid == 3 ? (enc == 1033 ? 3 : 2) : (pid == 1 ? 1 : 0);
+                        int score = pid == 3 ? (lang == 1033 ? 3 : 2) : (pid == 1 ? 1 : 0);
                         if (score <= bestScore) continue;
                         // MAC (PLATFORM 1) STRINGS ARE READ AS SINGLE BYTES; ALL OTHERS AS UTF-16
                         // BIG-ENDIAN. A BLANK STRING NEVER BECOMES THE BEST.
@@ -487,17 +487,17 @@ namespace WinampEverything
                 if (dur <= 0) { ShowOverrideMarquee("COULD NOT TELL HOW LONG IT IS - SEE LOG", 4000); return; }
                 string outFile = UniqueOut(BaseWithoutOurSuffix(src), "contact sheet", "png");
                 // 16 FRAMES SPREAD OVER THE VIDEO ON A 4x4 TILE; ABOVE 120 SECONDS ONLY KEYFRAMES ARE DECODED.
-                var sheet = new List<string> { "-y" };
+                var args = new List<string> { "-y" };
                 // ABOVE 120 S ONLY KEYFRAMES ARE DECODED, SO FRAMES LAND NEAR, NOT AT, THE EVEN
                 // SPACING.
-                if (dur > 120) sheet.AddRange(new[] { "-skip_frame", "nokey" });
+                if (dur > 120) args.AddRange(new[] { "-skip_frame", "nokey" });
                 // THE RATE SPREADS 16 FRAMES OVER 95% OF THE LENGTH SO THE 16TH ARRIVES BEFORE THE
                 // END. 600 S GIVES 16 / 570 = 0.02807 FPS, ONE FRAME EVERY 35.6 S. THE TILE FILTER
                 // EMITS ONE PICTURE ONCE 16 FRAMES ARE IN.
-                sheet.AddRange(new[] { "-i", src,
+                args.AddRange(new[] { "-i", src,
                     "-vf", "fps=" + (16.0 / (dur * 0.95)).ToString("0.######", System.Globalization.CultureInfo.InvariantCulture) + ",scale=480:-2,tile=4x4:padding=6:margin=6:color=white",
                     "-frames:v", "1", "-update", "1", outFile });
-                RunFfmpegJob("sheet", "CONTACT SHEET", sheet.ToArray(), outFile, dur, false, f =>
+                RunFfmpegJob("sheet", "CONTACT SHEET", args.ToArray(), outFile, dur, false, f =>
                 {
                     AddLog("[SHEET] " + Path.GetFileName(f));
                     ShowOverrideMarquee("CONTACT SHEET MADE - IT IS IN THE IMAGE LAB", 5000);

@@ -31,12 +31,12 @@ public partial class MainForm
         var sb = new System.Text.StringBuilder();
         sb.AppendLine("GPS TRACK" + (string.IsNullOrWhiteSpace(name) ? "" : ": " + name.Trim()));
         var paths = new List<(string Kind, string? Name, List<(double Lat, double Lon)> Pts, List<double> Ele, List<DateTime> Times)>();
-        foreach (var end in all.Where(e => e.Name.LocalName == "trk" || e.Name.LocalName == "rte"))
+        foreach (var trackOrRoute in all.Where(e => e.Name.LocalName == "trk" || e.Name.LocalName == "rte"))
         {
             var pts = new List<(double Lat, double Lon)>();
             var ele = new List<double>();
             var times = new List<DateTime>();
-            foreach (var p in end.Descendants().Where(e => e.Name.LocalName == "trkpt" || e.Name.LocalName == "rtept"))
+            foreach (var p in trackOrRoute.Descendants().Where(e => e.Name.LocalName == "trkpt" || e.Name.LocalName == "rtept"))
             {
                 var lat = Num(p.Attribute("lat"));
                 var lon = Num(p.Attribute("lon"));
@@ -44,10 +44,10 @@ public partial class MainForm
                 // its height and time.
                 if (lat == null || lon == null) continue;
                 pts.Add((lat.Value, lon.Value));
-                var e = p.Elements().FirstOrDefault(e => e.Name.LocalName == "ele");
+                var eleNode = p.Elements().FirstOrDefault(e => e.Name.LocalName == "ele");
                 // Heights and times are kept in their own lists, so a point may lack either; the
                 // lists can be shorter than the points and are not aligned with them.
-                if (e != null && double.TryParse(e.Value, System.Globalization.NumberStyles.Float,
+                if (eleNode != null && double.TryParse(eleNode.Value, System.Globalization.NumberStyles.Float,
                     System.Globalization.CultureInfo.InvariantCulture, out var m)) ele.Add(m);
                 var t = p.Elements().FirstOrDefault(e => e.Name.LocalName == "time");
                 // Times without a zone are read as UTC and all are stored as UTC, so sorting and
@@ -59,8 +59,8 @@ public partial class MainForm
             // A track or route with no usable point is left out, so paths[0] and the last path
             // below always have at least one point.
             if (pts.Count > 0)
-                paths.Add((end.Name.LocalName == "trk" ? "track" : "route",
-                    end.Elements().FirstOrDefault(e => e.Name.LocalName == "name")?.Value.Trim(), pts, ele, times));
+                paths.Add((trackOrRoute.Name.LocalName == "trk" ? "track" : "route",
+                    trackOrRoute.Elements().FirstOrDefault(e => e.Name.LocalName == "name")?.Value.Trim(), pts, ele, times));
         }
         var wpts = all.Where(e => e.Name.LocalName == "wpt")
             .Select(w => (Lat: Num(w.Attribute("lat")), Lon: Num(w.Attribute("lon")),
@@ -135,7 +135,7 @@ public partial class MainForm
         sb.AppendLine("MAP" + (string.IsNullOrEmpty(docName) ? "" : ": " + docName));
         var marks = all.Where(e => e.Name.LocalName == "Placemark").ToList();
         (double, double)? first = null;
-        double lineKm = 0; int lines = 0;
+        double lineKm = 0; int lineCount = 0;
         var list = new List<string>();
         foreach (var m in marks)
         {
@@ -160,7 +160,7 @@ public partial class MainForm
             // Any Polygon makes the placemark an area, even if it also has several points; only
             // non-area placemarks with two or more points count toward line length.
             string kind = m.Descendants().Any(e => e.Name.LocalName == "Polygon") ? "area" : pts.Count > 1 ? "line" : "point";
-            if (kind == "line") { lineKm += PathKm(pts); lines++; }
+            if (kind == "line") { lineKm += PathKm(pts); lineCount++; }
             string line = "  " + (string.IsNullOrEmpty(name) ? "(no name)" : name) + "   " + Deg(pts[0].Lat, pts[0].Lon)
                 + (kind == "line" ? "  (" + KmWords(PathKm(pts)) + ")" : kind == "area" ? "  (area)" : "");
             if (!string.IsNullOrWhiteSpace(desc))
@@ -173,7 +173,7 @@ public partial class MainForm
             list.Add(line);
         }
         sb.AppendLine($"{list.Count} place{(list.Count == 1 ? "" : "s")}"
-            + (lines > 0 ? $", {lines} line{(lines == 1 ? "" : "s")} totalling {KmWords(lineKm)}" : ""));
+            + (lineCount > 0 ? $", {lineCount} line{(lineCount == 1 ? "" : "s")} totalling {KmWords(lineKm)}" : ""));
         if (first != null)
             sb.AppendLine("Google Maps, the first: https://www.google.com/maps?q=" + Deg(first.Value.Item1, first.Value.Item2).Replace(" ", ""));
         if (list.Count > 0)

@@ -76,11 +76,11 @@ namespace WinampEverything
             {
                 var bmp = new Bitmap(img);
                 // EXIF orientations 2-8 name the turn, then the mirror, that put the stored pixels upright
-                int o = ExifOrientation(bytes);
-                if (o is 3 or 4) bmp.RotateFlip(RotateFlipType.Rotate180FlipNone);
-                else if (o is 5 or 6) bmp.RotateFlip(RotateFlipType.Rotate90FlipNone);
-                else if (o is 7 or 8) bmp.RotateFlip(RotateFlipType.Rotate270FlipNone);
-                if (o is 2 or 4 or 5 or 7) MirrorX(bmp);
+                int orientation = ExifOrientation(bytes);
+                if (orientation is 3 or 4) bmp.RotateFlip(RotateFlipType.Rotate180FlipNone);
+                else if (orientation is 5 or 6) bmp.RotateFlip(RotateFlipType.Rotate90FlipNone);
+                else if (orientation is 7 or 8) bmp.RotateFlip(RotateFlipType.Rotate270FlipNone);
+                if (orientation is 2 or 4 or 5 or 7) MirrorX(bmp);
                 return bmp;
             }
         }

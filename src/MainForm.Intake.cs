@@ -83,8 +83,8 @@ namespace WinampEverything
             // Only a name that disagrees with the content is opened through the content
             if (sniffDepth == 0)
             {
-                var (sx, _) = SniffFile(path);
-                if (sx != null && NameDisagrees(path, sx) && TryOpenAsSniffed(path)) return;
+                var (sniffedExt, _) = SniffFile(path);
+                if (sniffedExt != null && NameDisagrees(path, sniffedExt) && TryOpenAsSniffed(path)) return;
             }
             var cat = DetectCategory(path);
             long size = 0;
@@ -514,7 +514,7 @@ namespace WinampEverything
             if (b.Length == 0) return (null, "an empty file");
             bool At(int o, params byte[] sig) { if (o + sig.Length > b.Length) return false; for (int i = 0; i < sig.Length; i++) if (b[o + i] != sig[i]) return false; return true; }
             bool Asc(int o, string sig) => At(o, Encoding.ASCII.GetBytes(sig));
-            string latin = Encoding.GetEncoding(28591).GetString(b, 0, Math.Min(b.Length, 65536));
+            string latin = Encoding.Latin1.GetString(b, 0, Math.Min(b.Length, 65536));
             // A UTF-8/UTF-16 byte-order mark means text: FF FE would pass for an MPEG frame sync below
             if (At(0, 0xEF, 0xBB, 0xBF) || At(0, 0xFF, 0xFE) || At(0, 0xFE, 0xFF)) goto text;
 
@@ -626,7 +626,7 @@ namespace WinampEverything
             try { return utf8.GetString(b); } catch { }
             // A multi-byte character cut at the end of the head is no reason to call it binary
             try { return utf8.GetString(b, 0, Math.Max(0, b.Length - 3)); }
-            catch { return Encoding.GetEncoding(28591).GetString(b); }
+            catch { return Encoding.Latin1.GetString(b); }
         }
 
         // The selected row's own file or folder; null for a link
@@ -697,7 +697,7 @@ namespace WinampEverything
         private static extern int PosixLink(string existing, string link);
 
         // kernel32 on Windows; link(2) elsewhere (Mono). False sends AsIsLink to its copy.
-        private static bool CreateHardLinkW(string link, string existing, IntPtr sa)
+        private static bool TryCreateHardLink(string link, string existing, IntPtr sa)
         {
             try
             {

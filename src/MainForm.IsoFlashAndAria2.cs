@@ -79,14 +79,14 @@ public partial class MainForm
         var fi = new FileInfo(isoPath);
         // A null mode means the image cannot be written, and writeMsg explains why. "windows"
         // selects the file-copy installer path, and anything else selects the raw dd write.
-        string mode = UsbWriteMode(isoPath, out string isoMount, out string writeMsg);
+        string mode = UsbWriteMode(isoPath, out string isoKind, out string writeMsg);
         if (mode == null)
         {
             MessageBox.Show(this, writeMsg, "WINAMP EVERYTHING — ISO FLASH", MessageBoxButtons.OK, MessageBoxIcon.Warning);
             return;
         }
         bool winIso = mode == "windows";
-        string stickName = WindowsStickName(isoMount);
+        string stickName = WindowsStickName(isoKind);
         // A Windows image may use at most 32 GB of the stick; a raw image has to fit the whole stick.
         if (fi.Length > (winIso ? Math.Min(target.SizeBytes, 34359738368L) : target.SizeBytes))
         {

@@ -214,11 +214,11 @@ namespace WinampEverything
                         string parent = System.IO.Path.GetDirectoryName(item.Url.TrimEnd(new[] { '\\', '/' }));
                         string folderName = System.IO.Path.GetFileName(item.Url.TrimEnd(new[] { '\\', '/' }));
                         // The system tar, found the way the other tools are (tools folder, then PATH).
-                        var tarArgs = new ProcessStartInfo(TarExe() ?? "tar") { CreateNoWindow = true, UseShellExecute = false };
+                        var tarStart = new ProcessStartInfo(TarExe() ?? "tar") { CreateNoWindow = true, UseShellExecute = false };
                         // Using -C on the parent packs the item under its own name only, without
                         // the full source path inside the archive.
-                        foreach (string a in new[] { "-czf", outPath, "-C", parent, folderName }) tarArgs.ArgumentList.Add(a);
-                        using (Process tp = Process.Start(tarArgs))
+                        foreach (string a in new[] { "-czf", outPath, "-C", parent, folderName }) tarStart.ArgumentList.Add(a);
+                        using (Process tp = Process.Start(tarStart))
                         {
                             // Publishing the process lets StopActiveJob kill it; it is cleared
                             // after exit so a later STOP does not target a finished process.

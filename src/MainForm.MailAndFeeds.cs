@@ -159,15 +159,15 @@ public partial class MainForm : Form {
                 }
             }catch(Exception ex){ error=ex.Message; }
             // Copies for the UI callback, which runs later on the UI thread.
-            string done=folder; int n2=saved, all2=all;
+            string done=folder; int savedCount=saved, allCount=all;
             // BeginInvoke throws once the form is gone; the result is then dropped.
             try{ BeginInvoke(new Action(()=>{
                 EndDocJob();
                 // A failure with nothing saved only reports; a part-save still queues the folder.
-                if(error!=null && n2==0){ AddLog("[ATTACHMENTS] "+error); ShowOverrideMarquee(error.ToUpperInvariant(),5000); return; }
+                if(error!=null && savedCount==0){ AddLog("[ATTACHMENTS] "+error); ShowOverrideMarquee(error.ToUpperInvariant(),5000); return; }
                 if(error!=null) AddLog("[ATTACHMENTS] stopped: "+error);
-                AddLog($"[ATTACHMENTS] {n2} of {all2} saved to {done}");
-                ShowOverrideMarquee(n2<all2?$"ONLY {n2} OF {all2} ATTACHMENTS SAVED - SEE LOG":$"{n2} ATTACHMENT(S) SAVED - THEY ARE IN THE QUEUE (DEFENDER CAN SCAN THEM)",6000);
+                AddLog($"[ATTACHMENTS] {savedCount} of {allCount} saved to {done}");
+                ShowOverrideMarquee(savedCount<allCount?$"ONLY {savedCount} OF {allCount} ATTACHMENTS SAVED - SEE LOG":$"{savedCount} ATTACHMENT(S) SAVED - THEY ARE IN THE QUEUE (DEFENDER CAN SCAN THEM)",6000);
                 // A budget of 0 queues the folder without starting playback.
                 autoStartBudget=0; QueueUrlOrPath(done);
             })); }catch{}
@@ -182,14 +182,14 @@ public partial class MainForm : Form {
         void Walk(string part,int depth){
             // The depth cap keeps a crafted email from recursing without end.
             if(depth>8) return; // multiparts nested deeper than this are not followed
-            var (h,body)=SplitMime(part);
-            string type=h.TryGetValue("Content-Type",out var ct)?ct:"text/plain";
-            string disp=h.TryGetValue("Content-Disposition",out var cd)?cd:"";
-            var b=Regex.Match(type,"boundary=\"?([^\";]+)",RegexOptions.IgnoreCase);
-            if(type.StartsWith("multipart/",StringComparison.OrdinalIgnoreCase) && b.Success){
+            var (headers,body)=SplitMime(part);
+            string type=headers.TryGetValue("Content-Type",out var ct)?ct:"text/plain";
+            string disp=headers.TryGetValue("Content-Disposition",out var cd)?cd:"";
+            var boundary=Regex.Match(type,"boundary=\"?([^\";]+)",RegexOptions.IgnoreCase);
+            if(type.StartsWith("multipart/",StringComparison.OrdinalIgnoreCase) && boundary.Success){
                 // The text before the first boundary is the preamble and is skipped; the part
                 // starting "--" follows the closing boundary.
-                foreach(var p in body.Split(new[]{"--"+b.Groups[1].Value},StringSplitOptions.None).Skip(1).Where(p=>!p.StartsWith("--")))
+                foreach(var p in body.Split(new[]{"--"+boundary.Groups[1].Value},StringSplitOptions.None).Skip(1).Where(p=>!p.StartsWith("--")))
                     Walk(p.TrimStart('\n','\r'),depth+1);
                 return;
             }
@@ -198,7 +198,7 @@ public partial class MainForm : Form {
             // named images count but a named text body does not.
             if(!(disp.StartsWith("attachment",StringComparison.OrdinalIgnoreCase)
                  || (name.Length>0 && !type.StartsWith("text/",StringComparison.OrdinalIgnoreCase)))) return;
-            string enc=h.TryGetValue("Content-Transfer-Encoding",out var e)?e.ToLowerInvariant():"";
+            string enc=headers.TryGetValue("Content-Transfer-Encoding",out var e)?e.ToLowerInvariant():"";
             byte[] bytes;
             // Whitespace is stripped because base64 bodies are wrapped across lines.
             try{ bytes=enc=="base64"?Convert.FromBase64String(Regex.Replace(body,@"\s",""))
@@ -347,11 +347,11 @@ public partial class MainForm : Form {
                     // The folder is created only once a file has content, so a drop that gives
                     // nothing leaves no empty folder.
                     Directory.CreateDirectory(dest);
-                    string one=SafeFileName(names[i],"dropped item");
-                    string path=Path.Combine(dest,one);
+                    string fileName=SafeFileName(names[i],"dropped item");
+                    string path=Path.Combine(dest,fileName);
                     // Files of the same name in one drop get " 2", " 3" added rather than
                     // overwriting.
-                    for(int k=2;File.Exists(path);k++) path=Path.Combine(dest,Path.GetFileNameWithoutExtension(one)+" "+k+Path.GetExtension(one));
+                    for(int k=2;File.Exists(path);k++) path=Path.Combine(dest,Path.GetFileNameWithoutExtension(fileName)+" "+k+Path.GetExtension(fileName));
                     File.WriteAllBytes(path,bytes);
                     try{ if(Path.DirectorySeparatorChar=='\\') File.WriteAllText(path+":Zone.Identifier","[ZoneTransfer]\r\nZoneId=3\r\n"); }catch{}
                     got.Add(path);
@@ -398,7 +398,7 @@ public partial class MainForm : Form {
     // Atom feed whose entries carry the episode in a `link rel="enclosure"`, dated by
     // `published` (or `updated`). Text that is neither gives (null,null); at most 100
     // episodes are taken.
-    static (string Title,List<(string Name,string Url,DateTime? Date,int Dur)> Items) ParsePodcastFeed(string body){
+    static (string Title,List<(string Title,string Url,DateTime? Published,int Duration)> Items) ParsePodcastFeed(string body){
         // Only the first 4000 characters are checked for a root tag, so other text is turned away
         // without being parsed.
         if(!Regex.IsMatch(body.Length>4000?body.Substring(0,4000):body,"<(rss|feed)[\\s>]",RegexOptions.IgnoreCase)) return (null,null);
@@ -409,10 +409,10 @@ public partial class MainForm : Form {
         using(var sr=new StringReader(body)) using(var rd=XmlReader.Create(sr,xrs)) doc=System.Xml.Linq.XDocument.Load(rd);
         var itunes=(System.Xml.Linq.XNamespace)"http://www.itunes.com/dtds/podcast-1.0.dtd";
         var atom=(System.Xml.Linq.XNamespace)"http://www.w3.org/2005/Atom";
-        var items=new List<(string Name,string Url,DateTime? Date,int Dur)>();
-        var R=doc.Root; string title;
-        if(R.Name.LocalName=="rss"){
-            var ch=R.Element("channel"); title=(string)ch?.Element("title")??"Podcast";
+        var items=new List<(string Title,string Url,DateTime? Published,int Duration)>();
+        var root=doc.Root; string title;
+        if(root.Name.LocalName=="rss"){
+            var ch=root.Element("channel"); title=(string)ch?.Element("title")??"Podcast";
             foreach(var it in (ch?.Elements("item")) ?? Enumerable.Empty<System.Xml.Linq.XElement>()){
                 // Items without an http or https enclosure are not episodes and are skipped.
                 string u=WebUrlOrNull((string)it.Element("enclosure")?.Attribute("url")); if(u==null) continue;
@@ -425,8 +425,8 @@ public partial class MainForm : Form {
                 if(items.Count>=100) break;
             }
         } else {
-            title=(string)R.Element(atom+"title")??"Podcast";
-            foreach(var en in R.Elements(atom+"entry")){
+            title=(string)root.Element(atom+"title")??"Podcast";
+            foreach(var en in root.Elements(atom+"entry")){
                 // Only the first link with rel="enclosure" is used per entry.
                 string u=WebUrlOrNull((string)en.Elements(atom+"link").FirstOrDefault(l=>(string)l.Attribute("rel")=="enclosure")?.Attribute("href")); if(u==null) continue;
                 DateTime d2; var date=DateTime.TryParse((string)en.Element(atom+"published")??(string)en.Element(atom+"updated"),

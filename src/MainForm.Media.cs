@@ -224,7 +224,7 @@ namespace WinampEverything
         }
 
         [DllImport("winmm.dll", CharSet = CharSet.Unicode, EntryPoint = "mciSendStringW")]
-        private static extern int midiMci(string command, StringBuilder ret, int retLen, IntPtr callback);
+        private static extern int mciSendString(string command, StringBuilder ret, int retLen, IntPtr callback);
 
         private static bool MidiOnMci => Environment.OSVersion.Platform == PlatformID.Win32NT;
 
@@ -237,10 +237,10 @@ namespace WinampEverything
             if (MidiOnMci)
             {
                 vlcPlayer?.Stop();
-                if (midiMci("open \"" + path + "\" type sequencer alias wemidi", null, 0, IntPtr.Zero) != 0
-                    || midiMci("play wemidi", null, 0, IntPtr.Zero) != 0)
+                if (mciSendString("open \"" + path + "\" type sequencer alias wemidi", null, 0, IntPtr.Zero) != 0
+                    || mciSendString("play wemidi", null, 0, IntPtr.Zero) != 0)
                 {
-                    midiMci("close wemidi", null, 0, IntPtr.Zero);
+                    mciSendString("close wemidi", null, 0, IntPtr.Zero);
                     ShowOverrideMarquee("MIDI WOULD NOT PLAY: " + item.Title, 2500);
                     return;
                 }
@@ -265,7 +265,7 @@ namespace WinampEverything
             if (!midiOpen) return;
             midiOpen = false;
             midiPaused = false;
-            if (MidiOnMci) midiMci("close wemidi", null, 0, IntPtr.Zero);
+            if (MidiOnMci) mciSendString("close wemidi", null, 0, IntPtr.Zero);
             else vlcPlayer?.Stop();
         }
 
@@ -274,7 +274,7 @@ namespace WinampEverything
             if (MidiOnMci)
             {
                 midiPaused = !midiPaused;
-                midiMci(midiPaused ? "pause wemidi" : "resume wemidi", null, 0, IntPtr.Zero);
+                mciSendString(midiPaused ? "pause wemidi" : "resume wemidi", null, 0, IntPtr.Zero);
             }
             else
             {

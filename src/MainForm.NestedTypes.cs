@@ -31,18 +31,18 @@ public partial class MainForm : Form
         public byte[]? StreamBytes(int num)
         {
             if (!ObjPos.TryGetValue(num, out var p)) return null;
-            int sm = S.IndexOf("stream", p, StringComparison.Ordinal),
-                endobj = S.IndexOf("endobj", p, StringComparison.Ordinal);
+            int sm = Latin1Text.IndexOf("stream", p, StringComparison.Ordinal),
+                endobj = Latin1Text.IndexOf("endobj", p, StringComparison.Ordinal);
             // A "stream" found past this object's "endobj" belongs to a later object, so this
             // object has none.
             if (sm < 0 || (endobj >= 0 && sm > endobj)) return null;
-            string hdr = S.Substring(p, sm - p);
+            string hdr = Latin1Text.Substring(p, sm - p);
             int s = sm + 6;
             // The stream data starts after the end-of-line that follows the "stream" keyword,
             // which may be CR LF or a lone LF, so both are skipped.
             if (s < Data.Length && Data[s] == 13) s++;
             if (s < Data.Length && Data[s] == 10) s++;
-            int e = S.IndexOf("endstream", s, StringComparison.Ordinal);
+            int e = Latin1Text.IndexOf("endstream", s, StringComparison.Ordinal);
             if (e < 0) return null;
             int n = e - s;
             // /Length is a number of bytes only when it is a number. It is often another object
@@ -155,7 +155,7 @@ public partial class MainForm : Form
     internal sealed class CompoundFile
     {
         const uint EndOfChain = 0xFFFFFFFAu;
-        readonly byte[] b;
+        readonly byte[] fileBytes;
         readonly int secSize, miniSize;
         readonly uint miniCutoff;
         readonly byte[] miniStream;
@@ -164,12 +164,12 @@ public partial class MainForm : Form
 
         public CompoundFile(byte[] data)
         {
-            b = data;
+            fileBytes = data;
             // The file must start with the compound-file signature and be at least one 512-byte
             // header long.
-            if (b.Length < 512 || BitConverter.ToUInt64(b, 0) != 0xE11AB1A1E011CFD0UL)
+            if (fileBytes.Length < 512 || BitConverter.ToUInt64(fileBytes, 0) != 0xE11AB1A1E011CFD0UL)
                 throw new InvalidDataException("not an Outlook message (no compound-file header)");
-            ushort secShift = BitConverter.ToUInt16(b, 30), miniShift = BitConverter.ToUInt16(b, 32);
+            ushort secShift = BitConverter.ToUInt16(fileBytes, 30), miniShift = BitConverter.ToUInt16(fileBytes, 32);
             // A sector is 512 or 4096 bytes (shift 9 or 12), and a mini sector is always 64.
             if ((secShift != 9 && secShift != 12) || miniShift != 6)
                 throw new InvalidDataException("not a valid compound file (sector sizes)");
@@ -189,44 +189,44 @@ public partial class MainForm : Form
             // The 10000 cap ends a DIFAT chain that loops or never terminates.
             for (uint o = 0; o < difatCount && difatStart < EndOfChain && o < 10000; o++)
             {
-                int p = Off(difatStart);
+                int difatOffset = Off(difatStart);
                 // The last four bytes of each DIFAT sector point to the next DIFAT sector, so they
                 // are not read as a FAT entry.
                 for (int q = 0; q < secSize / 4 - 1; q++)
                 {
-                    uint r = U32(p + q * 4);
+                    uint r = U32(difatOffset + q * 4);
                     if (r < EndOfChain) fatSectors.Add(r);
                 }
-                difatStart = U32(p + secSize - 4);
+                difatStart = U32(difatOffset + secSize - 4);
             }
             // The header's FAT sector count is capped by how many sectors the file can actually
             // hold.
-            int fatCount = (int)Math.Min(U32(44), (uint)(b.Length / secSize));
+            int fatCount = (int)Math.Min(U32(44), (uint)(fileBytes.Length / secSize));
             foreach (uint t in fatSectors.Distinct().Take(fatCount))
             {
                 // Sector t sits at (t+1)*secSize, so a sector starting at or beyond the end of the
                 // file is skipped.
-                if ((long)(t + 1u) * secSize >= b.Length) continue;
-                int u = Off(t);
-                for (int v = 0; v < secSize / 4 && u + v * 4 + 4 <= b.Length; v++) fat.Add(U32(u + v * 4));
+                if ((long)(t + 1u) * secSize >= fileBytes.Length) continue;
+                int fatOffset = Off(t);
+                for (int v = 0; v < secSize / 4 && fatOffset + v * 4 + 4 <= fileBytes.Length; v++) fat.Add(U32(fatOffset + v * 4));
             }
 
             // The directory's length is not stored, so its whole chain is read.
             byte[] dir = Chain(dirStart, ulong.MaxValue);
             for (int w = 0; w * 128 + 128 <= dir.Length; w++)
             {
-                int x = w * 128;
-                int nameLen = BitConverter.ToUInt16(dir, x + 64);
+                int entryOffset = w * 128;
+                int nameLen = BitConverter.ToUInt16(dir, entryOffset + 64);
                 var entry = new Entry
                 {
                     Id = w,
-                    Type = dir[x + 66],
-                    Name = nameLen >= 2 && nameLen <= 64 ? Encoding.Unicode.GetString(dir, x, nameLen - 2) : "",
-                    Left = BitConverter.ToUInt32(dir, x + 68),
-                    Right = BitConverter.ToUInt32(dir, x + 72),
-                    Child = BitConverter.ToUInt32(dir, x + 76),
-                    Start = BitConverter.ToUInt32(dir, x + 116),
-                    Size = BitConverter.ToUInt64(dir, x + 120)
+                    Type = dir[entryOffset + 66],
+                    Name = nameLen >= 2 && nameLen <= 64 ? Encoding.Unicode.GetString(dir, entryOffset, nameLen - 2) : "",
+                    Left = BitConverter.ToUInt32(dir, entryOffset + 68),
+                    Right = BitConverter.ToUInt32(dir, entryOffset + 72),
+                    Child = BitConverter.ToUInt32(dir, entryOffset + 76),
+                    Start = BitConverter.ToUInt32(dir, entryOffset + 116),
+                    Size = BitConverter.ToUInt64(dir, entryOffset + 120)
                 };
                 // With 512-byte sectors only the low 32 bits of the size are used, so stray high
                 // bits are masked off.
@@ -241,7 +241,7 @@ public partial class MainForm : Form
             miniStream = Chain(Entries[0].Start, Entries[0].Size);
         }
 
-        uint U32(int o) => o + 4 > b.Length ? EndOfChain : BitConverter.ToUInt32(b, o);
+        uint U32(int o) => o + 4 > fileBytes.Length ? EndOfChain : BitConverter.ToUInt32(fileBytes, o);
 
         /// <summary>
         /// The header takes up the first sector's worth of bytes, so sector 0 begins at secSize:
@@ -265,8 +265,8 @@ public partial class MainForm : Form
             for (uint s = start; s < EndOfChain && seen.Add(s) && (ulong)ms.Length < size;)
             {
                 int o = Off(s);
-                if (o >= b.Length) break;
-                ms.Write(b, o, Math.Min(secSize, b.Length - o));
+                if (o >= fileBytes.Length) break;
+                ms.Write(fileBytes, o, Math.Min(secSize, fileBytes.Length - o));
                 s = s < fat.Count ? fat[(int)s] : EndOfChain;
             }
             return Cut(ms, size);

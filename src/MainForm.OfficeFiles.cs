@@ -158,10 +158,10 @@ string wbDir = wbTarget.Contains("/") ? wbTarget.Substring(0, wbTarget.LastIndex
 string wbRelsPart = wbDir + "_rels/" + wbTarget.Substring(wbDir.Length) + ".rels";
 XDocument wbRels = ZipXml(zip, wbRelsPart);
 // The workbook's own relationship of that type names the part; a book without one keeps the usual name.
-string Ox(string relType, string fallbackPart) { var t = (string)wbRels?.Root.Elements(PkgRel + "Relationship").FirstOrDefault(r => ((string)r.Attribute("Type") ?? "").EndsWith("/" + relType))?.Attribute("Target"); return t == null ? fallbackPart : PartPath(wbDir, t); }
-string stylesPart = Ox("styles", wbDir + "styles.xml");
+string WorkbookPart(string relType, string fallbackPart) { var t = (string)wbRels?.Root.Elements(PkgRel + "Relationship").FirstOrDefault(r => ((string)r.Attribute("Type") ?? "").EndsWith("/" + relType))?.Attribute("Target"); return t == null ? fallbackPart : PartPath(wbDir, t); }
+string stylesPart = WorkbookPart("styles", wbDir + "styles.xml");
 var sharedStrings = new List<string>();
-XDocument sst = ZipXml(zip, Ox("sharedStrings", wbDir + "sharedStrings.xml"));
+XDocument sst = ZipXml(zip, WorkbookPart("sharedStrings", wbDir + "sharedStrings.xml"));
 if (sst != null) foreach (var si in sst.Root.Elements(XlMain + "si"))
 sharedStrings.Add(string.Concat(si.Elements(XlMain + "t").Concat(si.Elements(XlMain + "r").Elements(XlMain + "t")).Select(t => t.Value)));
 var dateStyle = new List<bool>();

@@ -74,7 +74,7 @@ public partial class MainForm : Form
         {
             // Fallback animation when no live spectrum is available
             bool vlcActive = vlcPlayer != null && vlcPlayer.IsPlaying;
-            bool kissActive = goatSynthPlaying || activeJobId != null || vlcActive || lastPingMs > 0;
+            bool anyActivity = goatSynthPlaying || activeJobId != null || vlcActive || lastPingMs > 0;
             // An EQ gain of 0 dB gives 0.55. Each 24 dB shifts the gain by 1.0, so +12 dB gives
             // 1.05.
             float bassB = 0.55f + (float)(GetBassDb() / 24.0);
@@ -95,7 +95,7 @@ public partial class MainForm : Form
                     // entries.
                     target = 4f + pingEnergy + (portBoost * 18f);
                 }
-                else if (kissActive)
+                else if (anyActivity)
                 {
                     // Playback or job activity drives the bars
                     float intensity = activeJobId != null ? 0.85f : (vlcActive ? (volume / 100f) : 0.5f);
@@ -417,19 +417,19 @@ public partial class MainForm : Form
 
         // Status counter / right slot in viewport transport bar, between the fourth button and the
         // fullscreen button
-        var leftLabelR = new Rectangle(btnInfoOrFlash.Right + 4, btnY, btnFull.X - btnInfoOrFlash.Right - 8, 28);
-        g.FillRectangle(Brushes.Black, leftLabelR); Draw3DBevel(g, leftLabelR, Skin.BevelDark, Skin.BevelMid, 1);
+        var statusSlotRect = new Rectangle(btnInfoOrFlash.Right + 4, btnY, btnFull.X - btnInfoOrFlash.Right - 8, 28);
+        g.FillRectangle(Brushes.Black, statusSlotRect); Draw3DBevel(g, statusSlotRect, Skin.BevelDark, Skin.BevelMid, 1);
         using (var f = PxFont.Of("Consolas", 8.5f, FontStyle.Bold))
         using (var b = new SolidBrush(Skin.LedBright))
         {
-            string li = "VLC READY";
-            if (activeDeck == DeckCategory.Media) li = (vlcPlayer != null && vlcPlayer.IsPlaying) ? $"{FormatTime(vlcTimeSec)}/{FormatTime(vlcLengthSec)}" : "VLC READY";
-            else if (activeDeck == DeckCategory.Image) li = $"SCALE {GetImgScalePct()}%";
-            else if (activeDeck == DeckCategory.Doc) li = "DOC READY";
-            else if (activeDeck == DeckCategory.Archive) li = SelectedIsDiskImage() ? (CurrentUsbTarget != null ? "USB D" + CurrentUsbTarget.DiskNumber : "NO USB") : "ZIP LV " + GetZipLevel();
-            else if (activeDeck == DeckCategory.Net) li = "PORTS READY";
-            else if (activeDeck == DeckCategory.Skin) li = UiScale.ToString("0.##") + "x UI";
-            g.DrawString(li, f, b, leftLabelR.X + 6, leftLabelR.Y + 7);
+            string statusText = "VLC READY";
+            if (activeDeck == DeckCategory.Media) statusText = (vlcPlayer != null && vlcPlayer.IsPlaying) ? $"{FormatTime(vlcTimeSec)}/{FormatTime(vlcLengthSec)}" : "VLC READY";
+            else if (activeDeck == DeckCategory.Image) statusText = $"SCALE {GetImgScalePct()}%";
+            else if (activeDeck == DeckCategory.Doc) statusText = "DOC READY";
+            else if (activeDeck == DeckCategory.Archive) statusText = SelectedIsDiskImage() ? (CurrentUsbTarget != null ? "USB D" + CurrentUsbTarget.DiskNumber : "NO USB") : "ZIP LV " + GetZipLevel();
+            else if (activeDeck == DeckCategory.Net) statusText = "PORTS READY";
+            else if (activeDeck == DeckCategory.Skin) statusText = UiScale.ToString("0.##") + "x UI";
+            g.DrawString(statusText, f, b, statusSlotRect.X + 6, statusSlotRect.Y + 7);
         }
     }
 
@@ -556,9 +556,9 @@ public partial class MainForm : Form
             using var b = new SolidBrush(Skin.LedBright);
             // 90/270 rotation swaps output width and height
             bool swap = rot == 90 || rot == 270;
-            int oiW = (swap ? fullSize.Height : fullSize.Width) * GetImgScalePct() / 100;
-            int oiH = (swap ? fullSize.Width : fullSize.Height) * GetImgScalePct() / 100;
-            string final = $"{fullSize.Width}x{fullSize.Height} -> {oiW}x{oiH} {GetCurrentFormatString()}";
+            int outW = (swap ? fullSize.Height : fullSize.Width) * GetImgScalePct() / 100;
+            int outH = (swap ? fullSize.Width : fullSize.Height) * GetImgScalePct() / 100;
+            string final = $"{fullSize.Width}x{fullSize.Height} -> {outW}x{outH} {GetCurrentFormatString()}";
             if (rot != 0) final += $" ROT {rot}"; if (flip) final += " MIRROR";
             if (!eqEnabled) final += "  (EQ OFF: SLIDERS BYPASSED)";
             // The HUD strip width is clamped to the bounds so long labels never draw past the

@@ -55,13 +55,13 @@ namespace WinampEverything
             }
             catch { return false; }
 
-            (string title, List<(string Title, string Url, DateTime? Published, int Duration)> eps) fd;
-            try { fd = ParsePodcastFeed(body); }
+            (string title, List<(string Title, string Url, DateTime? Published, int Duration)> eps) feed;
+            try { feed = ParsePodcastFeed(body); }
             catch (Exception ex) { AddLog("[PODCAST] not a readable feed: " + ex.Message); return false; }
-            if (fd.eps == null || fd.eps.Count == 0)
+            if (feed.eps == null || feed.eps.Count == 0)
                 return false;
 
-            var list = fd.eps;
+            var list = feed.eps;
             // The given item becomes the newest episode in place, keeping its row and selection.
             first.Url = list[0].Url;            // plays and downloads as usual from here on
             first.Title = EpisodeTitle(list[0]);
@@ -94,8 +94,8 @@ namespace WinampEverything
                     if (at >= 0) queue.InsertRange(at + 1, more); else queue.AddRange(more);
                     Invalidate();
                 }));
-            AddLog($"[PODCAST] {fd.title}: {list.Count} episode(s), newest first. PLAY streams one; right-click downloads it.");
-            ShowOverrideMarquee($"PODCAST: {fd.title.ToUpperInvariant()} - {list.Count} EPISODES QUEUED", 6000);
+            AddLog($"[PODCAST] {feed.title}: {list.Count} episode(s), newest first. PLAY streams one; right-click downloads it.");
+            ShowOverrideMarquee($"PODCAST: {feed.title.ToUpperInvariant()} - {list.Count} EPISODES QUEUED", 6000);
             return true;
         }
 
@@ -128,9 +128,8 @@ namespace WinampEverything
             try
             {
                 using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(10));
-                var lookup = Http.GetStringAsync(RadioDirectoryUrl + "/json/servers", cts.Token).GetAwaiter();
-                using var names = JsonDocument.Parse(lookup.GetResult());
-                var servers = names.RootElement.EnumerateArray()
+                using var serverList = JsonDocument.Parse(Http.GetStringAsync(RadioDirectoryUrl + "/json/servers", cts.Token).GetAwaiter().GetResult());
+                var servers = serverList.RootElement.EnumerateArray()
                     .Select(e => e.TryGetProperty("name", out var n) ? n.GetString() : null)
                     .Where(n => !string.IsNullOrEmpty(n))
                     .Distinct().ToList();
@@ -382,11 +381,11 @@ namespace WinampEverything
             }
             catch (Exception ex) { return ex.Message; }
 
-            bool imageFile = CoverSupported(path);
+            bool coverSupported = CoverSupported(path);
             var args = new List<string> { "-y", "-v", "error", "-i", path };
             // A cover is added only for formats that hold one and only when the picture file
             // exists; otherwise the file's own cover is kept or dropped.
-            bool addCover = imageFile && coverPath != null && File.Exists(coverPath);
+            bool addCover = coverSupported && coverPath != null && File.Exists(coverPath);
             if (addCover)
                 args.AddRange(new[] { "-i", coverPath });
             // Only audio streams from the song are kept; a cover stream is added below from the
@@ -394,7 +393,7 @@ namespace WinampEverything
             args.AddRange(new[] { "-map", "0:a" });
             if (addCover)
                 args.AddRange(new[] { "-map", "1:0" });
-            else if (imageFile && !removeCover)
+            else if (coverSupported && !removeCover)
                 args.AddRange(new[] { "-map", "0:v?" });   // keep whatever cover was already there
             // Streams are copied without re-encoding, and the song's existing metadata is carried
             // over so tags not set below survive.

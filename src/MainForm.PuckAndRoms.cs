@@ -27,7 +27,7 @@ public partial class MainForm : Form
         // Dates are compared by local calendar day. A 7-day window covers today and the six days
         // after it, and earlier games today still count.
         var games = all.Where(g => g.StartLocal.Date >= today && g.StartLocal.Date < today.AddDays(days)).ToList();
-        var fell = "";
+        var fallbackNote = "";
         // The fallback applies only to the one-day view. The week view stays empty when nothing is
         // scheduled.
         if (days == 1 && games.Count == 0)
@@ -38,7 +38,7 @@ public partial class MainForm : Form
             if (next != null)
             {
                 games = all.Where(g => g.StartLocal.Date == next.StartLocal.Date).ToList();
-                fell = "No games today. Next game day: " + next.StartLocal.ToString("dddd MMM d") + ".";
+                fallbackNote = "No games today. Next game day: " + next.StartLocal.ToString("dddd MMM d") + ".";
             }
         }
         // The team filter runs after the fallback, so a team view can show a next game day on
@@ -48,9 +48,9 @@ public partial class MainForm : Form
         var sb = new StringBuilder();
         // A fallback shows "NEXT GAME DAY" and not a dated title, because today's date would be
         // misleading.
-        var title = days == 1 ? (fell.Length > 0 ? "NEXT GAME DAY" : "TONIGHT, " + today.ToString("ddd MMM d").ToUpperInvariant()) : "THE NEXT " + days + " DAYS";
+        var title = days == 1 ? (fallbackNote.Length > 0 ? "NEXT GAME DAY" : "TONIGHT, " + today.ToString("ddd MMM d").ToUpperInvariant()) : "THE NEXT " + days + " DAYS";
         sb.AppendLine("=== PUCK PREDICTOR · " + title + (onlyTeam != null ? " · " + (NhlTeams.TryGetValue(onlyTeam, out var n) ? n.ToUpperInvariant() : onlyTeam) : "") + " ===");
-        if (fell.Length > 0) sb.AppendLine(fell);
+        if (fallbackNote.Length > 0) sb.AppendLine(fallbackNote);
         sb.AppendLine($"{games.Count} game{(games.Count == 1 ? "" : "s")}. Model win estimates, starting goalies, odds. Estimates, not guarantees.");
         // The "your team" line appears only in the all-teams view. A single-team view already
         // shows that team.
@@ -146,11 +146,11 @@ public partial class MainForm : Form
         Directory.CreateDirectory(downloadsDir);
         // The minute stamp means two reads in the same minute write to the same file, and the
         // later one replaces the earlier.
-        var path2 = Path.Combine(downloadsDir, "Puck Predictor " + DateTime.Now.ToString("yyyy-MM-dd HHmm") + ".txt");
-        File.WriteAllText(path2, text, Encoding.UTF8);
+        var textPath = Path.Combine(downloadsDir, "Puck Predictor " + DateTime.Now.ToString("yyyy-MM-dd HHmm") + ".txt");
+        File.WriteAllText(textPath, text, Encoding.UTF8);
         // The item points at the saved text file and is marked local, so later handling treats it
         // as a document, not a URL.
-        item.Title = title; item.SourceUrl = url; item.PuckGames = games; item.Url = path2; item.OutputFilePath = path2; item.IsLocal = true;
+        item.Title = title; item.SourceUrl = url; item.PuckGames = games; item.Url = textPath; item.OutputFilePath = textPath; item.IsLocal = true;
         item.Category = DeckCategory.Doc; item.Status = "READY"; item.Progress = 100;
         AddLog($"[PUCK] {title} ({games.Count} games in the feed)");
         ShowDocText(null, text, 2000);
@@ -289,15 +289,15 @@ public partial class MainForm : Form
 
             // reserve width for the status at top-right so a long title cannot run under it
             var st = "[" + q.Status + "]";
-            var sstw = g.MeasureString(st, font).Width;
-            float maxW = row.Width - sstw - 16;
-            string suffix = $"{qIdx + 1}. {prefix} {q.Title}";
+            var statusW = g.MeasureString(st, font).Width;
+            float maxW = row.Width - statusW - 16;
+            string rowText = $"{qIdx + 1}. {prefix} {q.Title}";
             // Trims four characters and appends "...", so each pass is one character shorter. At 8
             // characters or fewer the loop stops, so a very narrow row can still overflow.
-            while (suffix.Length > 8 && g.MeasureString(suffix, font).Width > maxW)
-                suffix = suffix[..^4] + "...";
-            g.DrawString(suffix, font, textBrush, row.X + 4, row.Y + 3);
-            g.DrawString(st, font, textBrush, row.Right - sstw - 4, row.Y + 3);
+            while (rowText.Length > 8 && g.MeasureString(rowText, font).Width > maxW)
+                rowText = rowText[..^4] + "...";
+            g.DrawString(rowText, font, textBrush, row.X + 4, row.Y + 3);
+            g.DrawString(st, font, textBrush, row.Right - statusW - 4, row.Y + 3);
 
             // Brushes.White is a shared system brush and must not be disposed. Only the SolidBrush
             // made for this row is freed.

@@ -186,8 +186,8 @@ namespace WinampEverything
         {
             // This is the sRGB transfer curve. Values at or below 0.03928 are linear; above that,
             // the power-2.4 segment applies.
-            static double F(int v) { double u = v / 255.0; return u <= 0.03928 ? u / 12.92 : Math.Pow((u + 0.055) / 1.055, 2.4); }
-            return 0.2126 * F(c.R) + 0.7152 * F(c.G) + 0.0722 * F(c.B);
+            static double Linearize(int v) { double u = v / 255.0; return u <= 0.03928 ? u / 12.92 : Math.Pow((u + 0.055) / 1.055, 2.4); }
+            return 0.2126 * Linearize(c.R) + 0.7152 * Linearize(c.G) + 0.0722 * Linearize(c.B);
         }
         private static double ContrastRatio(Color a, Color b)
         {
@@ -536,24 +536,24 @@ namespace WinampEverything
         {
             // Video.bmp cells drawn at double size: V maps sheet units onto the window
             Bitmap P(WszSprites s) => s.Video ?? s.Gen;
-            Rectangle V(int x, int y, int w, int p) => new Rectangle(win.X + x * 2, win.Y + y * 2, w * 2, p * 2);
+            Rectangle V(int x, int y, int w, int h) => new Rectangle(win.X + x * 2, win.Y + y * 2, w * 2, h * 2);
             // Row 0 of the sheet is used while the form has focus or is top-most. Otherwise the
             // row at 21 is used.
-            int bd = (base.ContainsFocus || base.Focused || base.TopMost) ? 0 : 21;  // Focus cue: the focused title bar row of Video.bmp, else the one below
+            int titleRowY = (base.ContainsFocus || base.Focused || base.TopMost) ? 0 : 21;  // Focus cue: the focused title bar row of Video.bmp, else the one below
             // w and h are in sheet units, half the window pixels. Everything below is laid out in
             // those units and doubled by V.
             int w = win.Width / 2, h = win.Height / 2;
-            BlitOr(g, P, 0, bd, 25, 20, V(0, 0, 25, 20));            // Left corner
-            BlitOr(g, P, 26, bd, 25, 20, V(25, 0, 25, 20));          // Left corner, second cell
+            BlitOr(g, P, 0, titleRowY, 25, 20, V(0, 0, 25, 20));            // Left corner
+            BlitOr(g, P, 26, titleRowY, 25, 20, V(25, 0, 25, 20));          // Left corner, second cell
             // Top edge with the caption, with ITS panel
-            var stt = g.Save(); g.SetClip(V(50, 0, w - 100, 20)); for (int x0 = 50; x0 < w - 50; x0 += 25) BlitOr(g, P, 52, bd, 25, 20, V(x0, 0, 25, 20)); g.Restore(stt);   // (Scale inside: SetClip, 4K)
-            BlitOr(g, P, 78, bd, 25, 20, V(w - 50, 0, 25, 20));      // Right corner, first cell
-            BlitOr(g, P, 130, bd, 25, 20, V(w - 25, 0, 25, 20));     // Right corner
+            var stt = g.Save(); g.SetClip(V(50, 0, w - 100, 20)); for (int x0 = 50; x0 < w - 50; x0 += 25) BlitOr(g, P, 52, titleRowY, 25, 20, V(x0, 0, 25, 20)); g.Restore(stt);   // (Scale inside: SetClip, 4K)
+            BlitOr(g, P, 78, titleRowY, 25, 20, V(w - 50, 0, 25, 20));      // Right corner, first cell
+            BlitOr(g, P, 130, titleRowY, 25, 20, V(w - 25, 0, 25, 20));     // Right corner
             string cap = title ?? "";
             // capW is 5 units per character minus the trailing gap, and capX centres it. Example:
             // "VIDEO" gives capW 24; in a window 275 units wide that puts capX at 125.
             int capW = Math.Max(0, cap.Length * 5 - 1), capX = (w - capW) / 2;
-            var capAvg = SampleAvg(P, new Point(DocWrapCols, bd + 6), new Point(DocWrapCols, bd + 9), new Point(DocWrapCols, bd + 12));
+            var capAvg = SampleAvg(P, new Point(DocWrapCols, titleRowY + 6), new Point(DocWrapCols, titleRowY + 9), new Point(DocWrapCols, titleRowY + 12));
             // The caption panel is filled with the sampled title-bar colour, 3 units wider on each
             // side, so the repeated tiles do not show through the text.
             using (var pnl = new SolidBrush(capAvg)) g.FillRectangle(pnl, V(capX - 3, 5, capW + 6, 9));

@@ -52,34 +52,34 @@ public partial class MainForm : Form
         // Reads an integer setting and clamps it into lo..hi; a missing or unparsable value gives
         // def. The Unicode minus sign is turned into an ASCII hyphen first so a hand-edited
         // negative value still parses.
-        int I(string key, int def, int lo, int hi) => kv.TryGetValue(key, out string v) && int.TryParse(v.Replace('−', '-'), NumberStyles.Integer, CultureInfo.InvariantCulture, out int n) ? Math.Max(lo, Math.Min(hi, n)) : def;
+        int ReadInt(string key, int def, int lo, int hi) => kv.TryGetValue(key, out string v) && int.TryParse(v.Replace('−', '-'), NumberStyles.Integer, CultureInfo.InvariantCulture, out int n) ? Math.Max(lo, Math.Min(hi, n)) : def;
         // Only "1" or "true" (any case) count as true; any other present value is false, and def
         // is used only when the key is absent.
-        bool B(string key, bool def) => kv.TryGetValue(key, out string v) ? v == "1" || v.Equals("true", StringComparison.OrdinalIgnoreCase) : def;
+        bool ReadBool(string key, bool def) => kv.TryGetValue(key, out string v) ? v == "1" || v.Equals("true", StringComparison.OrdinalIgnoreCase) : def;
         // The newer uiScaleV2 key wins over the older uiScale key; the old key only knew three
         // steps, so it is clamped to 0..2 and remembered separately.
-        if (kv.ContainsKey("uiScaleV2")) { uiScaleIndex = I("uiScaleV2", uiScaleIndex, 0, UiScaleSteps.Length - 1); scaleFromIni = true; }
-        else if (kv.ContainsKey("uiScale")) { legacyScaleIndex = I("uiScale", 0, 0, 2); uiScaleIndex = legacyScaleIndex; }
-        fitScreen = B("fitScreen", fitScreen);
-        showEq = B("showEq", showEq); showPl = B("showPl", showPl); showVid = B("showVid", showVid);
-        alwaysOnTop = B("alwaysOnTop", alwaysOnTop);
-        visMode = I("visMode", visMode, 0, 3);
-        volume = I("volume", volume, 0, 100);
+        if (kv.ContainsKey("uiScaleV2")) { uiScaleIndex = ReadInt("uiScaleV2", uiScaleIndex, 0, UiScaleSteps.Length - 1); scaleFromIni = true; }
+        else if (kv.ContainsKey("uiScale")) { legacyScaleIndex = ReadInt("uiScale", 0, 0, 2); uiScaleIndex = legacyScaleIndex; }
+        fitScreen = ReadBool("fitScreen", fitScreen);
+        showEq = ReadBool("showEq", showEq); showPl = ReadBool("showPl", showPl); showVid = ReadBool("showVid", showVid);
+        alwaysOnTop = ReadBool("alwaysOnTop", alwaysOnTop);
+        visMode = ReadInt("visMode", visMode, 0, 3);
+        volume = ReadInt("volume", volume, 0, 100);
         // The media format is stored by name rather than by index, so an unknown name leaves the
         // current choice untouched.
         if (kv.TryGetValue("mediaFmt", out string mf) && Array.IndexOf(mediaFormats, mf) >= 0) mediaFmtIdx = Array.IndexOf(mediaFormats, mf);
-        imageFmtIdx = I("imageFmtIdx", imageFmtIdx, 0, imageFormats.Length - 1);
-        archiveFmtIdx = I("archiveFmtIdx", archiveFmtIdx, 0, archiveFormats.Length - 1);
-        embedSubs = B("embedSubs", embedSubs);
-        sponsorBlock = B("sponsorBlock", sponsorBlock);
-        eqEnabled = B("eqEnabled", eqEnabled);
-        autoAdvanceQueue = B("autoAdvance", autoAdvanceQueue);
-        clockRemainingMode = B("clockRemaining", clockRemainingMode);
-        audioVisualizer = I("audioVisualizer", audioVisualizer, 0, 2);
+        imageFmtIdx = ReadInt("imageFmtIdx", imageFmtIdx, 0, imageFormats.Length - 1);
+        archiveFmtIdx = ReadInt("archiveFmtIdx", archiveFmtIdx, 0, archiveFormats.Length - 1);
+        embedSubs = ReadBool("embedSubs", embedSubs);
+        sponsorBlock = ReadBool("sponsorBlock", sponsorBlock);
+        eqEnabled = ReadBool("eqEnabled", eqEnabled);
+        autoAdvanceQueue = ReadBool("autoAdvance", autoAdvanceQueue);
+        clockRemainingMode = ReadBool("clockRemaining", clockRemainingMode);
+        audioVisualizer = ReadInt("audioVisualizer", audioVisualizer, 0, 2);
         if (kv.TryGetValue("lastMaintenance", out string lm)) lastMaintenanceDay = lm;
-        classicLayout = B("classic", classicLayout);
-        autoUpdate = B("autoUpdate", autoUpdate);
-        int ph = I("plHeight", plHeightLogical, 348, 2000);
+        classicLayout = ReadBool("classic", classicLayout);
+        autoUpdate = ReadBool("autoUpdate", autoUpdate);
+        int ph = ReadInt("plHeight", plHeightLogical, 348, 2000);
         // Rounds a stored height to the playlist's row grid: the logical half-height minus a 116
         // base is rounded to the nearest multiple of 29, then 116 is added back and the result
         // doubled. Example: 500 gives 250 - 116 + 14 = 148, 148 / 29 * 29 = 145, (145 + 116) * 2 =
@@ -92,14 +92,14 @@ public partial class MainForm : Form
         if (kv.TryGetValue("docEq", out string de)) ReadFloats(de, docEq);
         if (kv.TryGetValue("puckTeam", out string pt) && pt.Length > 0) puckTeam = pt;
         if (kv.TryGetValue("netNasHost", out string nh) && nh.Length > 0) netNasHost = nh;
-        if (kv.TryGetValue("netPublicHost", out string ph2) && ph2.Length > 0) netPublicHost = ph2;
+        if (kv.TryGetValue("netPublicHost", out string nph) && nph.Length > 0) netPublicHost = nph;
         if (kv.TryGetValue("imageEq", out string ie)) ReadFloats(ie, imageEq);
         if (kv.TryGetValue("archiveEq", out string ae)) ReadFloats(ae, archiveEq);
         if (kv.TryGetValue("wsz", out string wf) && !string.IsNullOrWhiteSpace(wf) && File.Exists(wf)) LoadWszSkinFile(wf);
-        skinIndex = I("skinIndex", skinIndex, 0, SkinPalette.Presets.Length - 1);
+        skinIndex = ReadInt("skinIndex", skinIndex, 0, SkinPalette.Presets.Length - 1);
         if (kv.ContainsKey("winX") && kv.ContainsKey("winY"))
         {
-            int x = I("winX", Location.X, -20000, 20000), y = I("winY", Location.Y, -20000, 20000);
+            int x = ReadInt("winX", Location.X, -20000, 20000), y = ReadInt("winY", Location.Y, -20000, 20000);
             // The saved position is only used when a small probe rectangle at that point overlaps
             // some screen's working area, so a window saved on a monitor that is gone does not
             // open off-screen.
@@ -166,13 +166,11 @@ public partial class MainForm : Form
                 {
                     try
                     {
-                        string o;
-                        bool timedOut;
                         // The exit output and the captured text are joined because the version
                         // lines may come on either stream; the run is stopped after 180000 ms (3
                         // minutes).
-                        string r = (RunWithTimeout(YtDlpStartInfo(false, "-U"), 180000, out o, out timedOut)
-                            + "\n" + o).Trim();
+                        string r = (RunWithTimeout(YtDlpStartInfo(false, "-U"), 180000, out string stderr, out bool timedOut)
+                            + "\n" + stderr).Trim();
                         // the last date-style version in the output is the one now installed
                         var dates = Regex.Matches(r, @"\d{4}\.\d{2}\.\d{2}(?:\.\d+)?");
                         string now = dates.Count > 0 ? dates[^1].Value : "";
@@ -238,11 +236,11 @@ public partial class MainForm : Form
         // The signed message ties the version, the file name and the lowercase checksum together,
         // so a valid signature for one package cannot be reused for another file or version.
         byte[] msg = Encoding.UTF8.GetBytes("WinampEverything update|" + ver + "|" + name + "|" + sha256.ToLowerInvariant());
-        foreach (string hex in UpdatePublicKeys)
+        foreach (string keyBase64 in UpdatePublicKeys)
         {
             // Each key is the raw P-256 public point: the first 32 bytes are X and the next 32 are
             // Y, 64 bytes in all.
-            byte[] q = Convert.FromBase64String(hex);
+            byte[] q = Convert.FromBase64String(keyBase64);
             var p = new ECParameters { Curve = ECCurve.NamedCurves.nistP256,
                 Q = new ECPoint { X = q.Take(32).ToArray(), Y = q.Skip(32).ToArray() } };
             using var ecdsa = ECDsa.Create(p);
@@ -314,11 +312,11 @@ public partial class MainForm : Form
             string bad = null;
             if (IsSingleFileBuild)
             {
-                string sexe = Path.Combine(StagingDir, "WinampEverything.exe");
-                File.Move(pkg, sexe);
+                string stagedExe = Path.Combine(StagingDir, "WinampEverything.exe");
+                File.Move(pkg, stagedExe);
                 // The file version inside the exe must match the signed version on major, minor
                 // and build.
-                if (!SameVersion(FileVersionInfo.GetVersionInfo(sexe).FileVersion, ver)) bad = "the downloaded program is not " + ver;
+                if (!SameVersion(FileVersionInfo.GetVersionInfo(stagedExe).FileVersion, ver)) bad = "the downloaded program is not " + ver;
             }
             else ZipFile.ExtractToDirectory(pkg, StagingDir);
             if (!IsSingleFileBuild)
@@ -326,9 +324,9 @@ public partial class MainForm : Form
                 try { File.Delete(pkg); } catch { }
                 // a package is the whole program or the files that changed version - either way it carries the
                 // main assembly, and a package that does not match the checksummed version is not what it claims
-                string sdll = Path.Combine(StagingDir, "WinampEverything.exe");
+                string stagedExe = Path.Combine(StagingDir, "WinampEverything.exe");
                 string sv = null;
-                try { sv = AssemblyName.GetAssemblyName(sdll).Version?.ToString(); } catch { }
+                try { sv = AssemblyName.GetAssemblyName(stagedExe).Version?.ToString(); } catch { }
                 if (!SameVersion(sv, ver)) bad = "the package is not " + ver;
                 // a package only covers the base it was cut from (MINBASE.txt): overlaying one onto an earlier
                 // base would leave this folder's files mixed with another build's. VERSION.txt beside

@@ -63,7 +63,7 @@ namespace WinampEverything
                             continue;
                         }
 
-                        Bitmap big;
+                        Bitmap sheet;
                         using (MemoryStream ms = new MemoryStream())
                         {
                             using (Stream es = e.Open())
@@ -77,26 +77,26 @@ namespace WinampEverything
                             // MemoryStream, both of which are disposed at the end of this block.
                             using (Bitmap src = new Bitmap(ms))
                             {
-                                big = new Bitmap(src);
+                                sheet = new Bitmap(src);
                             }
                         }
 
                         switch (nm)
                         {
-                            case "main": ws.Main = big; break;
-                            case "titlebar": ws.TitleBar = big; break;
-                            case "cbuttons": ws.CButtons = big; break;
+                            case "main": ws.Main = sheet; break;
+                            case "titlebar": ws.TitleBar = sheet; break;
+                            case "cbuttons": ws.CButtons = sheet; break;
                             case "numbers":
                                 // A plain numbers sheet never replaces one that is already loaded.
                                 // That way a nums_ex sheet wins over numbers in either archive
                                 // order, and the duplicate bitmap is disposed instead of leaked.
                                 if (ws.Numbers == null)
                                 {
-                                    ws.Numbers = big;
+                                    ws.Numbers = sheet;
                                 }
                                 else
                                 {
-                                    big.Dispose();
+                                    sheet.Dispose();
                                 }
 
                                 break;
@@ -105,20 +105,20 @@ namespace WinampEverything
                                 // before it is replaced. NumbersEx tells DrawSkinClock that index
                                 // 11 holds a minus sign.
                                 ws.Numbers?.Dispose();
-                                ws.Numbers = big;
+                                ws.Numbers = sheet;
                                 ws.NumbersEx = true;
                                 break;
-                            case "text": ws.Text = big; break;
-                            case "posbar": ws.PosBar = big; break;
-                            case "volume": ws.Volume = big; break;
-                            case "eqmain": ws.EqMain = big; break;
-                            case "playpaus": ws.PlayPaus = big; break;
-                            case "balance": ws.Balance = big; break;
-                            case "monoster": ws.MonoSter = big; break;
-                            case "shufrep": ws.ShufRep = big; break;
-                            case "pledit": ws.PlEdit = big; break;
-                            case "video": ws.Video = big; break;
-                            case "gen": ws.Gen = big; break;
+                            case "text": ws.Text = sheet; break;
+                            case "posbar": ws.PosBar = sheet; break;
+                            case "volume": ws.Volume = sheet; break;
+                            case "eqmain": ws.EqMain = sheet; break;
+                            case "playpaus": ws.PlayPaus = sheet; break;
+                            case "balance": ws.Balance = sheet; break;
+                            case "monoster": ws.MonoSter = sheet; break;
+                            case "shufrep": ws.ShufRep = sheet; break;
+                            case "pledit": ws.PlEdit = sheet; break;
+                            case "video": ws.Video = sheet; break;
+                            case "gen": ws.Gen = sheet; break;
                         }
                     }
                 }

@@ -79,8 +79,8 @@ public partial class MainForm : Form
         // Everything else is opened through a link giving it its right name - a
         // hard link, the same file under the name that names it truly. The
         // dropped file itself is never renamed, moved or touched.
-        string? as_ = AsIsLink(path, ext);
-        if (as_ == null)
+        string? linkPath = AsIsLink(path, ext);
+        if (linkPath == null)
         {
             AddLog("[KIND] " + Path.GetFileName(path) + " is " + desc + ": right-click > give it its right name, then drop it again");
             return false;
@@ -90,12 +90,12 @@ public partial class MainForm : Form
         // at the dropped file.
         int start = queue.Count;
         sniffDepth++;
-        try { QueueUrlOrPath(as_); } finally { sniffDepth--; }
+        try { QueueUrlOrPath(linkPath); } finally { sniffDepth--; }
         // added records point at the copy, which only lives until the next sweep:
         // they are pointed back at the real file, which is where downloads,
         // identification and the right-click verbs belong.
         for (int i = start; i < queue.Count; i++)
-            if (string.Equals(queue[i].Url, as_, StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(queue[i].Url, linkPath, StringComparison.OrdinalIgnoreCase))
                 queue[i].OriginalPath = path;
         ShowOverrideMarquee(Path.GetFileName(path).ToUpperInvariant() + " IS REALLY " + desc!.ToUpperInvariant() + " - OPENED AS ONE", 7000);
         return true;
@@ -120,7 +120,7 @@ public partial class MainForm : Form
             string link = Path.Combine(dir, RightFileName(path, ext));
             // CreateHardLinkW fails across volumes, and the temp folder is often on a different
             // drive from the dropped file.
-            if (CreateHardLinkW(link, path, IntPtr.Zero)) return link;
+            if (TryCreateHardLink(link, path, IntPtr.Zero)) return link;
             // 100L << 20 is 104,857,600 bytes, 100 MB, the largest file copied when a link cannot
             // be made.
             if (new FileInfo(path).Length <= 100L << 20) { File.Copy(path, link); return link; }

@@ -408,10 +408,10 @@ public partial class MainForm : Form
     /// <summary>'#ff0000' or 'rgb(255, 0, 0)' to the colour it is; anything else is null</summary>
     private static Color? ParseColour(string s)
     {
-        var n = Regex.Match(s, @"^#([0-9a-f]{3}|[0-9a-f]{4}|[0-9a-f]{6}|[0-9a-f]{8})$", RegexOptions.IgnoreCase);
-        if (n.Success)
+        var m = Regex.Match(s, @"^#([0-9a-f]{3}|[0-9a-f]{4}|[0-9a-f]{6}|[0-9a-f]{8})$", RegexOptions.IgnoreCase);
+        if (m.Success)
         {
-            var hex = n.Groups[1].Value;
+            var hex = m.Groups[1].Value;
             // Short forms double each digit. "#f0a" becomes "ff00aa", and in the four-digit form
             // the last pair is alpha.
             if (hex.Length <= 4) { hex = string.Concat(hex.Select(ch => new string(ch, 2))); }
@@ -420,12 +420,12 @@ public partial class MainForm : Form
             var b = Convert.ToInt32(hex[4..6], 16);
             return Color.FromArgb(hex.Length == 8 ? Convert.ToInt32(hex[6..8], 16) : 255, r, g, b);
         }
-        n = Regex.Match(s, @"^rgba?\(\s*(\d{1,3})\s*,\s*(\d{1,3})\s*,\s*(\d{1,3})\s*(,\s*[\d.]+%?\s*)?\)$", RegexOptions.IgnoreCase);
-        if (n.Success)
+        m = Regex.Match(s, @"^rgba?\(\s*(\d{1,3})\s*,\s*(\d{1,3})\s*,\s*(\d{1,3})\s*(,\s*[\d.]+%?\s*)?\)$", RegexOptions.IgnoreCase);
+        if (m.Success)
         {
-            var r = int.Parse(n.Groups[1].Value);
-            var g = int.Parse(n.Groups[2].Value);
-            var b = int.Parse(n.Groups[3].Value);
+            var r = int.Parse(m.Groups[1].Value);
+            var g = int.Parse(m.Groups[2].Value);
+            var b = int.Parse(m.Groups[3].Value);
             // An rgba alpha is matched but not used, so such a colour is always opaque. Any
             // channel over 255 makes the whole value null.
             return r <= 255 && g <= 255 && b <= 255 ? Color.FromArgb(r, g, b) : null;

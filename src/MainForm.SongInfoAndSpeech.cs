@@ -33,8 +33,8 @@ public partial class MainForm : Form
         var fore = Color.FromArgb(220, 232, 220);
         var green = Color.FromArgb(0, 226, 0);
         // The scale never drops below 1, so layouts are never shrunk on displays below 96 DPI.
-        var k = Math.Max(1f, DeviceDpi / 96f);
-        int S(int v) => (int)Math.Round(v * k);
+        var scale = Math.Max(1f, DeviceDpi / 96f);
+        int S(int v) => (int)Math.Round(v * scale);
 
         using (var dlg = new Form
         {
@@ -48,7 +48,7 @@ public partial class MainForm : Form
             ClientSize = new Size(S(560), S(330)),
             BackColor = back,
             ForeColor = fore,
-            Font = new Font("Segoe UI", 12f * k, FontStyle.Regular, GraphicsUnit.Pixel)
+            Font = new Font("Segoe UI", 12f * scale, FontStyle.Regular, GraphicsUnit.Pixel)
         })
         {
             var boxes = new Dictionary<string, TextBox>();
@@ -247,7 +247,7 @@ public partial class MainForm : Form
         Task.Run(() =>
         {
             string? message = null, log = null;
-            Action? queue = null; // run on the UI thread once the job has ended
+            Action? queueResults = null; // run on the UI thread once the job has ended
             try
             {
                 CleanModelsFolder();
@@ -262,7 +262,7 @@ public partial class MainForm : Form
                     throw new SpeechJobError("IT HAS NO SOUND TO WRITE DOWN");
                 var srt = RunWhisperNow(src, probe.Duration, gpu: true) ?? "";
                 if (jobCancelled) throw new OperationCanceledException();
-                queue = SpeechResults(src, srt, subtitleVideo, probe, out message, out log);
+                queueResults = SpeechResults(src, srt, subtitleVideo, probe, out message, out log);
             }
             catch (OperationCanceledException)
             {
@@ -288,7 +288,7 @@ public partial class MainForm : Form
                     EndRecorderJob();
                     if (log != null) AddLog(log);
                     if (message != null) ShowOverrideMarquee(message, 7000);
-                    queue?.Invoke();
+                    queueResults?.Invoke();
                 });
             }
             catch { }
@@ -383,12 +383,12 @@ public partial class MainForm : Form
                 using var sha = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
                 var buf = new byte[1 << 20];
                 long total = 0;
-                int nn;
-                while ((nn = rs.ReadAsync(buf, 0, buf.Length, cts.Token).GetAwaiter().GetResult()) > 0)
+                int read;
+                while ((read = rs.ReadAsync(buf, 0, buf.Length, cts.Token).GetAwaiter().GetResult()) > 0)
                 {
-                    ws.Write(buf, 0, nn);
-                    sha.AppendData(buf, 0, nn);
-                    total += nn;
+                    ws.Write(buf, 0, read);
+                    sha.AppendData(buf, 0, read);
+                    total += read;
                     lastByte = DateTime.UtcNow;
                     // Stops as soon as the download runs past the expected size, so an oversized
                     // or wrong body is never written out in full. The .part is then deleted by the
@@ -638,10 +638,10 @@ public partial class MainForm : Form
         // Written as UTF-8 without a BOM and with CRLF line ends.
         File.WriteAllText(srtOut, srtSb.ToString().Replace("\n", "\r\n"), new UTF8Encoding(false));
         File.WriteAllText(txtOut, txtSb.ToString().Replace("\n", "\r\n") + "\r\n", new UTF8Encoding(false));
-        var how = $"[SPEECH] {cues.Count} line(s): {Path.GetFileName(txtOut)}, {Path.GetFileName(srtOut)}";
+        var summary = $"[SPEECH] {cues.Count} line(s): {Path.GetFileName(txtOut)}, {Path.GetFileName(srtOut)}";
         if (!subtitleVideo)
         {
-            log = how;
+            log = summary;
             message = "WRITTEN DOWN: THE TRANSCRIPT IS IN THE SIDE WINDOW, SUBTITLES (.SRT) IN DOWNLOADS";
             // the transcript is shown, the subtitles are queued behind it
             return () => { QueueResultFile(txtOut, DeckCategory.Doc, true); QueueResultFile(srtOut, DeckCategory.Doc, false); };
@@ -682,11 +682,11 @@ public partial class MainForm : Form
         if (code != 0 || !File.Exists(outVideo) || new FileInfo(outVideo).Length == 0)
         {
             TryDelete(outVideo);
-            log = how + "; the copy with them inside failed: " + (code == -1 ? "over ten minutes" : LastLine(err));
+            log = summary + "; the copy with them inside failed: " + (code == -1 ? "over ten minutes" : LastLine(err));
             message = "SUBTITLES MADE (.SRT + TRANSCRIPT IN DOWNLOADS) - THE COPY WITH THEM INSIDE FAILED, SEE LOG";
             return () => { QueueResultFile(srtOut, DeckCategory.Doc, true); QueueResultFile(txtOut, DeckCategory.Doc, false); };
         }
-        log = how + "; subtitled copy: " + Path.GetFileName(outVideo);
+        log = summary + "; subtitled copy: " + Path.GetFileName(outVideo);
         message = "SUBTITLES ADDED - THE COPY IS PLAYING WITH THEM ON";
         return () => { QueueResultFile(txtOut, DeckCategory.Doc, false); QueueResultFile(outVideo, DeckCategory.Media, true); PlayQueuedResult(outVideo); };
     }

@@ -208,9 +208,9 @@ public partial class MainForm : Form
         // legs are added up.
         for (int i = 1; i < pts.Count; i++)
         {
-            const double r = Math.PI / 180;
-            double dLat = (pts[i].lat - pts[i - 1].lat) * r, dLon = (pts[i].lon - pts[i - 1].lon) * r;
-            double a = Math.Sin(dLat / 2) * Math.Sin(dLat / 2) + Math.Cos(pts[i - 1].lat * r) * Math.Cos(pts[i].lat * r) * Math.Sin(dLon / 2) * Math.Sin(dLon / 2);
+            const double degToRad = Math.PI / 180;
+            double dLat = (pts[i].lat - pts[i - 1].lat) * degToRad, dLon = (pts[i].lon - pts[i - 1].lon) * degToRad;
+            double a = Math.Sin(dLat / 2) * Math.Sin(dLat / 2) + Math.Cos(pts[i - 1].lat * degToRad) * Math.Cos(pts[i].lat * degToRad) * Math.Sin(dLon / 2) * Math.Sin(dLon / 2);
             km += 6371 * 2 * Math.Atan2(Math.Sqrt(a), Math.Sqrt(1 - a));   // great-circle distance on the Earth's mean radius
         }
         return km;

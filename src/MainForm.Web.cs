@@ -207,10 +207,10 @@ namespace WinampEverything
             {
                 var psi = ToolStart("curl", new[] { "-sSL", "--compressed", "--max-time", "30", "--max-filesize", "6291456",
                     "-o", tmp, "-w", "%{http_code} %{content_type}", url });
-                string w = (RunWithTimeout(psi, 35000, out string err, out bool timedOut) ?? "").Trim();
-                int sp = w.IndexOf(' ');
-                int.TryParse(sp > 0 ? w.Substring(0, sp) : w, out int code);
-                string type = sp > 0 ? w.Substring(sp + 1).Trim() : "";
+                string writeOut = (RunWithTimeout(psi, 35000, out string err, out bool timedOut) ?? "").Trim();
+                int sp = writeOut.IndexOf(' ');
+                int.TryParse(sp > 0 ? writeOut.Substring(0, sp) : writeOut, out int code);
+                string type = sp > 0 ? writeOut.Substring(sp + 1).Trim() : "";
                 if (timedOut || code < 200 || code > 299)
                 {
                     AddLog("[PAGE] curl: " + (timedOut ? "no answer in 30 s" : code > 0 ? "HTTP " + code : LastLine(err)) + " for " + url);

@@ -15,17 +15,17 @@ namespace WinampEverything
         // Convert any doc via hidden Word automation.
         static bool WordConvert(string input, string output, int format)
         {
-            Type wt = null;
-            try { wt = Type.GetTypeFromProgID("Word.Application"); } catch { }
-            if (wt == null) return false;
+            Type wordType = null;
+            try { wordType = Type.GetTypeFromProgID("Word.Application"); } catch { }
+            if (wordType == null) return false;
             object app = null, doc = null;
             try
             {
-                app = Activator.CreateInstance(wt);
-                dynamic W = app;
-                W.Visible = false;
-                W.DisplayAlerts = 0; // wdAlertsNone
-                doc = W.Documents.Open(input, false, true, false, "WinampEverything-no-password");
+                app = Activator.CreateInstance(wordType);
+                dynamic word = app;
+                word.Visible = false;
+                word.DisplayAlerts = 0; // wdAlertsNone
+                doc = word.Documents.Open(input, false, true, false, "WinampEverything-no-password");
                 if (format == 17)
                     ((dynamic)doc).ExportAsFixedFormat(output, 17);
                 else
@@ -73,15 +73,15 @@ namespace WinampEverything
         static void WriteTextToPdf(string text, string outPath, string title)
         {
             List<string> lines = WrapLines(text, 92); if (lines.Count == 0) lines.Add("");
-            const int per = 62;
-            int pages = (lines.Count + per - 1) / per;
+            const int linesPerPage = 62;
+            int pages = (lines.Count + linesPerPage - 1) / linesPerPage;
             List<long> offsets = new List<long>();
             using (MemoryStream ms = new MemoryStream())
             {
                 Encoding enc = Encoding.Latin1;
-                void W(string s) { byte[] buf = enc.GetBytes(s); ms.Write(buf, 0, buf.Length); }
-                void Obj(int num, string body) { offsets.Add(ms.Position); W(num + " 0 obj\n" + body + "\nendobj\n"); }
-                W("%PDF-1.4\n%âãÏÓ\n");
+                void Emit(string s) { byte[] buf = enc.GetBytes(s); ms.Write(buf, 0, buf.Length); }
+                void Obj(int num, string body) { offsets.Add(ms.Position); Emit(num + " 0 obj\n" + body + "\nendobj\n"); }
+                Emit("%PDF-1.4\n%âãÏÓ\n");
                 StringBuilder kids = new StringBuilder();
                 for (int p = 0; p < pages; p++) kids.Append((5 + p * 2) + " 0 R ");
                 Obj(1, "<< /Type /Catalog /Pages 2 0 R >>");
@@ -93,12 +93,12 @@ namespace WinampEverything
                     int pageObj = 5 + p * 2, contObj = 6 + p * 2;
                     StringBuilder cs = new StringBuilder();
                     cs.Append("BT /F1 9.5 Tf 11.5 TL 36 756 Td\n");
-                    for (int i = 0; i < per && p * per + i < lines.Count; i++) cs.Append("(" + PdfEscape(lines[p * per + i]) + ") Tj T*\n");
+                    for (int i = 0; i < linesPerPage && p * linesPerPage + i < lines.Count; i++) cs.Append("(" + PdfEscape(lines[p * linesPerPage + i]) + ") Tj T*\n");
                     cs.Append("ET\nBT /F1 7 Tf 36 24 Td (" + PdfEscape((title ?? "").Length > 70 ? title.Substring(0, 70) : (title ?? "")) + "   page " + (p + 1) + " / " + pages + ") Tj ET\n");
                     byte[] cb = enc.GetBytes(cs.ToString());
                     Obj(pageObj, "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 612 792] /Resources << /Font << /F1 3 0 R >> >> /Contents " + contObj + " 0 R >>");
                     offsets.Add(ms.Position);
-                    W(contObj + " 0 obj\n<< /Length " + cb.Length + " >>\nstream\n"); ms.Write(cb, 0, cb.Length); W("\nendstream\nendobj\n");
+                    Emit(contObj + " 0 obj\n<< /Length " + cb.Length + " >>\nstream\n"); ms.Write(cb, 0, cb.Length); Emit("\nendstream\nendobj\n");
                 }
                 WritePdfTail(ms, offsets, 4);
                 File.WriteAllBytes(outPath, ms.ToArray());

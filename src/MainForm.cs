@@ -356,10 +356,10 @@ namespace WinampEverything
             long size = 0;
             bool isDir = false;
             int total = 0;
-            // Close counts the record just finished, but only a file whose path differs from the
+            // CloseRecord counts the record just finished, but only a file whose path differs from the
             // archive itself. It then clears cur, so calling it twice in a row (at a blank line
             // and again at the next Path) counts the record once.
-            void Close()
+            void CloseRecord()
             {
                 if (cur != null && !isDir && !string.Equals(cur, target, StringComparison.OrdinalIgnoreCase))
                 {
@@ -374,12 +374,12 @@ namespace WinampEverything
                 // A new Path line closes the previous record before size and the folder flag
                 // reset, so one record's Size or Attributes never carries into the next even with
                 // no blank line between them.
-                if (line.StartsWith("Path = "))       { Close(); cur = line.Substring(7); size = 0; isDir = false; }
+                if (line.StartsWith("Path = "))       { CloseRecord(); cur = line.Substring(7); size = 0; isDir = false; }
                 else if (line.StartsWith("Size = "))    long.TryParse(line.Substring(7), out size);
                 else if (line.StartsWith("Attributes = ")) isDir = line.Substring(13).StartsWith("D");
-                else if (line.Length == 0)              Close();
+                else if (line.Length == 0)              CloseRecord();
             }
-            Close();
+            CloseRecord();
 
             // A nonzero exit with files listed still shows them, so a partly readable archive
             // lists what 7-Zip managed to read. Only an empty listing with an error is reported as
