@@ -184,7 +184,7 @@ $ExpectFp = {{FP}}
 $Progress = {{PCT}}
 $AllowVirtual = ${{VIRTUAL}}
 $S = @{ phase = 'image'; erased = $false; stopped = $false; tmp = $null; dism = $null; mounted = $false }
-# no write follows a link planted where the progress files go (review 10-29 L6)
+# no write follows a link planted where the progress files go
 function Put([string]$path, [string]$text, [bool]$append) {
   try {
     if ([IO.File]::Exists($path) -and (([IO.File]::GetAttributes($path) -band [IO.FileAttributes]::ReparsePoint) -ne 0)) { return }
@@ -222,7 +222,7 @@ function Remove-Tmp {
   $S.tmp = $null
 }
 try {
-  # one write at a time: a second app, or the app reopened while a hidden write still runs (review 10-29 M2)
+  # one write at a time: a second app, or the app reopened while a hidden write still runs
   $mutex = New-Object Threading.Mutex($false, 'Global\WinampEverything-UsbWrite')
   $owned = $false
   try { $owned = $mutex.WaitOne(0) } catch [Threading.AbandonedMutexException] { $owned = $true }
@@ -243,7 +243,7 @@ try {
   for ($i = 0; $i -lt 20 -and -not $letter; $i++) { $letter = (Get-Volume -DiskImage $img -ErrorAction SilentlyContinue).DriveLetter; if (-not $letter) { Start-Sleep -Milliseconds 500 } }
   if (-not $letter) { throw 'Windows mounted the image without a drive letter' }
   $src = ""$($letter):\""
-  # it must start Windows Setup or Windows PE: a boot.wim, and bootmgr (BIOS) or efi\boot\boot*.efi (UEFI) (review 10-29 L1, L2)
+  # it must start Windows Setup or Windows PE: a boot.wim, and bootmgr (BIOS) or efi\boot\boot*.efi (UEFI)
   $bios = Test-Path -LiteralPath (Join-Path $src 'bootmgr')
   $efi = @(Get-ChildItem -LiteralPath (Join-Path $src 'efi\boot') -Filter 'boot*.efi' -Force -ErrorAction SilentlyContinue).Count -gt 0
   $bootWim = @('sources', 'x64\sources', 'x86\sources', 'arm64\sources' | Where-Object { Test-Path -LiteralPath (Join-Path $src ($_ + '\boot.wim')) }).Count -gt 0
@@ -258,7 +258,7 @@ try {
   if ($total -gt $room) { throw ('the image needs {0:N1} GB; the stick gives {1:N1} GB on FAT32' -f ($total / 1GB), ($room / 1GB)) }
 
   # 2. an install.wim of 4 GB or more: split by Windows' own DISM into install.swm, install2.swm ..., before the stick is
-  #    touched, in a folder only administrators can open (review 10-29 L6); the pieces are copied and checked like files
+  #    touched, in a folder only administrators can open; the pieces are copied and checked like files
   $items = New-Object System.Collections.Generic.List[object]
   foreach ($f in $files) { if (-not $isBig.ContainsKey($f.FullName)) { $items.Add([pscustomobject]@{ From = $f.FullName; Rel = $f.FullName.Substring($src.Length); Len = $f.Length }) } }
   if ($bigWims.Count -gt 0) {
@@ -358,7 +358,7 @@ try {
   Remove-Tmp
 
   # 5. everything read back from the stick, not from Windows' cache: the volume is flushed and dismounted first, and a
-  #    dismount that did not happen stops here (review 10-29 M4: the check would have read the cache)
+  #    dismount that did not happen stops here (otherwise the check would read the cache)
   $S.phase = 'check'
   Set-Pct 70
   Write-VolumeCache -DriveLetter $part.DriveLetter

@@ -255,10 +255,10 @@ public partial class MainForm : Form
         // when remaining mode is on and an ETA is known.
         int secs = (clockRemainingMode && liveEtaSec > 0) ? liveEtaSec : liveElapsedSec;
         bool neg = clockRemainingMode && liveEtaSec > 0;
-        int cm = Math.Max(0, Math.Min(99, secs / DocWrapCols)), cs = Math.Max(0, secs % DocWrapCols);
+        int cm = Math.Max(0, Math.Min(99, secs / 60)), cs = Math.Max(0, secs % 60);
         DrawClassicDigit(g, neg ? 11 : 10, 36, 26);     // sign slot (minus sign when stored)
         DrawClassicDigit(g, cm / 10, 48, 26);
-        DrawClassicDigit(g, cm % 10, DocWrapCols, 26);
+        DrawClassicDigit(g, cm % 10, 60, 26);
         DrawClassicDigit(g, cs / 10, 78, 26);
         DrawClassicDigit(g, cs % 10, 90, 26);
         hitRegions["clock_box"] = ClassicRect(36, 26, 63, 13);

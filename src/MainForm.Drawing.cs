@@ -548,7 +548,7 @@ namespace WinampEverything
                 // abtnX now points just past the last button plus its 4 px gap, so the item
                 // counter takes the rest of the row.
                 int dirX = abtnX;
-                Rectangle dirBox = new Rectangle(dirX, abtnY, Math.Max(DocWrapCols, tx + tw - dirX), 26);
+                Rectangle dirBox = new Rectangle(dirX, abtnY, Math.Max(60, tx + tw - dirX), 26);
                 g.FillRectangle(Brushes.Black, dirBox);
                 Draw3DBevel(g, dirBox, Skin.BevelDark, Skin.BevelMid, 1);
                 using (var pf = PxFont.Of("Consolas", 9f, FontStyle.Bold))

@@ -116,10 +116,10 @@ public partial class MainForm
         {
             sb.AppendLine();
             sb.AppendLine("WAYPOINTS:");
-            // Waypoints listed are capped at DocWrapCols, with the remainder reported as a count.
-            foreach (var w in wpts.Take(DocWrapCols))
+            // Waypoints listed are capped at 60, with the remainder reported as a count.
+            foreach (var w in wpts.Take(60))
                 sb.AppendLine("  " + (string.IsNullOrEmpty(w.Name) ? "(no name)" : w.Name) + "   " + Deg(w.Lat!.Value, w.Lon!.Value));
-            if (wpts.Count > DocWrapCols) sb.AppendLine($"  ... and {wpts.Count - DocWrapCols} more");
+            if (wpts.Count > 60) sb.AppendLine($"  ... and {wpts.Count - 60} more");
         }
         return sb.ToString();
     }
@@ -186,7 +186,7 @@ public partial class MainForm
         else sb.AppendLine("No places in it.");
         return sb.ToString();
     }
-    // comics, and Open comics in the background: unpack into the persistent cache and
+    // Comics (.cbz/.cbr/.cb7/.cbt), opened in the background: unpack into the persistent cache and
     // queue the unpacked folder. Unpacking is the slow part, so it runs on a worker thread
     // with a "just opened" marquee; later opens of the same file find their cache and go straight in.
     private static bool IsComicFile(string? path) =>

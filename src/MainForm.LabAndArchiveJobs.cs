@@ -83,7 +83,7 @@ namespace WinampEverything
                         bool webpOk = File.Exists(outPath) && new FileInfo(outPath).Length > 0;
                         if (!webpOk)
                         {
-                            // RULE: never claim the WebP format when no real WebP came
+                            // Never claim the WebP format when no real WebP came
                             // out. The PNG stand-in lands under a .png NAME so a WebP
                             // filter sees it for exactly what it is — a file never keeps
                             // an extension that lies about what's inside it.

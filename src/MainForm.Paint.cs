@@ -3,7 +3,7 @@ namespace WinampEverything;
 public partial class MainForm : Form
 {
     // ==========================================
-    // MAIN WINDOW BODY
+    // UI TICK AND PAINTING
     // ==========================================
     private void OnUiTick(object? sender, EventArgs e)
     {

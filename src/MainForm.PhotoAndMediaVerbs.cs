@@ -255,7 +255,7 @@ public partial class MainForm : Form
         // An unknown format name leaves everything untouched, since this return comes before the
         // picker is borrowed.
         if (fmtIdx < 0) return;
-        // RESTORE-ON-COMPLETE: this one-shot verb borrows the picker, so the picker goes BACK when the
+        // This one-shot verb borrows the picker, so the picker goes back when the
         // job ends - leaving fmt=audio flipped would make the NEXT plain PLAY silently re-convert to audio.
         // What is put back: fmt, audio-only, and the EQ values a tweak may have moved.
         int keepFmt = mediaFmtIdx; bool keepAud = audioOnlyMode; float[] keepEq = (float[])mediaEq.Clone();

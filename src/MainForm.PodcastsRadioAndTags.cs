@@ -236,7 +236,7 @@ namespace WinampEverything
         }
 
         private void RadioByTag(string tag) => FindRadio(tag + " radio",
-            "/json/stations/search?tag=" + Uri.EscapeDataString(tag) + "&tagExact=false&hidebroken=true&order=clickcount&reverse=true&limit=40");
+            "/json/stations/search?tag=" + Uri.EscapeDataString(tag) + "&tagExact=false" + RadioSearchFields);
 
         // "radio <words>" in the URL box: the words are asked of the directory as a station name
         // first, then as a tag. Anything that looks like a URL is not a radio search.

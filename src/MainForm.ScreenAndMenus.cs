@@ -546,14 +546,14 @@ namespace WinampEverything
             BlitOr(g, P, 0, titleRowY, 25, 20, V(0, 0, 25, 20));            // Left corner
             BlitOr(g, P, 26, titleRowY, 25, 20, V(25, 0, 25, 20));          // Left corner, second cell
             // Top edge with the caption, with ITS panel
-            var stt = g.Save(); g.SetClip(V(50, 0, w - 100, 20)); for (int x0 = 50; x0 < w - 50; x0 += 25) BlitOr(g, P, 52, titleRowY, 25, 20, V(x0, 0, 25, 20)); g.Restore(stt);   // (Scale inside: SetClip, 4K)
+            var stt = g.Save(); g.SetClip(V(50, 0, w - 100, 20)); for (int x0 = 50; x0 < w - 50; x0 += 25) BlitOr(g, P, 52, titleRowY, 25, 20, V(x0, 0, 25, 20)); g.Restore(stt);
             BlitOr(g, P, 78, titleRowY, 25, 20, V(w - 50, 0, 25, 20));      // Right corner, first cell
             BlitOr(g, P, 130, titleRowY, 25, 20, V(w - 25, 0, 25, 20));     // Right corner
             string cap = title ?? "";
             // capW is 5 units per character minus the trailing gap, and capX centres it. Example:
             // "VIDEO" gives capW 24; in a window 275 units wide that puts capX at 125.
             int capW = Math.Max(0, cap.Length * 5 - 1), capX = (w - capW) / 2;
-            var capAvg = SampleAvg(P, new Point(DocWrapCols, titleRowY + 6), new Point(DocWrapCols, titleRowY + 9), new Point(DocWrapCols, titleRowY + 12));
+            var capAvg = SampleAvg(P, new Point(60, titleRowY + 6), new Point(60, titleRowY + 9), new Point(60, titleRowY + 12));
             // The caption panel is filled with the sampled title-bar colour, 3 units wider on each
             // side, so the repeated tiles do not show through the text.
             using (var pnl = new SolidBrush(capAvg)) g.FillRectangle(pnl, V(capX - 3, 5, capW + 6, 9));
@@ -565,7 +565,7 @@ namespace WinampEverything
             hitRegions["vp_close"] = V(w - 13, 4, 9, 9);
             hitRegions["titlebar_vid"] = V(0, 0, w - 16, 20);
             // Side edges, repeated down the window
-            var stl = g.Save(); g.SetClip(V(0, 20, w, h - 34)); for (int y0 = 20; y0 < h - 14; y0 += 29) { BlitOr(g, P, 127, 42, 11, 29, V(0, y0, 11, 29)); BlitOr(g, P, 139, 42, 8, 29, V(w - 8, y0, 8, 29)); } g.Restore(stl);   // (Scale inside: SetClip, 4K)
+            var stl = g.Save(); g.SetClip(V(0, 20, w, h - 34)); for (int y0 = 20; y0 < h - 14; y0 += 29) { BlitOr(g, P, 127, 42, 11, 29, V(0, y0, 11, 29)); BlitOr(g, P, 139, 42, 8, 29, V(w - 8, y0, 8, 29)); } g.Restore(stl);
             // Bottom edge: left and right 125-pixel pieces, filler between
             BlitOr(g, P, 0, 42, 125, 14, V(0, h - 14, 125, 14));
             // The clip keeps the last 25-wide filler tile from running under the right 125-unit

@@ -103,7 +103,7 @@ public partial class MainForm : Form
             // The saved position is only used when a small probe rectangle at that point overlaps
             // some screen's working area, so a window saved on a monitor that is gone does not
             // open off-screen.
-            var probe = new Rectangle(x, y, 200, DocWrapCols);
+            var probe = new Rectangle(x, y, 200, 60);
             if (Screen.AllScreens.Any(scr => scr.WorkingArea.IntersectsWith(probe))) { StartPosition = FormStartPosition.Manual; Location = new Point(x, y); }
         }
         TopMost = alwaysOnTop;
@@ -459,7 +459,7 @@ public partial class MainForm : Form
         }
         catch (Exception ex) { AddLog("[UPDATE] could not hand over: " + ex.Message); ShowOverrideMarquee("UPDATE COULD NOT BE APPLIED - SEE LOG", 5000); }
     }
-    // ---- 5x6 pixel font, black& gold bitmapskin generator ----
+    // ---- 5x6 pixel font, black-and-gold bitmap skin generator ----
 
     static void PutGlyph(Bitmap sheet, int x, int y, char c, Color on)
     {

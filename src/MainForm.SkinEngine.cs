@@ -19,9 +19,6 @@ using System.Xml.Linq;
 using NAudio.CoreAudioApi;
 using NAudio.Wave;
 using LibVLCSharp.Shared;
-using LibVLCPlayer = global::LibVLCSharp.Shared.MediaPlayer;
-using BarcodeWriterLib = global::ZXing.BarcodeWriter;
-using QrErrorCorrection = global::ZXing.QrCode.Internal.ErrorCorrectionLevel;
 using System.Runtime.CompilerServices;
 using System.Text.Encodings.Web;
 
@@ -30,7 +27,7 @@ namespace WinampEverything
     public partial class MainForm
     {
         // ───────── Winamp skin engine (.wsz support) ─────────
-        // WsZ skins are zip archives of sprite sheets (BMP or PNG) with canonical pixel layouts.
+        // .wsz skins are zip archives of sprite sheets (BMP or PNG) with canonical pixel layouts.
         // Each control is cropped from the active skin when it has the sheet.
 
         void LoadWszSprites(string wszPath)
