@@ -74,13 +74,9 @@ namespace WinampEverything
             {
                 // "l -ba" prints a bare listing with no header or totals, one entry per line
                 // ending in its path. 7-Zip gets 20 seconds.
-                listing = RunWithTimeout(ToolStart(sevenZip, new[] { "l", "-ba", iso }), 20000, out var err, out var timedOut);
+                listing = RunWithTimeout(ToolStart(sevenZip, new[] { "l", "-ba", iso }), 20000, out _, out var timedOut);
                 // A timeout returns null and is not cached, so the next call tries again.
-                if (timedOut)
-                {
-                    err = null;
-                    return err;
-                }
+                if (timedOut) return null;
                 // The lookbehind needs whitespace before "sources", so the name must start at the
                 // path column. The optional x64/x86/arm64 folder covers dual-architecture media.
                 // Multiline $ with \s* accepts a trailing \r.

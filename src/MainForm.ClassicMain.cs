@@ -274,8 +274,7 @@ public partial class MainForm : Form
             // Dotted backdrop grid at every second canvas px over the fill.
             for (int gx = 1; gx < 76; gx += 2) for (int gy = 1; gy < 16; gy += 2)
                 g.FillRectangle(vis.VisGrid, canvas.X + gx * 2, canvas.Y + gy * 2, 1, 1);
-            int vn = NUM_BARS;
-            for (int i = 0; i < vn; i++)
+            for (int i = 0; i < NUM_BARS; i++)
             {
                 // Bar height is clamped to 0..40 and scaled to 16 segments. For example, 20 gives
                 // 8 segments.

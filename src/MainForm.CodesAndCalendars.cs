@@ -62,8 +62,7 @@ partial class MainForm
                 g.InterpolationMode = scale < 1f ? InterpolationMode.HighQualityBicubic : InterpolationMode.NearestNeighbor;
                 g.DrawImage(src, 0, 0, bmp.Width, bmp.Height);
             }
-            var rect = new Rectangle(0, 0, bmp.Width, bmp.Height);
-            BitmapData data = bmp.LockBits(rect, ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
+            BitmapData data = bmp.LockBits(new Rectangle(0, 0, bmp.Width, bmp.Height), ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
             byte[] pixels = new byte[bmp.Width * bmp.Height * 4];
             try
             {

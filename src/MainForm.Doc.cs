@@ -467,8 +467,7 @@ for ($i = 0; $i -lt $doc.PageCount; $i++) {
                     }
                     return dict.Substring(i);
                 }
-                var tm = Regex.Match(dict.Substring(i), @"^/?[^\s/\[\]<>()]+");
-                return tm.Value;
+                return Regex.Match(dict.Substring(i), @"^/?[^\s/\[\]<>()]+").Value;
             }
 
             // Every page's text in page order, pages apart by a blank line.

@@ -151,7 +151,7 @@ namespace WinampEverything
                 // BROADCASTS WM_FONTCHANGE (0x001D) TO HWND_BROADCAST WITH SMTO_ABORTIFHUNG (2)
                 // AND A 1000 MS LIMIT PER WINDOW, SO A HUNG APP CANNOT FREEZE THE INSTALL. THE
                 // RESULT IS IGNORED.
-                IntPtr r; SendMessageTimeout((IntPtr)0xFFFF, 0x001D, IntPtr.Zero, IntPtr.Zero, 2, 1000, out r);
+                SendMessageTimeout((IntPtr)0xFFFF, 0x001D, IntPtr.Zero, IntPtr.Zero, 2, 1000, out _);
                 AddLog("[FONT] installed " + family + " for this user: " + dest);
                 ShowOverrideMarquee("FONT INSTALLED: " + family.ToUpperInvariant() + " (OTHER APPS SEE IT AFTER THEY RESTART)", 7000);
             }
@@ -412,7 +412,7 @@ namespace WinampEverything
             ShowOverrideMarquee("READING " + Path.GetFileName(src).ToUpperInvariant() + "...", 20000);
             // THEN ALWAYS RUNS ON THE UI THREAD, EVEN WITH D = 0. A CLOSED FORM MAKES BEGININVOKE
             // THROW; THAT IS SWALLOWED AND THEN NEVER RUNS.
-            Task.Run(() => { double d = ProbeDurationSec(src); try { BeginInvoke((Action)(() => then(d))); } catch { } });
+            Task.Run(() => { double d = ProbeDurationSec(src); try { BeginInvoke(() => then(d)); } catch { } });
         }
 
         // TURN A QUEUE ITEM INTO A FILE ON DISK: ITS OUTPUT FILE OR ITS OWN LOCAL FILE, OTHERWISE NULL

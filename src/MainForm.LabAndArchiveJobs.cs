@@ -30,7 +30,7 @@ namespace WinampEverything
             string fmt = imageFormats[imageFmtIdx];
             System.IO.Path.GetFileNameWithoutExtension(item.Url);
             string outPath = UniqueOut(BaseWithoutOurSuffix(item.Url), "EQ", fmt);
-            var task = System.Threading.Tasks.Task.Run(delegate
+            System.Threading.Tasks.Task.Run(delegate
             {
                 try
                 {
@@ -166,7 +166,7 @@ namespace WinampEverything
             livePhase = "ARCHIVE IO";
             livePercent = 30;
             item.Status = "WORKING";
-            var task = System.Threading.Tasks.Task.Run(delegate
+            System.Threading.Tasks.Task.Run(delegate
             {
                 try
                 {

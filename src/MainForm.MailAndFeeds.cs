@@ -419,8 +419,8 @@ public partial class MainForm : Form {
                 // pubDate is RFC 822 ("Sun, 13 Apr 2008 09:46:51 UT"): the day name is taken
                 // off and a letter zone turned into its offset (an unknown one into +0000)
                 // so DateTime.TryParse reads it
-                DateTime d;var date=DateTime.TryParse(Regex.Replace(Regex.Replace((string)it.Element("pubDate")??"",@"^\s*[A-Za-z]{3,9},?\s*",""),@"\s([A-Z]{1,4})$",m=>" "+(RssZones.TryGetValue(m.Groups[1].Value,out var z)?z:"+0000")),
-                    System.Globalization.CultureInfo.InvariantCulture,System.Globalization.DateTimeStyles.AdjustToUniversal,out d)?d:(DateTime?)null;
+                var date=DateTime.TryParse(Regex.Replace(Regex.Replace((string)it.Element("pubDate")??"",@"^\s*[A-Za-z]{3,9},?\s*",""),@"\s([A-Z]{1,4})$",m=>" "+(RssZones.TryGetValue(m.Groups[1].Value,out var z)?z:"+0000")),
+                    System.Globalization.CultureInfo.InvariantCulture,System.Globalization.DateTimeStyles.AdjustToUniversal,out DateTime d)?d:(DateTime?)null;
                 items.Add((((string)it.Element("title")??"Episode").Trim(),u.Trim(),date,ParseItunesDuration((string)it.Element(itunes+"duration"))));
                 if(items.Count>=100) break;
             }
@@ -429,8 +429,8 @@ public partial class MainForm : Form {
             foreach(var en in root.Elements(atom+"entry")){
                 // Only the first link with rel="enclosure" is used per entry.
                 string u=WebUrlOrNull((string)en.Elements(atom+"link").FirstOrDefault(l=>(string)l.Attribute("rel")=="enclosure")?.Attribute("href")); if(u==null) continue;
-                DateTime d2; var date=DateTime.TryParse((string)en.Element(atom+"published")??(string)en.Element(atom+"updated"),
-                    System.Globalization.CultureInfo.InvariantCulture,System.Globalization.DateTimeStyles.AdjustToUniversal,out d2)?d2:(DateTime?)null;
+                var date=DateTime.TryParse((string)en.Element(atom+"published")??(string)en.Element(atom+"updated"),
+                    System.Globalization.CultureInfo.InvariantCulture,System.Globalization.DateTimeStyles.AdjustToUniversal,out DateTime d2)?d2:(DateTime?)null;
                 // Atom has no duration here, so 0 is used.
                 items.Add((((string)en.Element(atom+"title")??"Episode").Trim(),u.Trim(),date,0));
                 if(items.Count>=100) break;

@@ -135,8 +135,7 @@ namespace WinampEverything
                     if (type == "video")
                     {
                         line.Append($" · {P(s, "width")}x{P(s, "height")}");
-                        string fr = P(s, "avg_frame_rate");
-                        var parts = fr.Split('/');
+                        var parts = P(s, "avg_frame_rate").Split('/');
                         if (parts.Length == 2 && double.TryParse(parts[0], out double n) && double.TryParse(parts[1], out double d) && d > 0)
                             line.Append($" · {n / d:0.##} fps");
                         if (P(s, "pix_fmt").Length > 0) line.Append(" · " + P(s, "pix_fmt"));

@@ -247,11 +247,10 @@ return sb.ToString();
 
 static string CsvField(string v)
 {
-double num;
 // A leading =, +, -, @, tab or CR would make a spreadsheet treat the field as a formula. Plain
 // numbers such as "-5" are left alone.
 if (v.Length > 0 && "=+-@\t\r".IndexOf(v[0]) >= 0 && !double.TryParse(v, System.Globalization.NumberStyles.Float,
-System.Globalization.CultureInfo.InvariantCulture, out num)) v = "'" + v; // stop Excel executing =SUM(...)
+System.Globalization.CultureInfo.InvariantCulture, out _)) v = "'" + v; // stop Excel executing =SUM(...)
 return v.IndexOfAny(new[] { ',', '"', '\r', '\n' }) >= 0 ? "\"" + v.Replace("\"", "\"\"") + "\"" : v;
 }
 

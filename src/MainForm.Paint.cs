@@ -458,10 +458,8 @@ public partial class MainForm : Form
         if (geometry && (rot != 0 || flip)) source = OrientedPreview(source, rot, flip);
         float brightf = GetImgBrightness() / 100f;
         float contrastf = 1.0f + GetImgContrast() / 100f;
-        float satPct = GetImgSaturationPct();
-        float sf = satPct / 100f;
-        float sepPct = GetImgSepiaPct();
-        float sep = sepPct / 100f;
+        float sf = GetImgSaturationPct() / 100f;
+        float sep = GetImgSepiaPct() / 100f;
 
         // Saturation matrix with luminance weights 0.3086, 0.6094 and 0.0820, which sum to 1. At
         // sf = 1 it is the identity. At sf = 0 every output channel gets the same weighted grey,

@@ -268,10 +268,8 @@ namespace WinampEverything
                 radio.DropDownItems.Add("Stations from " + System.Globalization.RegionInfo.CurrentRegion.EnglishName, null, (s, e) => FindRadio("stations from " + cc,
                     "/json/stations/search?countrycode=" + cc + RadioSearchFields));
             radio.DropDownItems.Add(new System.Windows.Forms.ToolStripSeparator());
-            foreach (string g in RadioGenres)
+            foreach (string tag in RadioGenres)
             {
-                // Each entry captures its own copy of the tag for its click handler.
-                string tag = g;
                 radio.DropDownItems.Add(System.Globalization.CultureInfo.InvariantCulture.TextInfo.ToTitleCase(tag), null, (s, e) => RadioByTag(tag));
             }
             radio.DropDownItems.Add(new System.Windows.Forms.ToolStripSeparator());

@@ -199,13 +199,10 @@ public partial class MainForm : Form
         // The list is capped at 40 games to keep the submenu a usable size.
         foreach (var g in week.Take(40))
         {
-            // This is a per-pass copy for the click handler. A foreach variable would already be
-            // captured per pass.
-            var game = g;
             one.DropDownItems.Add($"{g.StartLocal:ddd h:mm tt}  {g.AwayAbbrev} @ {g.HomeAbbrev}" + (g.PickAbbrev.Length > 0 ? "  (pick " + g.PickAbbrev + ")" : ""), null, (_, _) =>
             {
-                ShowDocText(null, PuckGameText(game), 2000);
-                ShowOverrideMarquee((game.AwayName + " @ " + game.HomeName).ToUpperInvariant(), 4000);
+                ShowDocText(null, PuckGameText(g), 2000);
+                ShowOverrideMarquee((g.AwayName + " @ " + g.HomeName).ToUpperInvariant(), 4000);
             });
         }
         menu.Items.Add(one);

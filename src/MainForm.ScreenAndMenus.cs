@@ -300,10 +300,7 @@ namespace WinampEverything
             {
                 // A list of links: open them all at once (called recipes when most of them are)
                 bool recipes = links.Count(l => l.IndexOf("recipe", StringComparison.OrdinalIgnoreCase) >= 0) * 2 >= links.Count;
-                // The item is captured in a local so the click acts on the item shown, even if the
-                // selection changes.
-                var roundup = sel;
-                m.Items.Add($"🍳 Open all {links.Count} {(recipes ? "recipes" : "pages")} from this list here", null, (s, e) => OpenAllLinks(roundup));
+                m.Items.Add($"🍳 Open all {links.Count} {(recipes ? "recipes" : "pages")} from this list here", null, (s, e) => OpenAllLinks(sel));
             }
             if (!string.IsNullOrEmpty(sel?.SourceUrl))
             {
@@ -325,9 +322,8 @@ namespace WinampEverything
             {
                 m.Items.Add("🛡️ Scan this file with Windows Defender", null, (_, _) => ScanSelectedWithDefender());
                 m.Items.Add("🌐 Check VirusTotal's verdict (sends only the fingerprint)", null, (_, _) => OpenSelectedOnVirusTotal());
-                var upPath = selPath;
-                m.Items.Add("⬆️ Upload this file to VirusTotal (public: anyone can see it)", null, (_, _) => UploadToVirusTotal(upPath));
-                m.Items.Add("#️⃣ Copy its SHA-256 (to compare with a download page's)", null, (_, _) => CopySha256(upPath));
+                m.Items.Add("⬆️ Upload this file to VirusTotal (public: anyone can see it)", null, (_, _) => UploadToVirusTotal(selPath));
+                m.Items.Add("#️⃣ Copy its SHA-256 (to compare with a download page's)", null, (_, _) => CopySha256(selPath));
             }
             if (selPath != null)
             {

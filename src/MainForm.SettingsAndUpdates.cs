@@ -277,9 +277,8 @@ public partial class MainForm : Form
             if (!hm.Success) { AddLog("[UPDATE] no SHA-256 published for " + ver + " at " + root + "; not updating"); return false; }
             string expected = hm.Value.ToLowerInvariant();
             // the signature too - fetched first, because a package that does not carry it does not get downloaded
-            string sigTextFetched = null;
-            try { sigTextFetched = await Http.GetStringAsync(IsSingleFileBuild ? root + "/WinampEverything.exe.sig" : root + "/update/app-" + ver + ".sig"); } catch { }
-            string sigText = sigTextFetched;
+            string sigText = null;
+            try { sigText = await Http.GetStringAsync(IsSingleFileBuild ? root + "/WinampEverything.exe.sig" : root + "/update/app-" + ver + ".sig"); } catch { }
             // Runs before the download, using the published checksum, so an unsigned package costs
             // no bandwidth; the downloaded bytes are then held to that same checksum.
             if (!UpdateSignatureOk(ver, name, expected, sigText))
@@ -396,8 +395,7 @@ public partial class MainForm : Form
         }
         // Restarting would cut off a running job, recording or image write, so nothing is applied
         // while any of them is active.
-        bool busy = activeJobId != null || recCapture != null || isoFlashing;
-        if (busy)
+        if (activeJobId != null || recCapture != null || isoFlashing)
         {
             ShowOverrideMarquee("A JOB OR RECORDING IS RUNNING - STOP IT, THEN RESTART TO APPLY", 6000);
             return;

@@ -361,8 +361,7 @@ namespace WinampEverything
         private bool DrawSkinDeckSegment(Graphics g, Rectangle r, string label, bool active, bool right)
         {
             if (!SkinSpritesOn || wsz.Text == null || wsz.Text.Height < 18) return false;
-            Color ground = SheetPixel(s => s.Text, 27, 14);
-            using (var gb = new SolidBrush(ground)) g.FillRectangle(gb, r);
+            using (var gb = new SolidBrush(SheetPixel(s => s.Text, 27, 14))) g.FillRectangle(gb, r);
             DrawSkinText(g, label, r.X + (r.Width - SkinTextWidth(label)) / 2, r.Y + (r.Height - 12) / 2);
             Color lit = wsz.VisScope?.Color ?? Skin.LedBright;
             if (active)

@@ -273,10 +273,9 @@ public partial class MainForm : Form
                     // CUE may cover a data disk (MODE1/MODE2), which nothing
                     // here should try to split.
                     if (!tm.Success || !cueOk || !tm.Groups[2].Value.Equals("AUDIO", StringComparison.OrdinalIgnoreCase)) continue;
-                    string tnum = tm.Groups[1].Value;
                     // Start begins at -1 so a track that never gets an INDEX 01 can be told apart
                     // and dropped after parsing.
-                    cur = new CueTrack { Number = int.Parse(tnum, CultureInfo.InvariantCulture), File = cueFile, Start = -1 };
+                    cur = new CueTrack { Number = int.Parse(tm.Groups[1].Value, CultureInfo.InvariantCulture), File = cueFile, Start = -1 };
                     tracks.Add(cur);
                     break;
                 case "TITLE":
@@ -297,8 +296,7 @@ public partial class MainForm : Form
                     {
                         // INDEX times are minutes:seconds:frames at 75 frames a second, so
                         // "03:15:45" is 180 + 15 + 0.6 = 195.6 seconds.
-                        double sec = int.Parse(im.Groups[2].Value) * 60.0 + int.Parse(im.Groups[3].Value) + int.Parse(im.Groups[4].Value) / 75.0;
-                        cur.Start = sec;
+                        cur.Start = int.Parse(im.Groups[2].Value) * 60.0 + int.Parse(im.Groups[3].Value) + int.Parse(im.Groups[4].Value) / 75.0;
                     }
                     break;
             }
@@ -399,8 +397,8 @@ public partial class MainForm : Form
                 foreach (var t in tracks)
                 {
                     if (jobCancelled) break;
-                    string prog = folder, name = $"{t.Number:00} - {SafeName(t.Title ?? "Track " + t.Number)}.{ext}";
-                    string outp = Path.Combine(prog, name);
+                    string name = $"{t.Number:00} - {SafeName(t.Title ?? "Track " + t.Number)}.{ext}";
+                    string outp = Path.Combine(folder, name);
                     // Putting -ss before -i makes FFmpeg seek the input, and -to is then read on
                     // the same input timeline, so it is an end time, not a length.
                     var args = new List<string> { "-y", "-ss", Secs(t.Start) };

@@ -80,8 +80,7 @@ public partial class MainForm : Form
         // Only hex runs of the common digest lengths (32, 40, 64, 128) count as fingerprints.
         if (hex != null && (hex.Length == 32 || hex.Length == 40 || hex.Length == 64 || hex.Length == 128))
         {
-            var name = HashAlgoName(hex.Length);
-            found.Add(new Snip { Kind = "hash", Says = $"A file fingerprint ({name}), or another {hex.Length}-character code", Value = hex.ToLowerInvariant() });
+            found.Add(new Snip { Kind = "hash", Says = $"A file fingerprint ({HashAlgoName(hex.Length)}), or another {hex.Length}-character code", Value = hex.ToLowerInvariant() });
         }
         var letters = collapsed.ToUpperInvariant().Replace(" ", "");
         if (Regex.IsMatch(letters, @"^1Z[0-9A-Z]{16}$"))

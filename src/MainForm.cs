@@ -406,8 +406,7 @@ namespace WinampEverything
     {
         try
         {
-            var customDownloads = new DirectoryInfo(downloadsDir);
-            var files = customDownloads.GetFiles();
+            var files = new DirectoryInfo(downloadsDir).GetFiles();
             // Newest first, so the limit of 15 keeps the most recently written files. Partial
             // download files are skipped and do not count toward the limit.
             Array.Sort(files, (a, b) => b.LastWriteTimeUtc.CompareTo(a.LastWriteTimeUtc));
